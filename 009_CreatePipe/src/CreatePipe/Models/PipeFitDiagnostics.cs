@@ -1,0 +1,18 @@
+using Autodesk.Revit.DB;
+
+namespace CreatePipe.Models;
+
+/// <summary>
+/// Per-fit measurements for reporting; none of them drive creation.
+/// </summary>
+public class PipeFitDiagnostics
+{
+    public XYZ PickStart { get; set; }
+    public XYZ PickEnd { get; set; }
+    public XYZ FittedCenter { get; set; }
+    public double FittedRadius { get; set; }
+    public int AxialBinCount { get; set; }
+    public int OccupiedAxialBinCount { get; set; }
+    public double RadialResidualRms { get; set; }
+    public PipeAxis Axis { get; set; }
+}
