@@ -112,7 +112,7 @@ namespace RalveTor.Licensing
                 new LicenseStore(storage),
                 new LicenseApiClient(
                     apiUrl,
-                    httpTimeout: null,
+                    handler: null,
                     client: new ClientInfo(AddinVersion, RevitYear)),
                 keyRing,
                 new MachineIdProvider(new WindowsMachineIdSource()),

@@ -147,6 +147,9 @@ namespace RalveTor.Licensing.Storage
 
     internal sealed class LedgerEntry
     {
+        public const string RevokedState = Ledger.Revoked;
+        public const string ReleasingState = Ledger.Releasing;
+
         public LedgerEntry(string activationId, string state, DateTime? offlineUntil)
         {
             ActivationId = activationId;

@@ -31,6 +31,20 @@ namespace RalveTor.Licensing.UI
         public const string ReleaseOnCloseNote =
             "When this is on, Revit needs an internet connection each time it starts.";
 
+        public const string GateError = "The license could not be checked. The command was not run.";
+
+        public const string TrialEndIs = "Your trial ends soon: ";
+
+        public const string LicenseRunsOut = "Your license runs out soon: ";
+
+        public const string RenewalTrial = "Order a license to keep using the tools after the trial.";
+
+        public const string RenewalPaid = "Renew your license to keep using the tools without a break.";
+
+        public const string OrderLicense = "Order a license";
+
+        public const string RenewLicense = "Renew the license";
+
         /// <summary>
         /// Unknown states yield an empty headline rather than throwing.
         /// </summary>
