@@ -36,7 +36,7 @@ foreach (var tab in host.TabNames)
 
 if (args.Length > 0)
 {
-    var command = (IExternalCommand)assembly.CreateInstance(args[0])!;
+    var command = (IExternalCommand)Activator.CreateInstance(assembly.GetType(args[0], throwOnError: true)!)!;
     var data = new ExternalCommandData(new UIApplication(new Document()));
     var message = string.Empty;
     Console.WriteLine(args[0] + ": " + command.Execute(data, ref message, new ElementSet()) + " " + message);
