@@ -6,7 +6,6 @@ using FitMember.Core;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Text = CreatePipe.Resources.Text;
 
 namespace FitMember
 {

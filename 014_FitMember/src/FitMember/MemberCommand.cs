@@ -85,7 +85,7 @@ public abstract class MemberCommand : IExternalCommand
                 // An unreliable section whose axis runs out to the 700 mm window edge is re-read
                 // with a 1500 mm window; the wider read is kept only if its confidence is at least
                 // as good, so the retry can never make the result worse.
-                if (read.Value.Section.Confidence == Confidence.Unreliable && AxisFitter.ReachesWindow(read.Value.Axis, 700))
+                if (read.Value.Section.Confidence == FitConfidence.Low && AxisFitter.ReachesWindow(read.Value.Axis, 700))
                 {
                     var grown = Read(document, cloud, view, picked[0].Point, picked[1].Point, vertical,
                         alignTolerance, axisSeed, 1500);
@@ -98,7 +98,7 @@ public abstract class MemberCommand : IExternalCommand
                 var review = new ResultWindow(ownerHandle, Title, Column, session, axis, measured, TypeMatcher.Rank(measured, index), index, ruler,
                     size => TypeCatalog.FindInstanceThickness(document, (FamilySymbol)size.Tag, baseLevel, Column));
                 review.ShowDialog();
-                if (review.Choice == ResultChoice.Cancel) return created > 0 ? Result.Succeeded : Result.Cancelled;
+                if (review.Choice == ResultChoice.Close) return created > 0 ? Result.Succeeded : Result.Cancelled;
                 if (Create(document, new PlaceRequest(axis, review.Fit, (FamilySymbol)review.SelectedType.Tag,
                         baseLevel, Column, review.Thickness, setup.SnapTolerance)))
                 {
