@@ -7,7 +7,6 @@ using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.UI;
 using CreateDuct.Core;
 using CreateDuct.UI;
-using CreatePipe.Migration;
 using CreatePipe.Models;
 using CreatePipe.Services;
 using FitMember;
@@ -95,7 +94,7 @@ public sealed class CreateDuctCommand : IExternalCommand
                 // preview may ask for the same profile many times.
                 var preview = new DuctResultWindow(parent, axis, section, format, sizes, type => sizeCache.TryGetValue(type, out var found) ? found : sizeCache[type] = DuctCatalog.Sizes(document, type), change, centrePoints, timing);
                 preview.ShowDialog();
-                if (preview.Choice == DuctResultChoice.Cancel) break;
+                if (preview.Choice == DuctResultChoice.Close) break;
                 var request = new DuctRequest(axis, preview.Fit, preview.Profile, preview.DuctWidth, preview.DuctHeight, preview.Type.Id, systemTypeId, levelId);
                 // A failed placement is rolled back and reported, but picking goes on.
                 if (Create(document, request)) created++;
@@ -292,7 +291,7 @@ internal static class DuctPlacer
         foreach (GeometryObject item in geometry)
             if (item is Solid solid && solid.Volume > 1e-9) yield return solid;
             else if (item is GeometryInstance instance && instance.GetInstanceGeometry() is { } inner)
-                foreach (var solid in Solids(inner)) yield return solid;
+                foreach (var nested in Solids(inner)) yield return nested;
     }
 
     private static XYZ Model(Point3 point) => new(point.X / Feet, point.Y / Feet, point.Z / Feet);

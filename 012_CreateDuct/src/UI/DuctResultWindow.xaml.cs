@@ -238,7 +238,7 @@ namespace CreateDuct.UI
             {
                 DuctWidth = width.Value;
                 DuctHeight = height.Value;
-                var shape = SectionOutline.Build(DuctSection.Shape(Profile), DuctHeight, DuctWidth);
+                var shape = SectionOutline.Build(DuctSection.Shape(Profile), DuctHeight, DuctWidth, null, null);
                 Fit = SectionFitter.Fit(flat, shape, measuredAngle);
                 view.SetOutline(Fit.Outline, keepView);
             }
