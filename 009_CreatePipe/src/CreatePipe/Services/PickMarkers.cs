@@ -51,8 +51,8 @@ internal sealed class PickMarkers(UIDocument uiDocument, View3D view) : IDirectC
     public Guid GetServerId() => id;
     public ExternalServiceId GetServiceId() => ExternalServices.BuiltInExternalServices.DirectContext3DService;
     public string GetName() => nameof(PickMarkers);
-    public string GetVendorId() => Services.LicenseGate.Company;
-    public string GetDescription() => Services.LicenseGate.Description;
+    public string GetVendorId() => Localization.Pick3DVendorId;
+    public string GetDescription() => Localization.Pick3DDescription;
     public string GetApplicationId() => string.Empty;
     public string GetSourceId() => string.Empty;
     public bool UsesHandles() => false;
