@@ -164,12 +164,13 @@ namespace CreatePipe.Services
             var refiner = new CylinderAxisRefiner();
             var seedSegment = new List<XYZ> { pickStart, pickEnd };
             // A radius of 0 is passed when the section fit failed, so the refiner picks from the
-            // candidates instead of a seed radius.
+            // candidates instead of a seed radius. It cuts the run into at most ten slices, as the
+            // span is sampled (span / 10 above); it needs at least four.
             var pointRefinement = refiner.RefineBest(
                 points, seedSegment, axisOrigin, axisDirection, sectionFit.Success ? refinementRadius : 0.0,
                 sectionRadii, minimumRadius, maximumRadius, gapTolerance,
-                iterationsPerRadius: 12,
-                maximumRadiusCandidates: 6);
+                sliceCount: 10,
+                iterations: 12);
             if (pointRefinement.Success)
             {
                 axisOrigin = pointRefinement.AxisOrigin;
@@ -228,8 +229,8 @@ namespace CreatePipe.Services
                 var radiusRefinement = refiner.RefineBest(
                     points, seedSegment, axisOrigin, axisDirection, refinementRadius,
                     optimizationRadii, minimumRadius, maximumRadius, gapTolerance,
-                    iterationsPerRadius: 12,
-                    maximumRadiusCandidates: 5);
+                    sliceCount: 10,
+                    iterations: 12);
                 // A final refinement that turns the axis by 8° or more is rejected as a jump to
                 // another surface.
                 if (radiusRefinement.Success &&
