@@ -27,7 +27,15 @@ namespace CreatePipe
         {
             if (!RalveTor.Licensing.LicenseGate.Ensure(commandData))
                 return Result.Cancelled;
+            return Run(commandData, ref message);
+        }
 
+        /// <summary>
+        /// The work after the licence gate, kept out of Execute so that Execute and the gate run
+        /// even where the window classes cannot be loaded.
+        /// </summary>
+        private static Result Run(ExternalCommandData commandData, ref string message)
+        {
             var uiDocument = commandData.Application.ActiveUIDocument;
             if (uiDocument == null || uiDocument.Document == null)
             {

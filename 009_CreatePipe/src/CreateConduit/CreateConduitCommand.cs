@@ -25,7 +25,15 @@ public sealed class CreateConduitCommand : IExternalCommand
     {
         if (!LicenseGate.Ensure(commandData))
             return Result.Cancelled;
+        return Run(commandData, ref message);
+    }
 
+    /// <summary>
+    /// The work after the licence gate, kept out of Execute so that Execute and the gate run even
+    /// where the window classes cannot be loaded.
+    /// </summary>
+    private static Result Run(ExternalCommandData commandData, ref string message)
+    {
         UIDocument uiDocument = commandData.Application.ActiveUIDocument;
         if (uiDocument?.Document == null || uiDocument.Document.IsFamilyDocument)
         {
