@@ -1,6 +1,6 @@
 using System.Text;
 
-namespace Localization
+namespace RenameFamily
 {
     /// <summary>
     /// Each accessor returns one text, decoded from its own slice of EncodedBytes on first use and
