@@ -7,6 +7,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 using ModelInPlaceToFamily.UI;
+using NamedId = CreatePipe.Models.ElementChoice;
 
 namespace ModelInPlaceToFamily
 {

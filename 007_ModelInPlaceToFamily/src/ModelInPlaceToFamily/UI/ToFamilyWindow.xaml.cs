@@ -8,6 +8,7 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using Color = System.Windows.Media.Color;
 using Grid = System.Windows.Controls.Grid;
+using NamedId = CreatePipe.Models.ElementChoice;
 
 namespace ModelInPlaceToFamily.UI;
 
