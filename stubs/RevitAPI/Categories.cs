@@ -23,7 +23,10 @@ namespace Autodesk.Revit.DB
         OST_Conduit = -2000111,
         OST_ConduitFitting = -2000112,
         OST_SectionBox = -2000113,
-        OST_VolumeOfInterest = -2000114
+        OST_VolumeOfInterest = -2000114,
+        OST_Casework = -2000115,
+        OST_Furniture = -2000116,
+        OST_SpecialityEquipment = -2000117
     }
 
     public enum CategoryType

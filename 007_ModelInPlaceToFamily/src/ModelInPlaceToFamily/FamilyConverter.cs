@@ -18,8 +18,7 @@ namespace ModelInPlaceToFamily
         public static IEnumerable<BuiltInCategory> FamilyCategories { get; } = new[]
         {
             BuiltInCategory.OST_GenericModel, BuiltInCategory.OST_Casework, BuiltInCategory.OST_Furniture,
-            BuiltInCategory.OST_SpecialityEquipment, BuiltInCategory.OST_StructuralColumns,
-            BuiltInCategory.OST_StructuralFraming
+            BuiltInCategory.OST_SpecialityEquipment, BuiltInCategory.OST_StructuralColumns
         };
 
         /// <summary>The generic template in the application's template folder for the project's unit system.</summary>

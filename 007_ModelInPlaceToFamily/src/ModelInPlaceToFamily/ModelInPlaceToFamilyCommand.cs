@@ -31,6 +31,15 @@ namespace ModelInPlaceToFamily
         {
             if (!RalveTor.Licensing.LicenseGate.Ensure(commandData))
                 return Result.Cancelled;
+            return Run(commandData);
+        }
+
+        /// <summary>
+        /// The work after the licence gate, apart from Execute so that the window's types load
+        /// only once the gate has passed.
+        /// </summary>
+        private static Result Run(ExternalCommandData commandData)
+        {
             var uidoc = commandData.Application.ActiveUIDocument;
             if (uidoc?.Document == null || uidoc.Document.IsFamilyDocument)
             {

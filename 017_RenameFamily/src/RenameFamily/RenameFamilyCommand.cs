@@ -19,6 +19,15 @@ namespace RenameFamily
                 return Result.Cancelled;
             }
 
+            return Run(commandData);
+        }
+
+        /// <summary>
+        /// The work after the licence gate, apart from Execute so that the window's types load
+        /// only once the gate has passed.
+        /// </summary>
+        private static Result Run(ExternalCommandData commandData)
+        {
             // Only one window is kept open; a new run closes the previous one first.
             openWindow?.Close();
             var document = commandData.Application.ActiveUIDocument;
