@@ -61,6 +61,7 @@ internal static class RibbonLayout
     // The ribbon tab every RalveTor tool appears on.
     public const string TabName = "RalveTor";
 
+    private const string App = "RalveTor.App.dll";
     private const string Facade = "RalveTor.Tools.PlanBoundary.dll";
     private const string Steel = "RalveTor.Tools.SteelBuilder.dll";
     private const string Duct = "RalveTor.Tools.DuctBuilder.dll";
@@ -74,7 +75,7 @@ internal static class RibbonLayout
     {
         new PanelLayout(
             "Home",
-            new CommandButton("AI Builder", "AI Builder\nChat", "RalveTor.App.dll", "RalveTor.App.Tools.AgentChatCommand")
+            new CommandButton("AI Builder", "AI Builder\nChat", App, "RalveTor.App.Tools.AgentChatCommand")
             {
                 ToolTip = "Chat with the AI agent in a dockable pane.",
                 Icon = "AI Builder"
@@ -110,6 +111,19 @@ internal static class RibbonLayout
             {
                 ToolTip = "Chain dimensions, schedules and boundary plots.",
                 Icon = "FacadeUtilities"
+            }),
+        new PanelLayout(
+            "Model",
+            new CommandButton("ModelInPlaceToFamily", "Model In-Place\nto Family", App, "ModelInPlaceToFamily.ModelInPlaceToFamilyCommand")
+            {
+                ToolTip = "Convert family instances to standalone .rfa family files, loaded back and placed where they were.",
+                LongDescription = "Pick instances, choose their category, levels and target folder; each instance is written to its own family file, loaded back and placed.",
+                Icon = "Model In-Place to Family"
+            },
+            new CommandButton("RenameFamily", "Rename\nFamily", App, "RenameFamily.RenameFamilyCommand")
+            {
+                ToolTip = "Rename the selected element's family or type, duplicate the type, and edit its sizes and a wall type's total thickness.",
+                Icon = "Rename Family"
             }),
         new PanelLayout(
             "Make",
