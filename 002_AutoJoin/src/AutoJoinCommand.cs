@@ -63,19 +63,12 @@ namespace AutoJoin
             // closes it and this loop reopens it with the same state.
             while (true)
             {
-                var window = new AutoJoinWindow(
-                    commandData.Application.MainWindowHandle,
-                    categories,
-                    state,
-                    viewUsable,
-                    current => Find(document, current, viewUsable ? view : null),
-                    (pairs, action, progress) => JoinService.Apply(document, pairs, action, progress));
-                                window.ShowDialog();
+                var (anyChanged, pickRequested) = ShowWindow(commandData, categories, state, viewUsable, document, view);
                 // Accumulated across every reopening, so changes made before a later pick still
                 // count toward the result.
-                changed |= window.AnyChanged;
+                changed |= anyChanged;
 
-                if (!window.PickRequested)
+                if (!pickRequested)
                     break;
 
                 try
@@ -97,6 +90,24 @@ namespace AutoJoin
             // Succeeded only if some pass changed the model; otherwise the command reports
             // Cancelled.
             return changed ? Result.Succeeded : Result.Cancelled;
+        }
+
+        /// <summary>
+        /// Shows the dialog and returns what it did. Kept out of Execute, so that Execute and the
+        /// licence check run even where the window classes cannot be loaded.
+        /// </summary>
+        private static (bool AnyChanged, bool PickRequested) ShowWindow(ExternalCommandData commandData,
+            List<CategoryChoice> categories, AutoJoinState state, bool viewUsable, Document document, View view)
+        {
+            var window = new AutoJoinWindow(
+                commandData.Application.MainWindowHandle,
+                categories,
+                state,
+                viewUsable,
+                current => Find(document, current, viewUsable ? view : null),
+                (pairs, action, progress) => JoinService.Apply(document, pairs, action, progress));
+            window.ShowDialog();
+            return (window.AnyChanged, window.PickRequested);
         }
 
         private static FindResult Find(Document document, AutoJoinState current, View view)
@@ -123,9 +134,9 @@ namespace AutoJoin
                     .ToList();
             }
 
-            // Cut order applies only in joined mode; otherwise Smart is passed.
+            // Cut order applies only in joined mode; otherwise Any is passed.
             return JoinService.Find(document, pool, current.CategoriesB.ToList(), current.Joined, scopeView,
-                current.Joined ? current.CutOrder : CutOrder.Smart);
+                current.Joined ? current.CutOrder : CutOrder.Any);
         }
 
         private static void ShowMessage(string instruction, string content)

@@ -46,7 +46,7 @@ internal static class JoinPlan
             return false;
         }
 
-        if (outcome == BatchOutcome.Done)
+        if (outcome == BatchOutcome.Committed)
         {
             return true;
         }
