@@ -114,6 +114,18 @@ internal static class RibbonLayout
             }),
         new PanelLayout(
             "Model",
+            new CommandButton("AutoJoin", "Auto Join", App, "AutoJoin.AutoJoinCommand")
+            {
+                ToolTip = "Join, unjoin or switch the join order of touching or joined element pairs.",
+                LongDescription = "Choose set A by category or by pick and the categories B, in the whole model or the visible view; the chosen pairs are changed in batches with progress and cancel, and the failed pairs stay listed.",
+                Icon = "Auto Join"
+            },
+            new CommandButton("RoundWalls", "Round Walls", App, "RoundWalls.RoundWallsCommand")
+            {
+                ToolTip = "Move parallel walls so the gaps between wall lines become round multiples of a step.",
+                LongDescription = "Reference, pinned and grouped walls stay where they are.",
+                Icon = "Round Walls"
+            },
             new CommandButton("ModelInPlaceToFamily", "Model In-Place\nto Family", App, "ModelInPlaceToFamily.ModelInPlaceToFamilyCommand")
             {
                 ToolTip = "Convert family instances to standalone .rfa family files, loaded back and placed where they were.",
