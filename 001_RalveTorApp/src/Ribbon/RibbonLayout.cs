@@ -138,6 +138,20 @@ internal static class RibbonLayout
                 Icon = "Rename Family"
             }),
         new PanelLayout(
+            "Scan to Model",
+            new CommandButton("CreatePipe", "Create\nPipe", App, "CreatePipe.CreatePipeCommand")
+            {
+                ToolTip = "Model straight pipes from two picks on a point cloud, at the nearest catalogue size of the chosen pipe type.",
+                LongDescription = "In a 3D view with a point cloud, choose pipe type, system and level; pick two points on a scanned pipe for each pipe, and press Esc to finish.",
+                Icon = "Create Pipe"
+            },
+            new CommandButton("CreateConduit", "Create\nConduit", App, "CreateConduit.CreateConduitCommand")
+            {
+                ToolTip = "Model straight conduits from two picks on a point cloud, at the nearest size of the conduit type's standard.",
+                LongDescription = "In a 3D view with a point cloud, choose conduit type and level; pick two points on a scanned conduit for each conduit, and press Esc to finish.",
+                Icon = "Create Conduit"
+            }),
+        new PanelLayout(
             "Make",
             new PulldownLayout(
                 SteelBuilderBranding.Panel,
