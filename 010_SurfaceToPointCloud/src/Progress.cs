@@ -8,12 +8,12 @@ namespace SurfaceToPointCloud;
 /// </summary>
 internal sealed class Progress
 {
-    private readonly UI.ProgressWindow? _window;
+    private readonly IProgressView? _window;
     private readonly int _count;
     private int _index;
     private string _name = string.Empty;
 
-    public Progress(UI.ProgressWindow? window, int count)
+    public Progress(IProgressView? window, int count)
     {
         _window = window;
         // Kept at least 1 so that the overall share is never divided by zero.
@@ -50,4 +50,14 @@ internal sealed class Progress
     /// <summary>A step that covers the part from <paramref name="from"/> to <paramref name="to"/> of the spot.</summary>
     public Action<double> Range(string step, double from, double to)
         => done => Report(step, from + (to - from) * done);
+}
+
+/// <summary>
+/// What <see cref="Progress"/> needs of its window, so that it holds no WPF type.
+/// </summary>
+internal interface IProgressView
+{
+    bool IsCancelled { get; }
+
+    void Report(string status, double value);
 }

@@ -6,7 +6,7 @@ using System.Windows.Interop;
 using SurfaceToPointCloud.Core;
 
 namespace SurfaceToPointCloud.UI {
-public partial class ProgressWindow : Window {
+public partial class ProgressWindow : Window, IProgressView {
 internal ProgressWindow(IntPtr owner) {
 InitializeComponent();
 new WindowInteropHelper(this) { Owner = owner };
