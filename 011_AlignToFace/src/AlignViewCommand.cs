@@ -56,7 +56,7 @@ namespace AlignToFace
             {
                 face = FacePicker.Pick(uiDocument, Strings.PickAlignViewFace());
             }
-            catch (OperationCanceledException)
+            catch (Autodesk.Revit.Exceptions.OperationCanceledException)
             {
                 return Result.Cancelled;
             }
@@ -81,7 +81,7 @@ namespace AlignToFace
                 // ViewOrientation3D needs up perpendicular to forward, which UpDirection makes
                 // sure of.
                 try { view3D.SetOrientation(new ViewOrientation3D(eye, up, viewDir)); }
-                catch (ApplicationException ex) { tx.RollBack(); Messages.Show(Strings.AlignViewTitle(), Strings.CouldNotTurn(), ex.Message); return Result.Cancelled; }
+                catch (Autodesk.Revit.Exceptions.ApplicationException ex) { tx.RollBack(); Messages.Show(Strings.AlignViewTitle(), Strings.CouldNotTurn(), ex.Message); return Result.Cancelled; }
                 tx.Commit();
             }
 
