@@ -26,7 +26,15 @@ public sealed class SurfaceToPointCloudCommand : IExternalCommand
     {
         if (!LicenseGate.Ensure(commandData))
             return Result.Cancelled;
+        return Run(commandData);
+    }
 
+    /// <summary>
+    /// The work after the licence gate, kept out of Execute so that Execute and the gate run even
+    /// where the window classes cannot be loaded.
+    /// </summary>
+    private static Result Run(ExternalCommandData commandData)
+    {
         var uidocument = commandData.Application.ActiveUIDocument;
         // Family documents are refused along with a missing document, since the fit only works on
         // project elements.
