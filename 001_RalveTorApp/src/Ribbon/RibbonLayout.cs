@@ -150,6 +150,30 @@ internal static class RibbonLayout
                 ToolTip = "Model straight conduits from two picks on a point cloud, at the nearest size of the conduit type's standard.",
                 LongDescription = "In a 3D view with a point cloud, choose conduit type and level; pick two points on a scanned conduit for each conduit, and press Esc to finish.",
                 Icon = "Create Conduit"
+            },
+            new CommandButton("SurfaceToPointCloud", "Surface to\nPoint Cloud", App, "SurfaceToPointCloud.SurfaceToPointCloudCommand")
+            {
+                ToolTip = "Fit floors, roofs, toposolids and topography surfaces to the ground read from the point clouds visible in the view.",
+                Icon = "Surface to Point Cloud"
+            }),
+        new PanelLayout(
+            "Views",
+            new CommandButton("AlignView", "Align View\nto Face", App, "AlignToFace.AlignViewCommand")
+            {
+                ToolTip = "Turn the active 3D view to look perpendicular into a picked face.",
+                Icon = "Align View to Face"
+            },
+            new CommandButton("AlignSectionBox", "Align Section\nBox to Face", App, "AlignToFace.AlignSectionBoxCommand")
+            {
+                ToolTip = "Twist the active 3D view's section box so one of its faces lines up with a picked face.",
+                Icon = "Align Section Box to Face"
+            },
+            new CommandButton("SectionBoxByWindow", "Section Box\nby Window", App, "AlignToFace.SectionBoxByWindowCommand")
+            {
+                ToolTip = "Set a 3D view's section box to the window dragged in a plan view, turn the box on and switch to that view.",
+                LongDescription = "The heights of the physical elements inside the window give the box its bottom and top.",
+                Icon = "Section Box by Window",
+                AvailabilityClass = "AlignToFace.PlanViewAvailability"
             }),
         new PanelLayout(
             "Make",
