@@ -35,7 +35,15 @@ namespace AlignToFace
         {
             // Every command checks the licence first and does nothing else if it fails.
             if (!LicenseGate.Ensure(commandData)) return Result.Cancelled;
-            UIDocument uiDocument = commandData.Application.ActiveUIDocument;
+            return Run(commandData.Application.ActiveUIDocument);
+        }
+
+        /// <summary>
+        /// The work after the licence gate, apart from Execute so that tests can run it on a
+        /// stand-in document.
+        /// </summary>
+        internal static Result Run(UIDocument uiDocument)
+        {
             if (uiDocument?.Document == null)
             {
                 Messages.Show(Strings.AlignTitle(), Strings.OpenProject(), null);

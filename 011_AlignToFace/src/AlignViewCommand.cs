@@ -29,7 +29,15 @@ namespace AlignToFace
         public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
         {
             if (!LicenseGate.Ensure(commandData)) return Result.Cancelled;
-            UIDocument uiDocument = commandData.Application.ActiveUIDocument;
+            return Run(commandData.Application.ActiveUIDocument);
+        }
+
+        /// <summary>
+        /// The work after the licence gate, apart from Execute so that tests can run it on a
+        /// stand-in document.
+        /// </summary>
+        internal static Result Run(UIDocument uiDocument)
+        {
             if (uiDocument?.Document == null)
             {
                 Messages.Show(Strings.AlignViewTitle(), Strings.OpenProject(), null);

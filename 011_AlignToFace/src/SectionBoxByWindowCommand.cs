@@ -33,7 +33,16 @@ namespace AlignToFace
         public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
         {
             if (!LicenseGate.Ensure(commandData)) return Result.Cancelled;
-            UIDocument uiDocument = commandData.Application.ActiveUIDocument;
+            return Run(commandData.Application);
+        }
+
+        /// <summary>
+        /// The work after the licence gate, apart from Execute so that tests can run it on a
+        /// stand-in document.
+        /// </summary>
+        internal static Result Run(UIApplication uiApplication)
+        {
+            UIDocument uiDocument = uiApplication.ActiveUIDocument;
             if (uiDocument?.Document == null)
             {
                 Messages.Show(Strings.SectionBoxByWindowTitle(), Strings.OpenProject(), null);
@@ -101,7 +110,7 @@ namespace AlignToFace
                 tx.Start();
                 try
                 {
-                    string userName = commandData.Application.Application.Username;
+                    string userName = uiApplication.Application.Username;
                     // An open unlocked 3D view is reused first, then one found by name, and only
                     // then is a new one made.
                     view3D = Find3DView(uiDocument, userName) ?? Create3DView(document, userName);
