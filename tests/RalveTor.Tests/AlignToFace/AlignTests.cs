@@ -10,60 +10,67 @@ public class AlignTests
     [Fact]
     public void AlignViewLooksIntoAFaceFacingX()
     {
-        var (_, uiDocument) = PickOnTurnedInstance();
+        var (view, uiDocument) = PickOnTurnedInstance();
 
-        var face = FacePicker.Pick(uiDocument, "Pick");
+        Assert.Equal(Result.Succeeded, AlignViewCommand.Run(uiDocument));
 
-        // The command looks along the reversed normal.
-        AssertSame(new XYZ(-1, 0, 0), face.Normal.Negate());
-        AssertSame(new XYZ(11, 5, 1.5), face.Point);
+        // Looking along the reversed normal, level, from the bounding-box diagonal (√17) out.
+        var orientation = view.GetOrientation();
+        AssertSame(new XYZ(-1, 0, 0), orientation.ForwardDirection);
+        AssertSame(XYZ.BasisZ, orientation.UpDirection);
+        AssertSame(new XYZ(11 + Math.Sqrt(17), 5, 1.5), orientation.EyePosition);
     }
 
     [Fact]
     public void AlignSectionBoxTurnsTheBoxTheSmallestWayToAFaceFacingX()
     {
         var (view, uiDocument) = PickOnTurnedInstance();
-        using (var transaction = new Transaction(view.Document, "Box"))
+        using var transaction = new Transaction(view.Document, "Box");
+        transaction.Start();
+        view.SetSectionBox(new BoundingBoxXYZ
         {
-            transaction.Start();
-            view.SetSectionBox(new BoundingBoxXYZ
-            {
-                Transform = Transform.CreateRotationAtPoint(XYZ.BasisZ, Math.PI / 6, XYZ.Zero),
-                Min = new XYZ(-5, -5, -5),
-                Max = new XYZ(5, 5, 5)
-            });
-            transaction.Commit();
-        }
+            Transform = Transform.CreateRotationAtPoint(XYZ.BasisZ, Math.PI / 6, new XYZ(3, 4, 0)),
+            Min = new XYZ(-5, -5, -5),
+            Max = new XYZ(7, 5, 5)
+        });
+        transaction.Commit();
+        var before = view.GetSectionBox();
 
-        // As the command does after the pick: the normal's horizontal part, then the turn.
-        var face = FacePicker.Pick(uiDocument, "Pick");
-        var frame = view.GetSectionBox().Transform;
-        var up = frame.BasisZ.Normalize();
-        var horizontal = face.Normal - up.Multiply(face.Normal.DotProduct(up));
-        var angle = AlignSectionBoxCommand.SmallestTurn(frame.BasisX.Normalize(), horizontal.Normalize(), up);
+        Assert.Equal(Result.Succeeded, AlignSectionBoxCommand.Run(uiDocument));
 
-        Assert.Equal(-Math.PI / 6, angle, 9);
-        AssertSame(XYZ.BasisX, Transform.CreateRotationAtPoint(up, angle, XYZ.Zero).Multiply(frame).BasisX);
+        // Turned −30° about its own centre (1, 0, 0): same size, same centre, X along the face normal.
+        var after = view.GetSectionBox();
+        AssertSame(XYZ.BasisX, after.Transform.BasisX);
+        AssertSame(before.Min, after.Min);
+        AssertSame(before.Max, after.Max);
+        AssertSame(before.Transform.OfPoint(new XYZ(1, 0, 0)), after.Transform.OfPoint(new XYZ(1, 0, 0)));
     }
 
-    [Fact]
-    public void SectionBoxByWindowSpansTheElementsInTheWindow()
+    [Theory]
+    [InlineData(true)] // a 3D view named as the command names its own is reused
+    [InlineData(false)] // else one is made
+    public void SectionBoxByWindowSpansTheElementsInTheWindow(bool existing)
     {
         var document = new Document();
         var plan = new ViewPlan(document);
         document.ActiveView = plan;
         var uiDocument = new UIDocument(document);
+        new ViewFamilyType(document, ViewFamily.ThreeDimensional);
+        if (existing) new View3D(document) { Name = Strings.Plain3DName() };
         Model(document, Box(0, 0, -2, 2, 2, 1));
         Model(document, Box(4, 0, 0, 6, 2, 9));
         Model(document, Box(20, 20, -50, 22, 22, 50)); // outside the window
         uiDocument.Selection.QueueBox(new XYZ(7, 3, 0), new XYZ(-1, -1, 0));
 
-        var box = uiDocument.Selection.PickBox(PickBoxStyle.Directional, "Window");
-        var heights = PlanHeights.Measure(plan, Math.Min(box.Min.X, box.Max.X), Math.Max(box.Min.X, box.Max.X),
-            Math.Min(box.Min.Y, box.Max.Y), Math.Max(box.Min.Y, box.Max.Y), XYZ.BasisX, XYZ.BasisY);
+        Assert.Equal(Result.Succeeded, SectionBoxByWindowCommand.Run(new UIApplication(uiDocument)));
 
-        Assert.Equal(-2, heights.MinZ, 9);
-        Assert.Equal(9, heights.MaxZ, 9);
+        // The window across, the elements in it ± the 1 ft margin up and down, and the view made active.
+        var view = Assert.Single(new FilteredElementCollector(document).OfClass(typeof(View3D)).Cast<View3D>());
+        Assert.Equal(Strings.Plain3DName(), view.Name);
+        var box = view.GetSectionBox();
+        AssertSame(new XYZ(-1, -1, -2 - 1), box.Transform.OfPoint(box.Min));
+        AssertSame(new XYZ(7, 3, 9 + 1), box.Transform.OfPoint(box.Max));
+        Assert.Same(view, uiDocument.ActiveView);
     }
 
     [Fact]
