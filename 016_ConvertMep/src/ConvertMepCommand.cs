@@ -7,6 +7,7 @@ using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 using ConvertMep.Core;
 using ConvertMep.UI;
+using NamedId = CreatePipe.Models.ElementChoice;
 
 namespace ConvertMep;
 

@@ -7,5 +7,5 @@ namespace ConvertMep
     /// <summary>
     /// Elbow is 0 through Straight 3, by declaration order.
     /// </summary>
-    internal enum JunctionKind { Elbow, Tee, Cross, Straight }
+    internal enum JunctionKind { Elbow, Tee, Cross, Straight, Fitting }
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Media;
 using Autodesk.Revit.DB;
+using NamedId = CreatePipe.Models.ElementChoice;
 
 namespace ConvertMep.UI;
 
