@@ -44,6 +44,12 @@ namespace Autodesk.Revit.DB
         public static ForgeTypeId Volume => new ForgeTypeId("spec:volume");
 
         public static ForgeTypeId Number => new ForgeTypeId("spec:number");
+
+        public static ForgeTypeId PipeSize => new ForgeTypeId("spec:pipeSize");
+
+        public static ForgeTypeId DuctSize => new ForgeTypeId("spec:ductSize");
+
+        public static ForgeTypeId ConduitSize => new ForgeTypeId("spec:conduitSize");
     }
 
     /// <summary>Units of measure.</summary>
@@ -172,6 +178,9 @@ namespace Autodesk.Revit.DB
             options[SpecTypeId.Area] = new FormatOptions(UnitTypeId.SquareMeters);
             options[SpecTypeId.Volume] = new FormatOptions(UnitTypeId.CubicMeters);
             options[SpecTypeId.Number] = new FormatOptions(UnitTypeId.General);
+            options[SpecTypeId.PipeSize] = new FormatOptions(UnitTypeId.Millimeters);
+            options[SpecTypeId.DuctSize] = new FormatOptions(UnitTypeId.Millimeters);
+            options[SpecTypeId.ConduitSize] = new FormatOptions(UnitTypeId.Millimeters);
         }
 
         public FormatOptions GetFormatOptions(ForgeTypeId specTypeId)
