@@ -93,7 +93,7 @@ public sealed class ConvertMepCommand : IExternalCommand
 
             // A first run opens on pipe only when every source is a pipe; a mixed or duct-only
             // selection opens on duct.
-            ConvertWindow dialog = new(commandData.Application.MainWindowHandle,
+            var dialog = Ask(commandData.Application.MainWindowHandle,
                 lastKind ?? (sources.All(source => source.Kind == MepKind.Pipe)
                     ? MepKind.Pipe
                     : MepKind.Duct),
@@ -103,7 +103,7 @@ public sealed class ConvertMepCommand : IExternalCommand
                 kind => lastSystem.TryGetValue(kind, out ElementId saved) ? saved : null,
                 Refresh);
 
-            bool confirmed = dialog.ShowDialog() == true;
+            bool confirmed = dialog.Confirmed;
             // Choices are stored even when the dialog is cancelled, so the next run reopens with
             // them.
             lastKind = dialog.Kind;
@@ -137,6 +137,20 @@ public sealed class ConvertMepCommand : IExternalCommand
             Show(Strings.UnexpectedError, exception.Message, exception.ToString());
             return Result.Failed;
         }
+    }
+
+    /// <summary>
+    /// Shows the dialog and returns its choices. Kept out of Execute, so that Execute and the
+    /// licence check run even where the window classes cannot be loaded.
+    /// </summary>
+    private static (bool Confirmed, MepKind Kind, NamedId? Type, NamedId? SystemType) Ask(IntPtr owner,
+        MepKind initialKind, Func<MepKind, List<NamedId>> types, Func<MepKind, List<NamedId>> systems,
+        Func<MepKind, ElementId?> lastType, Func<MepKind, ElementId?> lastSystem,
+        Func<MepKind, NamedId?, NamedId?, PreviewData> preview)
+    {
+        ConvertWindow dialog = new(owner, initialKind, types, systems, lastType, lastSystem, preview);
+        bool confirmed = dialog.ShowDialog() == true;
+        return (confirmed, dialog.Kind, dialog.Type, dialog.SystemType);
     }
 
     /// <summary>

@@ -136,8 +136,9 @@ static class MepReader
     public static IEnumerable<Connector> FittingConnectors(FamilyInstance fitting)
         => fitting.MEPModel?.ConnectorManager?.Connectors.Cast<Connector>() ?? Enumerable.Empty<Connector>();
 
+    /// <summary>The curve's connectors; callers take the one nearest to an end point.</summary>
     public static IEnumerable<Connector> EndConnectors(MEPCurve curve)
-        => curve.ConnectorManager.Connectors.Cast<Connector>().Where(connector => connector.ConnectorType == ConnectorType.End);
+        => curve.ConnectorManager.Connectors.Cast<Connector>();
 
     /// <summary>
     /// A number parameter whose name mentions a radius, on the fitting or its type.
