@@ -69,6 +69,7 @@ internal static class RibbonLayout
     private const string IssueRegister = "RalveTor.Tools.IssueRegister.dll";
     private const string Enrichment = "RalveTor.Tools.ElementEnrichment.dll";
     private const string Gridlines = "RalveTor.Tools.GridlineBackground.dll";
+    private const string App = "RalveTor.App.dll";
 
     public static readonly IReadOnlyList<PanelLayout> Panels = new[]
     {
@@ -151,6 +152,11 @@ internal static class RibbonLayout
                 ToolTip = "Place unconnected rectangular ducts between picked points.",
                 LongDescription = "Set level, elevation and invert elevation in the option bar. Enter is required after the first point.",
                 Icon = "Ducts"
+            },
+            new CommandButton("ConvertMep", "Convert MEP", App, "ConvertMep.ConvertMepCommand")
+            {
+                ToolTip = "Convert selected pipe, duct or conduit runs to another kind, type and system.",
+                Icon = "Convert MEP"
             },
             new CommandButton("TreadCount", "Tread Count", Tools, "RalveTor.Tools.TreadCountCommand")
             {
