@@ -70,7 +70,6 @@ internal static class RibbonLayout
     private const string IssueRegister = "RalveTor.Tools.IssueRegister.dll";
     private const string Enrichment = "RalveTor.Tools.ElementEnrichment.dll";
     private const string Gridlines = "RalveTor.Tools.GridlineBackground.dll";
-    private const string App = "RalveTor.App.dll";
 
     public static readonly IReadOnlyList<PanelLayout> Panels = new[]
     {
@@ -137,6 +136,11 @@ internal static class RibbonLayout
             {
                 ToolTip = "Rename the selected element's family or type, duplicate the type, and edit its sizes and a wall type's total thickness.",
                 Icon = "Rename Family"
+            },
+            new CommandButton("ConvertMep", "Convert\nMEP", App, "ConvertMep.ConvertMepCommand")
+            {
+                ToolTip = "Convert selected pipe, duct or conduit runs to another kind, type and system, joining their fittings again.",
+                Icon = "Convert MEP"
             }),
         new PanelLayout(
             "Make",
@@ -178,11 +182,6 @@ internal static class RibbonLayout
                 ToolTip = "Place unconnected rectangular ducts between picked points.",
                 LongDescription = "Set level, elevation and invert elevation in the option bar. Enter is required after the first point.",
                 Icon = "Ducts"
-            },
-            new CommandButton("ConvertMep", "Convert MEP", App, "ConvertMep.ConvertMepCommand")
-            {
-                ToolTip = "Convert selected pipe, duct or conduit runs to another kind, type and system.",
-                Icon = "Convert MEP"
             },
             new CommandButton("TreadCount", "Tread Count", Tools, "RalveTor.Tools.TreadCountCommand")
             {
