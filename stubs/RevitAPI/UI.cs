@@ -256,6 +256,9 @@ namespace Autodesk.Revit.UI
         {
             ZoomToFitCount++;
         }
+
+        /// <summary>Zooms the window to the rectangle between two corners in model coordinates.</summary>
+        public void ZoomAndCenterRectangle(XYZ viewCorner1, XYZ viewCorner2) => SetZoomCorners(viewCorner1, viewCorner2);
     }
 
     /// <summary>What became of a raised external event.</summary>
