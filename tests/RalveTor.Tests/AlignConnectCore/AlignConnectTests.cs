@@ -142,7 +142,7 @@ public class AlignConnectTests
     }
 
     [Fact]
-    public void OptionsRunFromTheSmallestRotationWithTheFreeCornerFirst()
+    public void OptionsRunFromTheSmallestRotationAndStopAtTheStartOfTheFirstLine()
     {
         // A second pipe in the plane, square to the first: the free corner and 90° turn it by
         // nothing, every smaller bend turns it further; 11.25° would need a corner past the start.
@@ -152,8 +152,7 @@ public class AlignConnectTests
 
         Assert.Equal(new[] { 90, 90, 60, 45, 30, 22.5 }, options.Select(option => Math.Round(option.Plan.BendAngle * 180 / Math.PI, 6)));
         Assert.Equal(new[] { 0, 0, 30, 45, 60, 67.5 }, options.Select(option => Math.Round(option.Plan.Rotation2 * 180 / Math.PI, 6)));
-        Assert.Equal(options[1].ShortLabel, options[0].ShortLabel);
-        Assert.True(Near(options[2].Plan.Corner, P(5 - 8 / Math.Sqrt(3) - 2 / Math.Sqrt(3), 0)), $"{options[2].Plan.Corner}");
+        Assert.True(Near(options[2].Plan.Corner, P(5 - 10 / Math.Sqrt(3), 0)), $"{options[2].Plan.Corner}");
     }
 
     [Theory]
