@@ -136,11 +136,6 @@ internal static class RibbonLayout
             {
                 ToolTip = "Rename the selected element's family or type, duplicate the type, and edit its sizes and a wall type's total thickness.",
                 Icon = "Rename Family"
-            },
-            new CommandButton("ConvertMep", "Convert\nMEP", App, "ConvertMep.ConvertMepCommand")
-            {
-                ToolTip = "Convert selected pipe, duct or conduit runs to another kind, type and system, joining their fittings again.",
-                Icon = "Convert MEP"
             }),
         new PanelLayout(
             "Scan to Model",
@@ -179,6 +174,19 @@ internal static class RibbonLayout
                 LongDescription = "The heights of the physical elements inside the window give the box its bottom and top.",
                 Icon = "Section Box by Window",
                 AvailabilityClass = "AlignToFace.PlanViewAvailability"
+            }),
+        new PanelLayout(
+            "MEP",
+            new CommandButton("ConvertMep", "Convert\nMEP", App, "ConvertMep.ConvertMepCommand")
+            {
+                ToolTip = "Convert selected pipe, duct or conduit runs to another kind, type and system, joining their fittings again.",
+                Icon = "Convert MEP"
+            },
+            new CommandButton("AlignConnect", "Align and\nConnect", App, "AlignConnect.AlignConnectCommand")
+            {
+                ToolTip = "Align two pipes, ducts or conduits and connect them with an elbow.",
+                LongDescription = "The first line keeps its axis; the second is turned about its far end to meet it. A preview 3D view shows the result while the elbow type is chosen.",
+                Icon = "Align and Connect"
             }),
         new PanelLayout(
             "Make",
