@@ -176,6 +176,19 @@ internal static class RibbonLayout
                 AvailabilityClass = "AlignToFace.PlanViewAvailability"
             }),
         new PanelLayout(
+            "MEP",
+            new CommandButton("ConvertMep", "Convert\nMEP", App, "ConvertMep.ConvertMepCommand")
+            {
+                ToolTip = "Convert selected pipe, duct or conduit runs to another kind, type and system, joining their fittings again.",
+                Icon = "Convert MEP"
+            },
+            new CommandButton("AlignConnect", "Align and\nConnect", App, "AlignConnect.AlignConnectCommand")
+            {
+                ToolTip = "Align two pipes, ducts or conduits and connect them with an elbow.",
+                LongDescription = "The first line keeps its axis; the second is turned about its far end to meet it. A preview 3D view shows the result while the elbow type is chosen.",
+                Icon = "Align and Connect"
+            }),
+        new PanelLayout(
             "Make",
             new PulldownLayout(
                 SteelBuilderBranding.Panel,
