@@ -49,8 +49,7 @@ public sealed class CreateDuctCommand : IExternalCommand
             return Result.Failed;
         }
         nint parent = commandData.Application.MainWindowHandle;
-        var setup = new DuctSetupWindow(parent, document);
-        if (setup.ShowDialog() != true) return Result.Failed;
+        if (Setup(parent, document) is not { } setup) return Result.Failed;
         ElementId systemTypeId = setup.SystemTypeId;
         ElementId levelId = setup.LevelId;
         LengthFormat format = ProjectLength(document);
@@ -92,8 +91,7 @@ public sealed class CreateDuctCommand : IExternalCommand
                     points.Count, read.TotalSeconds, (centre - read).TotalSeconds, (linear - centre).TotalSeconds, (analysed - linear).TotalSeconds);
                 // Sizes are read lazily per profile and cached for the whole session, since the
                 // preview may ask for the same profile many times.
-                var preview = new DuctResultWindow(parent, axis, section, format, sizes, type => sizeCache.TryGetValue(type, out var found) ? found : sizeCache[type] = DuctCatalog.Sizes(document, type), change, centrePoints, timing);
-                preview.ShowDialog();
+                var preview = Preview(parent, axis, section, format, sizes, type => sizeCache.TryGetValue(type, out var found) ? found : sizeCache[type] = DuctCatalog.Sizes(document, type), change, centrePoints, timing);
                 if (preview.Choice == DuctResultChoice.Close) break;
                 var request = new DuctRequest(axis, preview.Fit, preview.Profile, preview.DuctWidth, preview.DuctHeight, preview.Type.Id, systemTypeId, levelId);
                 // A failed placement is rolled back and reported, but picking goes on.
@@ -108,6 +106,27 @@ public sealed class CreateDuctCommand : IExternalCommand
         catch (Exception exception) when (exception is not Autodesk.Revit.Exceptions.OperationCanceledException)
         { Warn(StringTable.GetString88(), exception.Message, exception.ToString()); return Result.Cancelled; }
         finally { picker.Finish(created > 0); }
+    }
+
+    /// <summary>
+    /// Shows the setup window and returns its choices, or null when it is cancelled. Kept out of
+    /// Execute, as is Preview, so that Execute and the licence check run even where the window
+    /// classes cannot be loaded.
+    /// </summary>
+    private static (ElementId SystemTypeId, ElementId LevelId)? Setup(nint parent, Document document)
+    {
+        var setup = new DuctSetupWindow(parent, document);
+        return setup.ShowDialog() == true ? (setup.SystemTypeId, setup.LevelId) : null;
+    }
+
+    /// <summary>Shows the result window and returns what the user chose in it.</summary>
+    private static (DuctResultChoice Choice, SectionFit? Fit, DuctProfile Profile, double DuctWidth, double DuctHeight, DuctTypeChoice? Type) Preview(
+        nint parent, MemberAxis axis, SectionResult section, LengthFormat format, List<DuctTypeChoice> types,
+        Func<DuctProfile, List<double>> sizes, double? change, IReadOnlyList<SectionPoint> centrePoints, string timing)
+    {
+        var preview = new DuctResultWindow(parent, axis, section, format, types, sizes, change, centrePoints, timing);
+        preview.ShowDialog();
+        return (preview.Choice, preview.Fit, preview.Profile, preview.DuctWidth, preview.DuctHeight, preview.Type);
     }
 
     private static List<Point3> GridDirections(Document document)

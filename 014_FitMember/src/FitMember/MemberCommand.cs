@@ -53,9 +53,7 @@ public abstract class MemberCommand : IExternalCommand
         if (levels.Count == 0) { Warn(UiText.NoLevel, null); return Result.Cancelled; }
         var ruler = ProjectLength(document);
         var session = SessionChoices.For(Column);
-        var setup = new SetupWindow(ownerHandle, Title, Column, session, levels, ruler,
-            ScopeBoxes(document), DefaultAlignTolerance(document));
-        if (setup.ShowDialog() != true) return Result.Cancelled;
+        if (Setup(ownerHandle, session, levels, ruler, document) is not { } setup) return Result.Cancelled;
         bool vertical = setup.Vertical;
         // Columns always use a fixed 10 alignment tolerance; only beams take the user's setting,
         // since a column axis is snapped vertical instead of to the grid.
@@ -95,9 +93,8 @@ public abstract class MemberCommand : IExternalCommand
                 }
                 var axis = read.Value.Axis;
                 var measured = read.Value.Section;
-                var review = new ResultWindow(ownerHandle, Title, Column, session, axis, measured, TypeMatcher.Rank(measured, index), index, ruler,
+                var review = Review(ownerHandle, session, axis, measured, TypeMatcher.Rank(measured, index), index, ruler,
                     size => TypeCatalog.FindInstanceThickness(document, (FamilySymbol)size.Tag, baseLevel, Column));
-                review.ShowDialog();
                 if (review.Choice == ResultChoice.Close) return created > 0 ? Result.Succeeded : Result.Cancelled;
                 if (Create(document, new PlaceRequest(axis, review.Fit, (FamilySymbol)review.SelectedType.Tag,
                         baseLevel, Column, review.Thickness, setup.SnapTolerance)))
@@ -122,6 +119,30 @@ public abstract class MemberCommand : IExternalCommand
             // whether anything was created.
             picker.Finish(created > 0);
         }
+    }
+
+    /// <summary>
+    /// Shows the setup window and returns its choices, or null when it is cancelled. Kept out of
+    /// Execute, as is Review, so that Execute and the licence check run even where the window
+    /// classes cannot be loaded.
+    /// </summary>
+    private (bool Vertical, double AlignTolerance, XYZ AlignAxis, Level Level, double SnapTolerance)? Setup(
+        nint owner, MemberChoices session, List<NamedLevel> levels, LengthFormat ruler, Document document)
+    {
+        var setup = new SetupWindow(owner, Title, Column, session, levels, ruler,
+            ScopeBoxes(document), DefaultAlignTolerance(document));
+        if (setup.ShowDialog() != true) return null;
+        return (setup.Vertical, setup.AlignTolerance, setup.AlignAxis, setup.Level, setup.SnapTolerance);
+    }
+
+    /// <summary>Shows the result window and returns what the user chose in it.</summary>
+    private (ResultChoice Choice, SectionFit Fit, TypeSize SelectedType, Dictionary<string, double> Thickness) Review(
+        nint owner, MemberChoices session, MemberAxis axis, SectionResult measured, List<TypeMatch> ranked,
+        List<TypeSize> index, LengthFormat ruler, Func<TypeSize, InstanceThickness> findThickness)
+    {
+        var review = new ResultWindow(owner, Title, Column, session, axis, measured, ranked, index, ruler, findThickness);
+        review.ShowDialog();
+        return (review.Choice, review.Fit, review.SelectedType, review.Thickness);
     }
 
     /// <summary>

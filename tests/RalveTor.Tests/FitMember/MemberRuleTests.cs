@@ -84,7 +84,7 @@ public class MemberRuleTests
         Assert.Equal(height, section.Height, 5.0);
         Assert.Equal(web is null, section.Web is null);
         if (web is { } plate) Assert.Equal(plate, section.Web!.Value, 1.0);
-        Assert.Equal(reason is null ? null : Localization.Get(reason), section.Reason);
+        Assert.Equal(reason is null ? null : global::FitMember.Core.Localization.Get(reason), section.Reason);
     }
 
     [Fact]
@@ -93,7 +93,7 @@ public class MemberRuleTests
         var section = SectionAnalyzer.Analyze(MemberJobTests.Perimeter(SectionOutline.Build(SectionShape.Rectangle, 300, 150, null, null), 40), 700);
 
         Assert.Equal(SectionShape.Unknown, section.Shape);
-        Assert.Equal(Localization.Get("error_no_section"), section.Reason);
+        Assert.Equal(global::FitMember.Core.Localization.Get("error_no_section"), section.Reason);
         Assert.False(section.IsForeign(new Point2(0, 0)));
     }
 
