@@ -10,7 +10,7 @@ public class MemberRuleTests
     private static Point3 Plan(double degrees, double rise = 0) =>
         new Point3(Math.Cos(degrees * Degree), Math.Sin(degrees * Degree), rise).Normalized();
 
-    /// <summary>A 200 by 200 box along a line from the origin, sampled every 20 mm.</summary>
+    /// <summary>A 200 by 200 box along a direction from a start point, its outline every 20 mm.</summary>
     private static List<Point3> Box(Point3 direction, double length, Point3 offset)
     {
         Point3 u = new Point3(0, 0, 1).Cross(direction).Normalized(), v = direction.Cross(u);
