@@ -8,6 +8,7 @@ using Autodesk.Revit.UI.Selection;
 using TrimToFace.Core;
 using eRefFace = Autodesk.Revit.Creation.eRefFace;
 using R = l.aq;
+using Vec = FitMember.Core.Point3;
 
 namespace TrimToFace
 {

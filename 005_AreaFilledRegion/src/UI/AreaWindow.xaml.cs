@@ -6,6 +6,8 @@ using System.Windows.Media;
 using AreaFilledRegion.Core;
 using Autodesk.Revit.DB;
 using static AreaFilledRegion.ad.al;
+using Color = System.Windows.Media.Color;
+using Grid = System.Windows.Controls.Grid;
 
 namespace AreaFilledRegion.UI;
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Vec = FitMember.Core.Point3;
 
 namespace TrimToFace.Core
 {
