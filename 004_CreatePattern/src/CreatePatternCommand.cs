@@ -30,6 +30,15 @@ namespace CreatePattern
                 return Result.Cancelled;
             }
 
+            return Run(commandData);
+        }
+
+        /// <summary>
+        /// The work after the licence gate. It is a method of its own so that Execute, which holds
+        /// no window type, compiles and reaches the gate even where WPF cannot load.
+        /// </summary>
+        private static Result Run(ExternalCommandData commandData)
+        {
             UIDocument uiDocument = commandData.Application.ActiveUIDocument;
             // Family documents are rejected, as is the case where no document is open.
             if (uiDocument?.Document == null || uiDocument.Document.IsFamilyDocument)

@@ -3,9 +3,11 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using AreaFilledRegion.Core;
 using AreaFilledRegion.UI;
-using static AreaFilledRegion.ad.al;
 
 namespace AreaFilledRegion;
+
+// Inside the namespace, so l() finds al.l before 008's namespace l.
+using static AreaFilledRegion.ad.al;
 
 /// <summary>
 /// ReadOnly mode means Revit opens no transaction, so this command can never change the model.
@@ -22,6 +24,15 @@ public sealed class AreaFilledRegionCommand : IExternalCommand
         {
             return Result.Cancelled;
         }
+        return Run(commandData);
+    }
+
+    /// <summary>
+    /// The work after the licence gate. It is a method of its own so that Execute, which holds no
+    /// window type, compiles and reaches the gate even where WPF cannot load.
+    /// </summary>
+    private static Result Run(ExternalCommandData commandData)
+    {
         // Family documents are rejected along with a missing document, because filled regions
         // there have no plan view or level to total against.
         if (commandData.Application.ActiveUIDocument?.Document is not { } document
