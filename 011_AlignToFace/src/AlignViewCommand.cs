@@ -29,7 +29,15 @@ namespace AlignToFace
         public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
         {
             if (!LicenseGate.Ensure(commandData)) return Result.Cancelled;
-            UIDocument uiDocument = commandData.Application.ActiveUIDocument;
+            return Run(commandData.Application.ActiveUIDocument);
+        }
+
+        /// <summary>
+        /// The work after the licence gate, apart from Execute so that tests can run it on a
+        /// stand-in document.
+        /// </summary>
+        internal static Result Run(UIDocument uiDocument)
+        {
             if (uiDocument?.Document == null)
             {
                 Messages.Show(Strings.AlignViewTitle(), Strings.OpenProject(), null);
@@ -56,7 +64,7 @@ namespace AlignToFace
             {
                 face = FacePicker.Pick(uiDocument, Strings.PickAlignViewFace());
             }
-            catch (OperationCanceledException)
+            catch (Autodesk.Revit.Exceptions.OperationCanceledException)
             {
                 return Result.Cancelled;
             }
@@ -81,7 +89,7 @@ namespace AlignToFace
                 // ViewOrientation3D needs up perpendicular to forward, which UpDirection makes
                 // sure of.
                 try { view3D.SetOrientation(new ViewOrientation3D(eye, up, viewDir)); }
-                catch (ApplicationException ex) { tx.RollBack(); Messages.Show(Strings.AlignViewTitle(), Strings.CouldNotTurn(), ex.Message); return Result.Cancelled; }
+                catch (Autodesk.Revit.Exceptions.ApplicationException ex) { tx.RollBack(); Messages.Show(Strings.AlignViewTitle(), Strings.CouldNotTurn(), ex.Message); return Result.Cancelled; }
                 tx.Commit();
             }
 
