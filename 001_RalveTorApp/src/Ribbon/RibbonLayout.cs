@@ -136,6 +136,25 @@ internal static class RibbonLayout
             {
                 ToolTip = "Rename the selected element's family or type, duplicate the type, and edit its sizes and a wall type's total thickness.",
                 Icon = "Rename Family"
+            },
+            new CommandButton("TrimToFace", "Trim To Face", App, "TrimToFace.TrimToFaceCommand")
+            {
+                ToolTip = "Trim a structural framing beam back to the face of the element it clashes with, pair after pair of picks until Esc.",
+                Icon = "Trim To Face"
+            }),
+        new PanelLayout(
+            "Detail",
+            new CommandButton("CreatePattern", "Create Pattern", App, "CreatePattern.CreatePatternCommand")
+            {
+                ToolTip = "Turn the detail or model lines inside a picked tile into a new model or drafting fill pattern.",
+                LongDescription = "Select the lines or pick them, then pick two corners of the tile; the pattern is named and previewed in a dialog.",
+                Icon = "Create Pattern"
+            },
+            new CommandButton("AreaFilledRegion", "Area Filled Region", App, "AreaFilledRegion.AreaFilledRegionCommand")
+            {
+                ToolTip = "Report the area of the model's filled regions per level, with duplicates and the same shapes on other levels noted.",
+                LongDescription = "Read-only: the model is not changed.",
+                Icon = "Area Filled Region"
             }),
         new PanelLayout(
             "Scan to Model",
