@@ -170,6 +170,23 @@ internal static class RibbonLayout
                 LongDescription = "In a 3D view with a point cloud, choose conduit type and level; pick two points on a scanned conduit for each conduit, and press Esc to finish.",
                 Icon = "Create Conduit"
             },
+            new CommandButton("CreateDuct", "Create\nDuct", App, "CreateDuct.CreateDuctCommand")
+            {
+                ToolTip = "Model ducts from two picks on a scanned duct in a point cloud, snapped to the project's duct sizes.",
+                LongDescription = "The section is read as round, rectangular or oval, and the run is cut where its size changes.",
+                Icon = "Create Duct"
+            },
+            new CommandButton("CreateBeam", "Create\nBeam", App, "FitMember.CreateBeamCommand")
+            {
+                ToolTip = "Model beams from two picks on a scanned member in a point cloud, with the closest loaded framing type.",
+                LongDescription = "The section is read and measured, the matching types are ranked, and the beam is placed, turned and snapped to nearby faces.",
+                Icon = "Create Beam"
+            },
+            new CommandButton("CreateColumn", "Create\nColumn", App, "FitMember.CreateColumnCommand")
+            {
+                ToolTip = "Model structural columns from two picks on a scanned column in a point cloud, with the closest loaded column type.",
+                Icon = "Create Column"
+            },
             new CommandButton("SurfaceToPointCloud", "Surface to\nPoint Cloud", App, "SurfaceToPointCloud.SurfaceToPointCloudCommand")
             {
                 ToolTip = "Fit floors, roofs, toposolids and topography surfaces to the ground read from the point clouds visible in the view.",
