@@ -213,12 +213,9 @@ namespace Autodesk.Revit.DB.Architecture
         public TopographyEditScope(Document document, string transactionName)
         {
             this.document = document ?? throw new Autodesk.Revit.Exceptions.ArgumentException("document is null.");
-            Name = transactionName;
         }
 
         public bool IsActive { get; private set; }
-
-        internal string Name { get; }
 
         public ElementId Start(ElementId topoSurfaceId)
         {

@@ -34,8 +34,7 @@ namespace Autodesk.Revit.DB
         Invalid,
         Model,
         Annotation,
-        Internal,
-        AnalyticalModel
+        Internal
     }
 
     /// <summary>A category of elements. One instance per built-in category.</summary>
@@ -91,23 +90,6 @@ namespace Autodesk.Revit.DB
         {
         }
 
-        public int Size => items.Count;
-
-        public bool IsEmpty => items.Count == 0;
-
-        public bool Insert(Category item)
-        {
-            if (item == null || items.Contains(item))
-            {
-                return false;
-            }
-
-            items.Add(item);
-            return true;
-        }
-
-        public bool Contains(Category item) => items.Contains(item);
-
         public IEnumerator GetEnumerator() => items.GetEnumerator();
     }
 
@@ -119,23 +101,6 @@ namespace Autodesk.Revit.DB
         public ElementSet()
         {
         }
-
-        public int Size => items.Count;
-
-        public bool IsEmpty => items.Count == 0;
-
-        public bool Insert(Element item)
-        {
-            if (item == null || items.Contains(item))
-            {
-                return false;
-            }
-
-            items.Add(item);
-            return true;
-        }
-
-        public bool Contains(Element item) => items.Contains(item);
 
         public IEnumerator GetEnumerator() => items.GetEnumerator();
     }

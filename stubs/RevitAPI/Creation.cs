@@ -60,7 +60,7 @@ namespace Autodesk.Revit.Creation
             return instance;
         }
 
-        /// <summary>An opening in a beam or column, with the profile kept on the opening.</summary>
+        /// <summary>An opening in a beam or column.</summary>
         public Opening NewOpening(Element famInstElement, CurveArray profile, eRefFace iFace)
         {
             document.EnsureModifiable("NewOpening");
@@ -69,7 +69,7 @@ namespace Autodesk.Revit.Creation
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The host or the profile is missing.");
             }
 
-            return new Opening(document, famInstElement) { BoundaryCurves = profile.Items.ToList() };
+            return new Opening(document, famInstElement);
         }
 
         public FamilyInstance NewElbowFitting(Connector connector1, Connector connector2) =>

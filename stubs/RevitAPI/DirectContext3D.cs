@@ -27,16 +27,13 @@ namespace Autodesk.Revit.DB.DirectContext3D
         Position = 1,
         Normal = 2,
         Color = 4,
-        PositionNormal = 3,
-        PositionColored = 5,
-        PositionNormalColored = 7
+        PositionColored = 5
     }
 
     public enum PrimitiveType
     {
         TriangleList,
-        LineList,
-        PointList
+        LineList
     }
 
     /// <summary>Something made for the graphics device; valid until disposed.</summary>
@@ -56,20 +53,14 @@ namespace Autodesk.Revit.DB.DirectContext3D
     {
         public VertexFormat(VertexFormatBits vertexFormatBits)
         {
-            Bits = vertexFormatBits;
         }
-
-        internal VertexFormatBits Bits { get; }
     }
 
     public partial class EffectInstance : GraphicsResource
     {
         public EffectInstance(VertexFormatBits vertexFormatBits)
         {
-            Bits = vertexFormatBits;
         }
-
-        internal VertexFormatBits Bits { get; }
     }
 
     /// <summary>A vertex with a position and a colour.</summary>
@@ -77,13 +68,7 @@ namespace Autodesk.Revit.DB.DirectContext3D
     {
         public VertexPositionColored(XYZ position, ColorWithTransparency color)
         {
-            Position = position;
-            Color = color;
         }
-
-        public XYZ Position { get; }
-
-        public ColorWithTransparency Color { get; }
 
         /// <summary>Three floats of position and one of packed colour.</summary>
         public static int GetSizeInFloats() => 4;
@@ -195,10 +180,7 @@ namespace Autodesk.Revit.DB.DirectContext3D
     {
         public VertexBuffer(int sizeInFloats)
         {
-            SizeInFloats = sizeInFloats;
         }
-
-        public int SizeInFloats { get; }
 
         public bool IsMapped { get; private set; }
 
@@ -230,10 +212,7 @@ namespace Autodesk.Revit.DB.DirectContext3D
     {
         public IndexBuffer(int sizeInShortInts)
         {
-            SizeInShortInts = sizeInShortInts;
         }
-
-        public int SizeInShortInts { get; }
 
         public bool IsMapped { get; private set; }
 
@@ -262,14 +241,9 @@ namespace Autodesk.Revit.DB.DirectContext3D
         }
     }
 
-    /// <summary>Draws buffers. The stand-in draws nothing and counts the calls.</summary>
+    /// <summary>Draws buffers. The stand-in draws nothing.</summary>
     public static partial class DrawContext
     {
-        private static int flushCount;
-
-        /// <summary>How many buffers were flushed in this process (stand-in hook).</summary>
-        public static int FlushCount => flushCount;
-
         public static void FlushBuffer(
             VertexBuffer vertexBuffer,
             int vertexCount,
@@ -285,8 +259,6 @@ namespace Autodesk.Revit.DB.DirectContext3D
             {
                 throw new Autodesk.Revit.Exceptions.ArgumentException("A buffer is missing or disposed.");
             }
-
-            Interlocked.Increment(ref flushCount);
         }
     }
 }
@@ -338,10 +310,7 @@ namespace Autodesk.Revit.DB.ExternalService
 
         internal ExternalService(ExternalServiceId id)
         {
-            ServiceId = id;
         }
-
-        public ExternalServiceId ServiceId { get; }
 
         public void AddServer(IExternalServer server)
         {
@@ -374,14 +343,6 @@ namespace Autodesk.Revit.DB.ExternalService
             lock (servers)
             {
                 return servers.Select(item => item.GetServerId()).ToList();
-            }
-        }
-
-        public IExternalServer GetServer(Guid serverId)
-        {
-            lock (servers)
-            {
-                return servers.FirstOrDefault(item => item.GetServerId() == serverId);
             }
         }
 

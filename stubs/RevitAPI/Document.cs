@@ -6,7 +6,6 @@ namespace Autodesk.Revit.DB
 {
     public enum DisplayUnit
     {
-        IMPERIAL,
         METRIC
     }
 
@@ -54,12 +53,6 @@ namespace Autodesk.Revit.DB
 
         public View ActiveView { get; set; }
 
-        /// <summary>Whether a transaction is open, so that the model may be changed.</summary>
-        public bool IsModifiable => OpenTransaction != null;
-
-        /// <summary>How many times Regenerate was called.</summary>
-        public int RegenerateCount { get; private set; }
-
         /// <summary>The elements of the model, by id (stand-in hook).</summary>
         public IEnumerable<Element> Elements => elements.Values.ToList();
 
@@ -89,14 +82,8 @@ namespace Autodesk.Revit.DB
 
         public Units GetUnits() => units.Copy();
 
-        public void SetUnits(Units newUnits)
-        {
-            units = newUnits?.Copy() ?? throw new Autodesk.Revit.Exceptions.ArgumentException("units is null.");
-        }
-
         public void Regenerate()
         {
-            RegenerateCount++;
         }
 
         /// <summary>Deletes an element and the elements that depend on it; returns all deleted ids.</summary>

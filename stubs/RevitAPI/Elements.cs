@@ -86,9 +86,6 @@ namespace Autodesk.Revit.DB
             return parameter;
         }
 
-        /// <summary>Makes another element depend on this one: deleting this deletes that (stand-in hook).</summary>
-        public void AddDependent(ElementId dependentId) => ExtraDependents.Add(dependentId);
-
         /// <summary>Sets the type without a transaction (stand-in hook for test set-up).</summary>
         public void SetTypeId(ElementId id) => typeId = id ?? ElementId.InvalidElementId;
 
@@ -488,12 +485,8 @@ namespace Autodesk.Revit.DB
     {
         None,
         Structure,
-        Substrate,
-        Insulation,
         Finish1,
-        Finish2,
-        Membrane,
-        StructuralDeck
+        Finish2
     }
 
     /// <summary>A layer of a compound structure.</summary>
@@ -566,26 +559,19 @@ namespace Autodesk.Revit.DB
     public enum WallFunction
     {
         Interior,
-        Exterior,
-        Foundation,
-        Retaining,
-        Soffit,
-        CoreShaft
+        Exterior
     }
 
     public enum WallKind
     {
         Unknown,
         Basic,
-        Curtain,
-        Stacked
+        Curtain
     }
 
     public enum WallCrossSection
     {
-        Vertical,
-        SingleSlanted,
-        Tapered
+        Vertical
     }
 
     /// <summary>A type of walls.</summary>
@@ -697,14 +683,7 @@ namespace Autodesk.Revit.DB
     {
         Invalid,
         ModelCurve,
-        DetailCurve,
-        SymbolicCurve,
-        ReferencePlane,
-        AreaBasedLoadBoundaryLine,
-        CurveByPoints,
-        RoomSeparation,
-        SpaceSeparation,
-        AreaBoundary
+        DetailCurve
     }
 
     /// <summary>A model or detail line.</summary>
@@ -773,9 +752,6 @@ namespace Autodesk.Revit.DB
         public Element Host => Document.GetElement(HostId);
 
         internal ElementId HostId { get; }
-
-        /// <summary>The profile the opening was made from.</summary>
-        public IList<Curve> BoundaryCurves { get; set; } = new List<Curve>();
     }
 
     /// <summary>A room, area or space.</summary>

@@ -6,8 +6,6 @@ namespace Autodesk.Revit.DB
     {
         TransactionCommitted,
         TransactionUndone,
-        TransactionRedone,
-        TransactionRolledBack,
         TransactionGroupRolledBack,
         Other
     }

@@ -4,17 +4,8 @@ namespace Autodesk.Revit.Exceptions
     /// <summary>Base of the exceptions the host throws into add-in code.</summary>
     public partial class ApplicationException : System.ApplicationException
     {
-        public ApplicationException()
-        {
-        }
-
         public ApplicationException(string message)
             : base(message)
-        {
-        }
-
-        public ApplicationException(string message, Exception innerException)
-            : base(message, innerException)
         {
         }
     }
@@ -26,20 +17,11 @@ namespace Autodesk.Revit.Exceptions
             : base("The user aborted the pick operation.")
         {
         }
-
-        public OperationCanceledException(string message)
-            : base(message)
-        {
-        }
     }
 
     /// <summary>Thrown when an argument is not acceptable to the host.</summary>
     public partial class ArgumentException : ApplicationException
     {
-        public ArgumentException()
-        {
-        }
-
         public ArgumentException(string message)
             : base(message)
         {
@@ -49,10 +31,6 @@ namespace Autodesk.Revit.Exceptions
     /// <summary>Thrown when the host cannot do the operation in the current state.</summary>
     public partial class InvalidOperationException : ApplicationException
     {
-        public InvalidOperationException()
-        {
-        }
-
         public InvalidOperationException(string message)
             : base(message)
         {

@@ -68,14 +68,10 @@ namespace Autodesk.Revit.DB
         Left,
         CenterLeftRight,
         Right,
-        Front,
         CenterFrontBack,
-        Back,
         Bottom,
         CenterElevation,
         Top,
-        NotAReference,
-        StrongReference,
         WeakReference
     }
 
@@ -115,11 +111,8 @@ namespace Autodesk.Revit.DB
 
         public bool HasModifiedGeometry() => modifiedGeometry;
 
-        /// <summary>Sets what HasModifiedGeometry returns (stand-in hook).</summary>
-        public void SetHasModifiedGeometry(bool value) => modifiedGeometry = value;
-
         /// <summary>
-        /// The references of a kind set with <see cref="SetReferences"/>; else, for the three centre
+        /// The references of a kind held by the instance; else, for the three centre
         /// planes, the planes through the instance origin normal to the transform's X (left/right),
         /// Y (front/back) and Z (elevation) axes.
         /// </summary>
@@ -142,10 +135,6 @@ namespace Autodesk.Revit.DB
                 ? new List<Reference>()
                 : new List<Reference> { new Reference(this, Plane.CreateByNormalAndOrigin(normal, transform.Origin)) };
         }
-
-        /// <summary>Sets the references of a kind (stand-in hook).</summary>
-        public void SetReferences(FamilyInstanceReferenceType referenceType, IEnumerable<Reference> value) =>
-            references[referenceType] = value?.ToList() ?? new List<Reference>();
 
         internal override Category InheritedCategory() => Symbol?.Category ?? base.InheritedCategory();
 

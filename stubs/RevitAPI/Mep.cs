@@ -75,11 +75,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Connector> items;
 
-        public ConnectorSet()
-        {
-            items = new List<Connector>();
-        }
-
         internal ConnectorSet(IEnumerable<Connector> items)
         {
             this.items = items.ToList();
@@ -99,10 +94,7 @@ namespace Autodesk.Revit.DB
 
         internal ConnectorManager(Element owner)
         {
-            Owner = owner;
         }
-
-        public Element Owner { get; }
 
         public ConnectorSet Connectors => new ConnectorSet(connectors);
 
@@ -150,8 +142,6 @@ namespace Autodesk.Revit.DB
         }
 
         internal virtual BuiltInParameter DiameterParameter => BuiltInParameter.RBS_CURVE_DIAMETER_PARAM;
-
-        internal ElementId SystemTypeId { get; set; } = ElementId.InvalidElementId;
 
         internal override void AfterClone()
         {
@@ -213,21 +203,15 @@ namespace Autodesk.Revit.DB
         public MEPSize(double nominalDiameter, double innerDiameter, double outerDiameter, bool usedInSizeLists, bool usedInSizing)
         {
             NominalDiameter = nominalDiameter;
-            InnerDiameter = innerDiameter;
             OuterDiameter = outerDiameter;
             UsedInSizeLists = usedInSizeLists;
-            UsedInSizing = usedInSizing;
         }
 
         public double NominalDiameter { get; }
 
-        public double InnerDiameter { get; }
-
         public double OuterDiameter { get; }
 
         public bool UsedInSizeLists { get; }
-
-        public bool UsedInSizing { get; }
     }
 
     /// <summary>A segment (material and schedule) of pipes with its sizes.</summary>
@@ -254,8 +238,7 @@ namespace Autodesk.Revit.DB
         Junctions,
         Crosses,
         Transitions,
-        Unions,
-        MechanicalJoints
+        Unions
     }
 
     /// <summary>A rule naming the part (segment or fitting) to use.</summary>
@@ -264,12 +247,9 @@ namespace Autodesk.Revit.DB
         public RoutingPreferenceRule(ElementId mepPartId, string description)
         {
             MEPPartId = mepPartId;
-            Description = description;
         }
 
         public ElementId MEPPartId { get; }
-
-        public string Description { get; }
     }
 
     /// <summary>The routing rules of an MEP curve type, by group.</summary>
@@ -341,7 +321,7 @@ namespace Autodesk.Revit.DB.Plumbing
             Check(document, systemTypeId, typeof(PipingSystemType), "piping system type");
             Check(document, levelId, typeof(Level), "level");
             Line line = Line.CreateBound(startPoint, endPoint);
-            var pipe = new Pipe(document) { Location = new LocationCurve(line), LevelId = levelId, SystemTypeId = systemTypeId };
+            var pipe = new Pipe(document) { Location = new LocationCurve(line), LevelId = levelId };
             pipe.SetTypeId(pipeTypeId);
             return pipe;
         }
@@ -405,7 +385,7 @@ namespace Autodesk.Revit.DB.Mechanical
             Check(document, systemTypeId, typeof(MechanicalSystemType), "mechanical system type");
             Check(document, levelId, typeof(Level), "level");
             Line line = Line.CreateBound(point1, point2);
-            var duct = new Duct(document) { Location = new LocationCurve(line), LevelId = levelId, SystemTypeId = systemTypeId };
+            var duct = new Duct(document) { Location = new LocationCurve(line), LevelId = levelId };
             duct.SetTypeId(ductTypeId);
             return duct;
         }
@@ -513,24 +493,18 @@ namespace Autodesk.Revit.DB.Electrical
         public ConduitSize(double nominalDiameter, double innerDiameter, double outerDiameter, double bendRadius, bool usedInSizeLists, bool usedInSizing)
         {
             NominalDiameter = nominalDiameter;
-            InnerDiameter = innerDiameter;
             OuterDiameter = outerDiameter;
             BendRadius = bendRadius;
             UsedInSizeLists = usedInSizeLists;
-            UsedInSizing = usedInSizing;
         }
 
         public double NominalDiameter { get; }
-
-        public double InnerDiameter { get; }
 
         public double OuterDiameter { get; }
 
         public double BendRadius { get; }
 
         public bool UsedInSizeLists { get; }
-
-        public bool UsedInSizing { get; }
     }
 
     /// <summary>The sizes of one conduit standard.</summary>

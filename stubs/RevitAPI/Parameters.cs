@@ -170,12 +170,6 @@ namespace Autodesk.Revit.DB
 
         internal object CloneParameter() => MemberwiseClone();
 
-        /// <summary>Sets the value without a transaction (stand-in hook for test set-up).</summary>
-        public void SetValue(object newValue)
-        {
-            value = Normalize(StorageType, newValue);
-        }
-
         private bool Assign(StorageType type, object newValue)
         {
             Element?.Document?.EnsureModifiable("Parameter.Set");

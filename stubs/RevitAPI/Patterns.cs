@@ -10,7 +10,6 @@ namespace Autodesk.Revit.DB
     public enum FillPatternHostOrientation
     {
         ToView,
-        AsInImport,
         ToHost
     }
 

@@ -19,9 +19,6 @@ namespace Autodesk.Revit.DB
             this.points = points?.ToList() ?? new List<CloudPoint>();
         }
 
-        /// <summary>How many times points were read (stand-in hook).</summary>
-        public int ReadCount { get; private set; }
-
         public PointCollection GetPoints(PointCloudFilter filter, double averageDistance, int numPoints)
         {
             if (filter == null || numPoints <= 0)
@@ -29,7 +26,6 @@ namespace Autodesk.Revit.DB
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The filter is missing or the point count is not positive.");
             }
 
-            ReadCount++;
             return new PointCollection(points.Where(filter.Accepts).Take(numPoints));
         }
     }

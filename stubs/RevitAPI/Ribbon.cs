@@ -22,10 +22,7 @@ namespace Autodesk.Revit.UI
         protected ButtonData(string name, string text)
             : base(name)
         {
-            Text = text;
         }
-
-        public string Text { get; set; }
 
         public object LargeImage { get; set; }
 
@@ -38,11 +35,8 @@ namespace Autodesk.Revit.UI
         public PushButtonData(string name, string text, string assemblyName, string className)
             : base(name, text)
         {
-            AssemblyName = assemblyName;
             ClassName = className;
         }
-
-        public string AssemblyName { get; set; }
 
         public string ClassName { get; set; }
 
@@ -64,15 +58,9 @@ namespace Autodesk.Revit.UI
         internal RibbonItem(RibbonItemData data)
         {
             Name = data.Name;
-            ToolTip = data.ToolTip;
-            LongDescription = data.LongDescription;
         }
 
         public string Name { get; }
-
-        public string ToolTip { get; set; }
-
-        public string LongDescription { get; set; }
     }
 
     /// <summary>A ribbon button.</summary>
@@ -81,16 +69,7 @@ namespace Autodesk.Revit.UI
         internal RibbonButton(ButtonData data)
             : base(data)
         {
-            ItemText = data.Text;
-            LargeImage = data.LargeImage;
-            Image = data.Image;
         }
-
-        public string ItemText { get; set; }
-
-        public object LargeImage { get; set; }
-
-        public object Image { get; set; }
     }
 
     /// <summary>A button that runs an external command.</summary>
@@ -99,16 +78,10 @@ namespace Autodesk.Revit.UI
         internal PushButton(PushButtonData data)
             : base(data)
         {
-            AssemblyName = data.AssemblyName;
             ClassName = data.ClassName;
-            AvailabilityClassName = data.AvailabilityClassName;
         }
 
-        public string AssemblyName { get; }
-
         public string ClassName { get; }
-
-        public string AvailabilityClassName { get; set; }
     }
 
     /// <summary>A drop-down button; its push buttons are in <see cref="Items"/>.</summary>
@@ -149,14 +122,10 @@ namespace Autodesk.Revit.UI
 
         internal RibbonPanel(string tabName, string name)
         {
-            TabName = tabName;
             Name = name;
         }
 
         public string Name { get; }
-
-        /// <summary>The tab that holds this panel.</summary>
-        public string TabName { get; }
 
         /// <summary>The items added so far, in order.</summary>
         public IReadOnlyList<RibbonItem> Items => items;

@@ -7,10 +7,8 @@ namespace Autodesk.Revit.UI.Selection
     {
         Nothing,
         Element,
-        PointOnElement,
         Edge,
-        Face,
-        LinkedElement
+        Face
     }
 
     [Flags]
@@ -18,7 +16,6 @@ namespace Autodesk.Revit.UI.Selection
     {
         None = 0,
         Endpoints = 1,
-        Midpoints = 2,
         Nearest = 4,
         Intersections = 32
     }
@@ -26,7 +23,6 @@ namespace Autodesk.Revit.UI.Selection
     public enum PickBoxStyle
     {
         Crossing,
-        Enclosing,
         Directional
     }
 
@@ -73,23 +69,13 @@ namespace Autodesk.Revit.UI.Selection
         /// <summary>The answers the next picks take, in order (stand-in hook).</summary>
         public Queue<object> PickQueue { get; } = new Queue<object>();
 
-        /// <summary>The prompts of the picks made so far (stand-in hook).</summary>
-        public List<string> Prompts { get; } = new List<string>();
-
         public void QueuePick(Reference reference) => PickQueue.Enqueue(reference ?? throw new System.ArgumentNullException(nameof(reference)));
 
         public void QueuePick(Element element) => QueuePick(new Reference(element));
 
-        public void QueuePicks(params Reference[] references) => PickQueue.Enqueue(references.ToList());
-
-        public void QueuePicks(params Element[] elements) => PickQueue.Enqueue(elements.Select(element => new Reference(element)).ToList());
-
         public void QueuePoint(XYZ point) => PickQueue.Enqueue(point ?? throw new System.ArgumentNullException(nameof(point)));
 
         public void QueueBox(XYZ min, XYZ max) => PickQueue.Enqueue(new PickedBox(min, max));
-
-        /// <summary>Queues an Esc: the pick that takes it is cancelled.</summary>
-        public void QueueCancel() => PickQueue.Enqueue(null);
 
         public ICollection<ElementId> GetElementIds() => new List<ElementId>(selected);
 
@@ -144,7 +130,6 @@ namespace Autodesk.Revit.UI.Selection
         private T Next<T>(string prompt)
             where T : class
         {
-            Prompts.Add(prompt);
             if (PickQueue.Count == 0)
             {
                 throw new Autodesk.Revit.Exceptions.OperationCanceledException();

@@ -7,10 +7,7 @@ namespace Autodesk.Revit.DB.Structure
     {
         NonStructural,
         Beam,
-        Brace,
-        Column,
-        Footing,
-        UnknownFraming
+        Column
     }
 
     /// <summary>Joins at the ends of framing members.</summary>
@@ -21,8 +18,6 @@ namespace Autodesk.Revit.DB.Structure
             familyInstance.Document.EnsureModifiable("DisallowJoinAtEnd");
             SetJoin(familyInstance, end, false);
         }
-
-        public static bool IsJoinAllowedAtEnd(FamilyInstance familyInstance, int end) => familyInstance.JoinAllowedAtEnd[Check(end)];
 
         private static void SetJoin(FamilyInstance instance, int end, bool allowed)
         {

@@ -38,43 +38,13 @@ namespace Autodesk.Revit.UI
         CommandLink4 = 1004
     }
 
-    /// <summary>One dialog as it was shown, kept in <see cref="TaskDialog.Shown"/>.</summary>
-    public sealed partial class ShownTaskDialog
-    {
-        internal ShownTaskDialog(string title, string mainInstruction, string mainContent, string expandedContent,
-            IReadOnlyList<string> commandLinks, TaskDialogResult result)
-        {
-            Title = title;
-            MainInstruction = mainInstruction;
-            MainContent = mainContent;
-            ExpandedContent = expandedContent;
-            CommandLinks = commandLinks;
-            Result = result;
-        }
-
-        public string Title { get; }
-
-        public string MainInstruction { get; }
-
-        public string MainContent { get; }
-
-        public string ExpandedContent { get; }
-
-        public IReadOnlyList<string> CommandLinks { get; }
-
-        public TaskDialogResult Result { get; }
-    }
-
     /// <summary>
-    /// A message dialog. The stand-in writes the dialog to the console, records it in
-    /// <see cref="Shown"/> and answers without waiting: the next answer queued with
-    /// <see cref="QueueAnswer"/> if any, else <see cref="DefaultButton"/>, else the first common
+    /// A message dialog. The stand-in writes the dialog to the console and answers without
+    /// waiting: the next answer queued if any, else <see cref="DefaultButton"/>, else the first common
     /// button, else Cancel when only command links are offered, else Close.
     /// </summary>
     public partial class TaskDialog
     {
-        private static readonly object Gate = new object();
-        private static readonly List<ShownTaskDialog> ShownList = new List<ShownTaskDialog>();
         private static readonly ConcurrentQueue<TaskDialogResult> Answers = new ConcurrentQueue<TaskDialogResult>();
 
         private readonly List<KeyValuePair<TaskDialogCommandLinkId, string>> links = new List<KeyValuePair<TaskDialogCommandLinkId, string>>();
@@ -82,18 +52,6 @@ namespace Autodesk.Revit.UI
         public TaskDialog(string title)
         {
             Title = title;
-        }
-
-        /// <summary>Every dialog shown so far in this process, in order (a copy).</summary>
-        public static IReadOnlyList<ShownTaskDialog> Shown
-        {
-            get
-            {
-                lock (Gate)
-                {
-                    return ShownList.ToList();
-                }
-            }
         }
 
         public string Title { get; }
@@ -107,25 +65,6 @@ namespace Autodesk.Revit.UI
         public TaskDialogCommonButtons CommonButtons { get; set; }
 
         public TaskDialogResult DefaultButton { get; set; }
-
-        /// <summary>Queues the answer the next shown dialog returns (stand-in hook).</summary>
-        public static void QueueAnswer(TaskDialogResult answer)
-        {
-            Answers.Enqueue(answer);
-        }
-
-        /// <summary>Forgets the dialogs shown and the answers queued (stand-in hook).</summary>
-        public static void ClearShown()
-        {
-            lock (Gate)
-            {
-                ShownList.Clear();
-            }
-
-            while (Answers.TryDequeue(out _))
-            {
-            }
-        }
 
         public static TaskDialogResult Show(string title, string mainInstruction)
         {
@@ -154,13 +93,6 @@ namespace Autodesk.Revit.UI
 
             text.Append("  = ").Append(result);
             Console.WriteLine(text.ToString());
-
-            var shown = new ShownTaskDialog(Title, MainInstruction, MainContent, ExpandedContent,
-                links.Select(link => link.Value).ToList(), result);
-            lock (Gate)
-            {
-                ShownList.Add(shown);
-            }
 
             return result;
         }

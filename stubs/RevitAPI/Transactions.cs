@@ -15,8 +15,7 @@ namespace Autodesk.Revit.DB
     {
         None,
         Warning,
-        Error,
-        DocumentCorruption
+        Error
     }
 
     public enum FailureResolutionType
@@ -25,16 +24,13 @@ namespace Autodesk.Revit.DB
         Default,
         DeleteElements,
         DetachElements,
-        SkipElements,
-        UnlockConstraints,
-        FixElements
+        SkipElements
     }
 
     public enum FailureProcessingResult
     {
         Continue,
         ProceedWithCommit,
-        WaitForUserInput,
         ProceedWithRollBack
     }
 
@@ -53,8 +49,6 @@ namespace Autodesk.Revit.DB
 
         internal IFailuresPreprocessor Preprocessor { get; private set; }
 
-        internal bool ClearAfterRollback { get; private set; }
-
         public FailureHandlingOptions SetFailuresPreprocessor(IFailuresPreprocessor preprocessor)
         {
             Preprocessor = preprocessor;
@@ -63,7 +57,6 @@ namespace Autodesk.Revit.DB
 
         public FailureHandlingOptions SetClearAfterRollback(bool clearAfterRollback)
         {
-            ClearAfterRollback = clearAfterRollback;
             return this;
         }
     }
@@ -197,15 +190,9 @@ namespace Autodesk.Revit.DB
 
         internal string Name { get; private set; }
 
-        public string GetName() => Name;
-
-        public void SetName(string name) => Name = name;
-
         public TransactionStatus GetStatus() => status;
 
         public bool HasStarted() => status == TransactionStatus.Started;
-
-        public bool HasEnded() => status == TransactionStatus.Committed || status == TransactionStatus.RolledBack;
 
         public FailureHandlingOptions GetFailureHandlingOptions() => options;
 
@@ -320,8 +307,6 @@ namespace Autodesk.Revit.DB
 
         internal string Name { get; private set; }
 
-        public TransactionStatus GetStatus() => status;
-
         public bool HasStarted() => status == TransactionStatus.Started;
 
         public bool HasEnded() => status == TransactionStatus.Committed || status == TransactionStatus.RolledBack;
@@ -345,8 +330,6 @@ namespace Autodesk.Revit.DB
         }
 
         public TransactionStatus Assimilate() => End();
-
-        public TransactionStatus Commit() => End();
 
         public TransactionStatus RollBack()
         {
@@ -407,12 +390,6 @@ namespace Autodesk.Revit.DB
         {
             this.document = document ?? throw new Autodesk.Revit.Exceptions.ArgumentException("document is null.");
         }
-
-        public TransactionStatus GetStatus() => status;
-
-        public bool HasStarted() => status == TransactionStatus.Started;
-
-        public bool HasEnded() => status == TransactionStatus.Committed || status == TransactionStatus.RolledBack;
 
         public TransactionStatus Start()
         {

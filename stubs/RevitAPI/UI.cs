@@ -175,9 +175,6 @@ namespace Autodesk.Revit.UI
 
         public Selection.Selection Selection { get; }
 
-        /// <summary>How many times the active view was refreshed.</summary>
-        public int RefreshCount { get; private set; }
-
         /// <summary>The open views: the active view, and any opened with <see cref="OpenView"/>.</summary>
         public IList<UIView> GetOpenUIViews()
         {
@@ -204,7 +201,6 @@ namespace Autodesk.Revit.UI
 
         public void RefreshActiveView()
         {
-            RefreshCount++;
         }
     }
 
@@ -220,9 +216,6 @@ namespace Autodesk.Revit.UI
         }
 
         public ElementId ViewId => view.Id;
-
-        /// <summary>How many times ZoomToFit was called.</summary>
-        public int ZoomToFitCount { get; private set; }
 
         /// <summary>
         /// The two corners of the window in model coordinates: those set with
@@ -254,7 +247,6 @@ namespace Autodesk.Revit.UI
 
         public void ZoomToFit()
         {
-            ZoomToFitCount++;
         }
 
         /// <summary>Zooms the window to the rectangle between two corners in model coordinates.</summary>
@@ -266,8 +258,7 @@ namespace Autodesk.Revit.UI
     {
         Accepted,
         Pending,
-        Denied,
-        TimedOut
+        Denied
     }
 
     /// <summary>
@@ -285,18 +276,6 @@ namespace Autodesk.Revit.UI
         private ExternalEvent(IExternalEventHandler handler)
         {
             this.handler = handler;
-        }
-
-        /// <summary>Whether the event has been raised and its handler not run yet.</summary>
-        public bool IsPending
-        {
-            get
-            {
-                lock (Gate)
-                {
-                    return Raised.Contains(this);
-                }
-            }
         }
 
         public static ExternalEvent Create(IExternalEventHandler handler)

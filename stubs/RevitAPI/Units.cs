@@ -193,11 +193,6 @@ namespace Autodesk.Revit.DB
             return new FormatOptions(found);
         }
 
-        public void SetFormatOptions(ForgeTypeId specTypeId, FormatOptions formatOptions)
-        {
-            options[specTypeId] = new FormatOptions(formatOptions);
-        }
-
         internal Units Copy()
         {
             var copy = new Units();

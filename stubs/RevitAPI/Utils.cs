@@ -114,21 +114,6 @@ namespace Autodesk.Revit.DB
     {
         public static ICollection<ElementId> GetCuttingVoidInstances(Element element) =>
             element.Document.VoidCuts.TryGetValue(element.Id.Number, out List<ElementId> cuts) ? new List<ElementId>(cuts) : new List<ElementId>();
-
-        public static void AddInstanceVoidCut(Document document, Element element, Element cuttingInstance)
-        {
-            document.EnsureModifiable("AddInstanceVoidCut");
-            if (!document.VoidCuts.TryGetValue(element.Id.Number, out List<ElementId> cuts))
-            {
-                document.VoidCuts[element.Id.Number] = cuts = new List<ElementId>();
-            }
-
-            if (!cuts.Contains(cuttingInstance.Id))
-            {
-                cuts.Add(cuttingInstance.Id);
-                document.NoteModified(element, () => cuts.Remove(cuttingInstance.Id));
-            }
-        }
     }
 
     public enum ShellLayerType

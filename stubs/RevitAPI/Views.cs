@@ -30,24 +30,17 @@ namespace Autodesk.Revit.DB
     {
         Undefined,
         Wireframe,
-        HLR,
-        Shading,
-        ShadingWithEdges,
-        Realistic
+        Shading
     }
 
     public enum ViewDuplicateOption
     {
-        Duplicate,
-        AsDependent,
-        WithDetailing
+        Duplicate
     }
 
     public enum TemporaryViewMode
     {
-        RevealHiddenElements,
-        TemporaryHideIsolate,
-        WorksharingDisplay
+        TemporaryHideIsolate
     }
 
     /// <summary>An RGB colour.</summary>
@@ -84,19 +77,7 @@ namespace Autodesk.Revit.DB
     {
         public ColorWithTransparency(uint red, uint green, uint blue, uint transparency)
         {
-            Red = red;
-            Green = green;
-            Blue = blue;
-            Transparency = transparency;
         }
-
-        public uint Red { get; }
-
-        public uint Green { get; }
-
-        public uint Blue { get; }
-
-        public uint Transparency { get; }
     }
 
     /// <summary>The host's selection colour options (settable for tests).</summary>
@@ -323,23 +304,6 @@ namespace Autodesk.Revit.DB
             foreach (ElementId id in elementIds)
             {
                 HiddenIds.Add(id);
-            }
-        }
-
-        /// <summary>Hides elements in the temporary hide/isolate mode (stand-in hook).</summary>
-        public void HideElementsTemporary(ICollection<ElementId> elementIds)
-        {
-            foreach (ElementId id in elementIds)
-            {
-                temporarilyHidden.Add(id);
-            }
-        }
-
-        public void DisableTemporaryViewMode(TemporaryViewMode mode)
-        {
-            if (mode == TemporaryViewMode.TemporaryHideIsolate)
-            {
-                temporarilyHidden.Clear();
             }
         }
 
