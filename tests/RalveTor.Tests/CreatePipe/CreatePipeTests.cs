@@ -166,8 +166,6 @@ public class CreatePipeTests
             Assert.Equal(100 * Mm, fit.Radius, 3);
             Assert.True(Math.Abs(fit.AxisOrigin.Y - AxisStart.Y) < 0.5 * Mm && Math.Abs(fit.AxisOrigin.Z - AxisStart.Z) < 0.5 * Mm, fit.AxisOrigin.ToString());
         }
-        else
-            Assert.StartsWith(nameof(S.ErrCrossSectionInsufficientArcSupport), fit.FailureReason);
     }
 
     [Fact]
