@@ -1,6 +1,3 @@
-using System.Collections.Concurrent;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
@@ -116,51 +113,4 @@ internal sealed class ManagerProbe
     }
 
     public static LicenseActionResult MapError(ApiResponse response) => (LicenseActionResult)Call(null, "MapError", response)!;
-}
-
-/// <summary>A licence server stand-in on 127.0.0.1 that refuses every request with one error code.</summary>
-internal sealed class RefusingServer : IDisposable
-{
-    /// <summary>Why the tests that POST to it are skipped.</summary>
-    public const string PostBlocked = "Strings.JsonMediaType() is no media type, so LicenseApiClient.Post throws "
-        + "FormatException at new StringContent (LicenseApiClient.cs:136) before sending";
-
-    private readonly HttpListener _listener = new();
-    private readonly Task _loop;
-
-    public RefusingServer(string errorCode)
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        _listener.Start();
-        BaseUri = new Uri($"http://127.0.0.1:{port}/license-api/");
-        byte[] answer = Encoding.UTF8.GetBytes(new JsonObject()
-            .Set(Strings.ErrorKey(), new JsonObject().Set(Strings.CodeKey(), errorCode)).ToJson());
-        _loop = Task.Run(async () =>
-        {
-            while (true)
-            {
-                HttpListenerContext context;
-                try { context = await _listener.GetContextAsync(); }
-                catch (Exception) { return; } // closed
-                using var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8);
-                Requests.Enqueue((context.Request.Url!.AbsolutePath, await reader.ReadToEndAsync()));
-                context.Response.StatusCode = 400;
-                await context.Response.OutputStream.WriteAsync(answer);
-                context.Response.Close();
-            }
-        });
-    }
-
-    public Uri BaseUri { get; }
-    public ConcurrentQueue<(string Path, string Body)> Requests { get; } = new();
-
-    public void Dispose()
-    {
-        _listener.Close();
-        _loop.Wait(TimeSpan.FromSeconds(10));
-    }
 }

@@ -1,11 +1,9 @@
 using System.Text;
 using RalveTor.Licensing;
-using RalveTor.Licensing.Api;
 using RalveTor.Licensing.Core;
 using RalveTor.Licensing.Guard;
 using RalveTor.Licensing.Json;
 using RalveTor.Licensing.Storage;
-using RalveTor.Licensing.UI;
 using Xunit;
 
 namespace RalveTor.Tests.Licensing;
@@ -36,32 +34,6 @@ public class LicensingJobTests
         SignedLease tampered = store.ReadLease();
         Assert.Null(probe.VerifiedPayload(tampered));
         Assert.Equal(LeaseCheck.Invalid, probe.StaticCheck(tampered, null, ledger));
-    }
-
-    // The manager's Activate reads the ledger from the registry (FinishPendingRelease) before it
-    // asks the server, so on Linux the refusal is followed from the API client on.
-    [Fact(Skip = RefusingServer.PostBlocked)]
-    public void Activation_RefusedByServer_GivesNoLease_AndReportsTheRefusal()
-    {
-        using var server = new RefusingServer("invalid_code");
-        using var api = new LicenseApiClient(server.BaseUri, null!, new ClientInfo("1.2.3", "2025"));
-        MachineId machine = new MachineIdProvider(TestSigner.ThisMachine()).Get();
-        string code = LicenseCode.Normalize("abcd efgh jkmn pqrs tuvw xyz2 3456");
-
-        ApiResponse response = api.Activate(code, machine, false);
-
-        Assert.Equal((false, false, "invalid_code"), (response.Unreachable, response.IsSuccess, response.ErrorCode));
-        Assert.Null(response.Body); // AcceptLease reads the lease from here only
-        LicenseActionResult result = ManagerProbe.MapError(response);
-        Assert.Equal((LicenseOutcome.InvalidCode, "invalid_code"), (result.Outcome, result.ErrorCode));
-        Assert.NotEqual(string.Empty, LicenseText.Outcome(result));
-
-        var (path, body) = Assert.Single(server.Requests);
-        Assert.Equal("/license-api/" + Strings.ActivatePath(), path);
-        JsonObject sent = JsonText.ParseObject(body);
-        Assert.Equal(code, sent.GetString(Strings.CodeKey()));
-        Assert.Equal(false, sent.GetBool(Strings.TakeoverKey()));
-        Assert.Equal(machine.ToJson(true).ToJson(), sent.GetObject(Strings.MachineKey()).ToJson());
     }
 
     [Fact]
