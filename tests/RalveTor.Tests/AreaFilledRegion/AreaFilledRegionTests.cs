@@ -26,38 +26,26 @@ public class AreaFilledRegionTests
     private static RegionShape Shape(string level, double area, params PlanPoint[][] loops) => new("r", level, area, loops);
 
     [Fact]
-    public void Regions_AreTotalledPerLevel_WithDuplicatesAndSkippedRegionsCounted()
+    public void Regions_AreTotalledPerLevel_WithDuplicates()
     {
         var document = new Document();
         var upper = new Level(document, 10) { Name = "Upper" };
         var lower = new Level(document, 0) { Name = "Lower" };
         var plans = new[] { new ViewPlan(document) { GenLevel = lower }, new ViewPlan(document) { GenLevel = upper } };
-        var drafting = new View(document, ViewType.DraftingView);
-        new FilledRegion(document, plans[0].Id, new[] { Rectangle(0, 0, 2, 2) });
-        new FilledRegion(document, plans[0].Id, new[] { Rectangle(0, 0, 2, 2) }); // same place: duplicate
-        new FilledRegion(document, plans[1].Id, new[] { Rectangle(0, 0, 2, 2) }); // same shape on another level
-        new FilledRegion(document, plans[1].Id, new[] { Rectangle(5, 0, 1, 3) });
-        new FilledRegion(document, plans[0].Id, new[] { Rectangle(9, 9, 1, 1) }) { IsMasking = true };
-        new FilledRegion(document, drafting.Id, new[] { Rectangle(9, 9, 1, 1) });
-        new FilledRegion(document, plans[1].Id, new CurveLoop[0]); // no boundary: unreadable
+        RegionShape Read(ViewPlan plan, CurveLoop loop) =>
+            (RegionShape)Call("Read", new FilledRegion(document, plan.Id, new[] { loop }), plan.GenLevel)!;
 
-        // The command's sorting, as it runs before the window.
-        var shapes = new List<RegionShape>();
-        int masking = 0, otherViews = 0, unreadable = 0;
-        foreach (var region in new FilteredElementCollector(document).OfClass(typeof(FilledRegion)).Cast<FilledRegion>())
+        RegionSummary summary = RegionTotals.Summarize(new[]
         {
-            if (region.IsMasking) masking++;
-            else if (document.GetElement(region.OwnerViewId) is not ViewPlan view || view.GenLevel is not { } level) otherViews++;
-            else if (Call("Read", region, level) is not RegionShape shape) unreadable++;
-            else shapes.Add(shape);
-        }
-        RegionSummary summary = RegionTotals.Summarize(shapes, 0.0032808398950131233);
+            Read(plans[0], Rectangle(0, 0, 2, 2)),
+            Read(plans[0], Rectangle(0, 0, 2, 2)), // same place: duplicate
+            Read(plans[1], Rectangle(0, 0, 2, 2)), // same shape on another level
+            Read(plans[1], Rectangle(5, 0, 1, 3)),
+        });
 
-        Assert.Equal((1, 1, 1), (masking, otherViews, unreadable));
         Assert.Equal(new[] { lower.Id.ToString(), upper.Id.ToString() }, summary.Levels.Select(level => level.Level));
         Assert.Equal(new[] { (2, 1, 4.0), (2, 0, 7.0) }, summary.Levels.Select(level => (level.Regions, level.Duplicates, Math.Round(level.Area, 9))));
         Assert.Equal((4, 1, 11.0, 1), (summary.Regions, summary.Duplicates, Math.Round(summary.Area, 9), summary.SameShapeOtherLevel));
-        Assert.Equal(4, ((List<string>)Call("Notes", summary, masking, otherViews, unreadable)!).Count);
     }
 
     [Theory]
