@@ -38,13 +38,13 @@ public class AlignConnectTests
 
         public List<FamilyInstance> Fittings => Document.Elements.OfType<FamilyInstance>().ToList();
 
-        /// <summary>The options as the command builds them from the two axes and the picks.</summary>
+        /// <summary>The options built from the two axes and the picks.</summary>
         public List<AngleOption> Options(XYZ pick1, XYZ pick2)
         {
             Line axis1 = AlignConnector.GetAxis(First);
             Line axis2 = AlignConnector.GetAxis(Second);
             string error = AxisGeometry.TryBuildOptions(axis1.GetEndPoint(0), axis1.GetEndPoint(1), axis2.GetEndPoint(0), axis2.GetEndPoint(1),
-                pick1, pick2, Math.PI / 36, Document.Application.ShortCurveTolerance, out List<AngleOption> options);
+                pick1, pick2, 0.1, Document.Application.ShortCurveTolerance, out List<AngleOption> options);
             Assert.Null(error);
             return options;
         }
@@ -119,12 +119,12 @@ public class AlignConnectTests
     [Fact]
     public void ClosestPointsFollowTheWorkedExampleAndRefuseNearParallelLines()
     {
-        double tolerance = Math.PI / 36;
+        double tolerance = 0.1;
 
         Assert.True(AxisGeometry.TryClosestPoints(P(0, 0, 1), XYZ.BasisX, P(5, 0), XYZ.BasisY, tolerance, out XYZ on1, out XYZ on2));
         Assert.True(Near(on1, P(5, 0, 1)) && Near(on2, P(5, 0)), $"{on1} {on2}");
 
-        // Three degrees apart is within the five-degree tolerance.
+        // Three degrees apart is within a tolerance of 0.1 rad.
         XYZ nearlyX = P(Math.Cos(Math.PI / 60), Math.Sin(Math.PI / 60));
         Assert.False(AxisGeometry.TryClosestPoints(P(0, 0, 1), XYZ.BasisX, P(5, 0), nearlyX, tolerance, out _, out _));
     }
@@ -135,7 +135,7 @@ public class AlignConnectTests
     public void LinesWithoutACornerGiveTheirError(double x0, double y0, double x1, double y1, string key)
     {
         string error = AxisGeometry.TryBuildOptions(P(0, 0), P(10, 0), P(x0, y0), P(x1, y1), null, null,
-            Math.PI / 36, 0.0026, out List<AngleOption> options);
+            0.1, 0.0026, out List<AngleOption> options);
 
         Assert.Equal(AlignConnect.Strings.T(key), error);
         Assert.Empty(options);

@@ -13,9 +13,6 @@ public class CreatePatternTests
     private static object? Call(string method, params object?[] args) => typeof(CreatePatternCommand)
         .GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, args);
 
-    private static double Const(string name) => (double)typeof(CreatePatternCommand)
-        .GetField(name, BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
-
     private static PatternResult Build(params PatternLine[] lines) => PatternBuilder.Build(lines, 1, 1, 0.001, 50, 0.03);
 
     [Fact]
@@ -40,11 +37,10 @@ public class CreatePatternTests
         var raw = (List<PatternLine>)Call("Lines", curves, XYZ.Zero, view.RightDirection, view.UpDirection)!;
         TileSnap.Snap(raw, first.X, first.Y, second.X, second.Y, out double minX, out double minY, out double maxX, out double maxY);
         Assert.Equal((0d, 0d, 1d, 1d), (minX, minY, maxX, maxY));
-        var lines = raw.Select(l => new PatternLine(l.StartX - minX, l.StartY - minY, l.EndX - minX, l.EndY - minY)).ToList();
 
         // What the window returns: the default name and the drafting type.
         var name = (string)Call("DefaultName", document)!;
-        PatternResult result = PatternBuilder.Build(lines, 1, 1, Const("DraftingTolerance") * 10, 50, Const("DraftingMinOffset") * 10);
+        PatternResult result = Build(raw.ToArray());
         using (var transaction = new Transaction(document, "t"))
         {
             transaction.Start();

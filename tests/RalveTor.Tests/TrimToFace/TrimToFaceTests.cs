@@ -7,11 +7,6 @@ namespace RalveTor.Tests.TrimToFace;
 /// <summary>The planning behind Trim To Face: entering hit, section grid, cut solution and profile.</summary>
 public class TrimToFaceTests
 {
-    // The command's figures (feet): merge 1 mm, cells of at least 3 mm, at most 80 per side, 20 mm left.
-    private const double Merge = 0.0032808398950131233;
-    private const double MinimumCell = 0.00984251968503937;
-    private const double MaxLeft = 0.06561679790026247;
-
     private static readonly Point3 X = new(1, 0, 0);
 
     private static FaceHit Hit(double along, double normalX) => new(along, X * along, new Point3(normalX, 0, 0));
@@ -37,24 +32,22 @@ public class TrimToFaceTests
         FaceHit? chosen = TrimPlanner.EnteringHit(new[] { Hit(1.5, 1), Hit(-3, -1), Hit(1, -1) }, X, 1);
         Assert.Equal(1, chosen!.Value.Along);
 
-        double section = Math.Sqrt(0.5 * 0.5 + 1 * 1);
-        double drill = Math.Max(section / 32, MinimumCell);
         double[] ys = { -0.25, 0.25, -0.25, 0.25 }, zs = { -0.5, -0.5, 0.5, 0.5 };
-        var edgesY = SectionGrid.Edges(ys, Merge, drill, 80);
-        var edgesZ = SectionGrid.Edges(zs, Merge, drill, 80);
+        var edgesY = SectionGrid.Edges(ys, 0.001, 0.05, 80);
+        var edgesZ = SectionGrid.Edges(zs, 0.001, 0.05, 80);
         var faces = new double?[edgesY.Length - 1, edgesZ.Length - 1];
         for (int column = 0; column < faces.GetLength(0); column++)
             for (int row = 0; row < faces.GetLength(1); row++)
                 faces[column, row] = chosen.Value.Along;
         var grid = Grid(edgesY, edgesZ, 2, faces);
 
-        CutSolution solution = CutOptimizer.Solve(grid, 0, 0, MaxLeft);
+        CutSolution solution = CutOptimizer.Solve(grid, 0, 0, 0.06);
         Assert.All(solution.RowOffsets, offset => Assert.Equal(1, offset));
         Assert.All(solution.ColumnOffsets, offset => Assert.Null(offset));
         Assert.Equal(0, solution.Clash);
         Assert.Equal(0.5, solution.Removed, 9);
 
-        double margin = Math.Max(section * 0.1, 0.05);
+        double margin = 0.1;
         var rows = CutOptimizer.Profile(grid.ZEdges, solution.RowOffsets, 0, 2 + margin, margin, 0.005)!;
         Assert.Null(CutOptimizer.Profile(grid.YEdges, solution.ColumnOffsets, 0, 2 + margin, margin, 0.005));
         Assert.Equal((1, -0.5 - margin), rows[0]);
@@ -95,7 +88,7 @@ public class TrimToFaceTests
     {
         // Faces behind the end do not bind, and an empty face does not either.
         var grid = Grid(new[] { 0d, 1 }, new[] { 0d, 1, 2 }, 2, new double?[,] { { 3, null } });
-        Assert.Null(CutOptimizer.Solve(grid, 0, 0, MaxLeft));
+        Assert.Null(CutOptimizer.Solve(grid, 0, 0, 0.06));
     }
 
     [Theory]
@@ -110,13 +103,13 @@ public class TrimToFaceTests
             { 1, 1.05, double.NaN, double.NaN }, { 1.05, 1, double.NaN, double.NaN },
             { double.NaN, double.NaN, 1, 1 }, { double.NaN, double.NaN, 1, 2 },
         });
-        CutSolution solution = CutOptimizer.Solve(grid, 0, 0, MaxLeft);
+        CutSolution solution = CutOptimizer.Solve(grid, 0, 0, 0.06);
         Assert.Equal(both, solution.RowOffsets.Any(offset => offset.HasValue) && solution.ColumnOffsets.Any(offset => offset.HasValue));
         Assert.Equal(both, solution.Error < 0.1 + 1e-9);
     }
 
     [Theory]
-    [InlineData(MaxLeft, 1.05, 0.1)] // 0.05 may be left in front of the face: cheaper than cutting past it
+    [InlineData(0.06, 1.05, 0.1)] // 0.05 may be left in front of the face: cheaper than cutting past it
     [InlineData(0.02, 1.02, 0.22)] // it may not: 0.02 left, the rest cut past the face at three times the cost
     public void Solve_LeavesNoMoreThanMaxLeft_InFrontOfAFace(double maxLeft, double offset, double error)
     {
