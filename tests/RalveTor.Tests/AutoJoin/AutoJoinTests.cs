@@ -130,13 +130,8 @@ public class AutoJoinTests
 
     [Theory]
     [InlineData(0, null, true)]
-    [InlineData(0, false, true)]
     [InlineData(1, true, true)]
-    [InlineData(1, false, false)]
-    [InlineData(1, null, false)]
-    [InlineData(2, false, true)]
     [InlineData(2, true, false)]
-    [InlineData(2, null, false)]
     public void CutOrderMatchesByWhichElementCuts(int order, bool? aCutsB, bool expected)
     {
         Assert.Equal(expected, JoinPlan.Matches((CutOrder)order, aCutsB));

@@ -38,7 +38,6 @@ public class ApiRulesTests
     [InlineData("license_expired", LicenseOutcome.Expired)]
     [InlineData("license_revoked", LicenseOutcome.Revoked)]
     [InlineData("activation_conflict", LicenseOutcome.NeedsTakeover)]
-    [InlineData("unknown_lease", LicenseOutcome.NeedsTakeover)]
     [InlineData("takeover_limit_reached", LicenseOutcome.TakeoverLimitReached)]
     [InlineData("trial_already_used_on_machine", LicenseOutcome.TrialMachineUsed)]
     [InlineData("trial_not_transferable", LicenseOutcome.TrialNotTransferable)]

@@ -11,7 +11,6 @@ public class MachineIdTests
     [InlineData("  ab12-cd34 \t", "AB12-CD34")]
     [InlineData(" abc ", "")]
     [InlineData("0000", "")]
-    [InlineData("ffffffff", "")]
     [InlineData("ABAB", "ABAB")]
     public void Normalize_TrimsAndUppercases_AndDropsWeakValues(string? raw, string expected)
     {

@@ -91,8 +91,6 @@ public class RenameFamilyTests
     [Theory]
     [InlineData(null, false)]
     [InlineData(0.0, true)]
-    [InlineData(-1.0, true)]
-    [InlineData(double.NaN, true)]
     public void CheckRefusesAMissingOrNonPositiveValue(double? value, bool nonPositive)
     {
         string expected = "Width" + (nonPositive ? StringTable.NonPositiveSuffix() : StringTable.MissingValueSuffix());

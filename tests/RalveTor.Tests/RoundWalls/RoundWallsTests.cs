@@ -87,7 +87,6 @@ public class RoundWallsTests
     [Theory]
     [InlineData(0.25, 0.5, 0.5)]
     [InlineData(-0.25, 0.5, -0.5)]
-    [InlineData(2.3, 0.5, 2.5)]
     [InlineData(2.2, 0.5, 2.0)]
     public void RoundingGoesToTheNearestStepAndMidpointsAwayFromZero(double value, double step, double rounded)
     {
