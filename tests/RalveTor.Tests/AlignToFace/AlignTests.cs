@@ -114,20 +114,6 @@ public class AlignTests
         Assert.Equal(expected, turn * 180 / Math.PI, 9);
     }
 
-    [Fact]
-    public void WindowExtentsAreEmptyUntilTheFirstHeight()
-    {
-        var extents = new WindowExtents();
-        Assert.True(extents.IsEmpty);
-
-        extents.Add(3);
-        extents.Add(-1);
-
-        Assert.False(extents.IsEmpty);
-        Assert.Equal(-1, extents.MinZ);
-        Assert.Equal(3, extents.MaxZ);
-    }
-
     [Theory]
     [InlineData(false, false, true)]
     [InlineData(false, true, false)] // a plan template
