@@ -45,9 +45,9 @@ namespace AlignConnect
             List<ElementHighlight> highlights = new List<ElementHighlight>();
             try
             {
-                Reference pick1 = uiDocument.Selection.PickObject(ObjectType.Element, "Pick the pipe, duct or conduit that keeps its axis");
+                Reference pick1 = uiDocument.Selection.PickObject(ObjectType.Element, Strings.T("pick.keep"));
                 highlights.Add(ElementHighlight.Apply(document, pick1.ElementId));
-                Reference pick2 = uiDocument.Selection.PickObject(ObjectType.Element, "Pick the pipe, duct or conduit to turn toward it");
+                Reference pick2 = uiDocument.Selection.PickObject(ObjectType.Element, Strings.T("pick.turn"));
                 highlights.Add(ElementHighlight.Apply(document, pick2.ElementId));
                 MEPCurve first = document.GetElement(pick1) as MEPCurve;
                 MEPCurve second = document.GetElement(pick2) as MEPCurve;
@@ -55,7 +55,7 @@ namespace AlignConnect
                 Line axis2 = second == null ? null : AlignConnector.GetAxis(second);
                 if (axis1 == null || axis2 == null)
                 {
-                    TaskDialog.Show(Title, "Pick two straight pipes, ducts or conduits.");
+                    TaskDialog.Show(Title, Strings.T("err.pick.lines"));
                     return Result.Cancelled;
                 }
 
