@@ -207,8 +207,7 @@ namespace Autodesk.Revit.DB
                     || (other is Opening opening && opening.HostId == id)
                     || (other is FamilySymbol symbol && symbol.FamilyId == id)
                     || (!(other is ElementType) && other.GetTypeId() == id)
-                    || other.OwnerViewId == id
-                    || element.ExtraDependents.Contains(other.Id);
+                    || other.OwnerViewId == id;
                 if (dependent)
                 {
                     yield return other;

@@ -76,8 +76,6 @@ namespace Autodesk.Revit.DB
 
         public ParameterSet Parameters => new ParameterSet(parameters);
 
-        internal HashSet<ElementId> ExtraDependents { get; private set; } = new HashSet<ElementId>();
-
         /// <summary>Adds a parameter to the element (stand-in hook) and returns it.</summary>
         public Parameter AddParameter(Parameter parameter)
         {
@@ -236,7 +234,6 @@ namespace Autodesk.Revit.DB
                 copy.AddParameter(duplicate);
             }
 
-            copy.ExtraDependents = new HashSet<ElementId>();
             copy.IsValidObject = true;
             copy.AfterClone();
             copy.Id = Document.Add(copy);

@@ -78,8 +78,6 @@ namespace Autodesk.Revit.DB
     /// <summary>An instance of a family type, placed at a point or along a curve.</summary>
     public partial class FamilyInstance : Instance
     {
-        private readonly Dictionary<FamilyInstanceReferenceType, List<Reference>> references = new Dictionary<FamilyInstanceReferenceType, List<Reference>>();
-        private bool modifiedGeometry;
 
         public FamilyInstance(Document document, FamilySymbol symbol)
             : base(document)
@@ -109,20 +107,14 @@ namespace Autodesk.Revit.DB
 
         internal bool[] JoinAllowedAtEnd { get; private set; } = { true, true };
 
-        public bool HasModifiedGeometry() => modifiedGeometry;
+        public bool HasModifiedGeometry() => false;
 
         /// <summary>
-        /// The references of a kind held by the instance; else, for the three centre
-        /// planes, the planes through the instance origin normal to the transform's X (left/right),
+        /// For the three centre planes, the planes through the instance origin normal to the transform's X (left/right),
         /// Y (front/back) and Z (elevation) axes.
         /// </summary>
         public IList<Reference> GetReferences(FamilyInstanceReferenceType referenceType)
         {
-            if (references.TryGetValue(referenceType, out List<Reference> set))
-            {
-                return new List<Reference>(set);
-            }
-
             Transform transform = GetTransform();
             XYZ normal = referenceType switch
             {

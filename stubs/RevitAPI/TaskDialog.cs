@@ -1,5 +1,4 @@
 // Stand-in for the Autodesk Revit API (RevitAPI.dll / RevitAPIUI.dll) written for this code base, not the real API.
-using System.Collections.Concurrent;
 
 namespace Autodesk.Revit.UI
 {
@@ -45,7 +44,6 @@ namespace Autodesk.Revit.UI
     /// </summary>
     public partial class TaskDialog
     {
-        private static readonly ConcurrentQueue<TaskDialogResult> Answers = new ConcurrentQueue<TaskDialogResult>();
 
         private readonly List<KeyValuePair<TaskDialogCommandLinkId, string>> links = new List<KeyValuePair<TaskDialogCommandLinkId, string>>();
 
@@ -79,7 +77,7 @@ namespace Autodesk.Revit.UI
 
         public TaskDialogResult Show()
         {
-            TaskDialogResult result = Answers.TryDequeue(out TaskDialogResult queued) ? queued : DefaultAnswer();
+            TaskDialogResult result = DefaultAnswer();
 
             var text = new System.Text.StringBuilder();
             text.Append("[TaskDialog] ").AppendLine(Title);

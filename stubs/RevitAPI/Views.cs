@@ -167,7 +167,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly Dictionary<ElementId, OverrideGraphicSettings> overrides = new Dictionary<ElementId, OverrideGraphicSettings>();
         private readonly HashSet<ElementId> hiddenCategories = new HashSet<ElementId>();
-        private readonly HashSet<ElementId> temporarilyHidden = new HashSet<ElementId>();
         private SketchPlane sketchPlane;
 
         public View(Document document, ViewType viewType)
@@ -307,10 +306,9 @@ namespace Autodesk.Revit.DB
             }
         }
 
-        public bool IsInTemporaryViewMode(TemporaryViewMode mode) => mode == TemporaryViewMode.TemporaryHideIsolate && temporarilyHidden.Count > 0;
+        public bool IsInTemporaryViewMode(TemporaryViewMode mode) => false;
 
-        public bool IsElementVisibleInTemporaryViewMode(TemporaryViewMode mode, ElementId id) =>
-            mode != TemporaryViewMode.TemporaryHideIsolate || !temporarilyHidden.Contains(id);
+        public bool IsElementVisibleInTemporaryViewMode(TemporaryViewMode mode, ElementId id) => true;
 
         internal bool Shows(Element element)
         {
@@ -324,7 +322,7 @@ namespace Autodesk.Revit.DB
                 return false;
             }
 
-            if (HiddenIds.Contains(element.Id) || temporarilyHidden.Contains(element.Id))
+            if (HiddenIds.Contains(element.Id))
             {
                 return false;
             }
