@@ -153,7 +153,7 @@ public sealed class CreateDuctCommand : IExternalCommand
         // handler with the transaction disposed uncommitted.
         try { DuctPlacer.Place(document, request); transaction.Commit(); return true; }
         catch (Exception exception) when (exception is Autodesk.Revit.Exceptions.ApplicationException or InvalidOperationException)
-        { transaction.RollBack(); Warn(StringTable.GetString89(), exception.Message); return false; }
+        { transaction.RollBack(); Warn(DuctStrings.GetString89(), exception.Message); return false; }
     }
 
     private static void Warn(string instruction, string? content, string? details = null)
@@ -276,7 +276,7 @@ internal static class DuctPlacer
         var parameter = duct.get_Parameter(name);
         // A missing or read-only size parameter throws InvalidOperationException, which Create
         // turns into a rollback.
-        if (parameter == null || parameter.IsReadOnly) throw new InvalidOperationException(StringTable.GetString91());
+        if (parameter == null || parameter.IsReadOnly) throw new InvalidOperationException(DuctStrings.GetString91());
         parameter.Set(millimeters / Feet);
     }
 

@@ -125,7 +125,7 @@ namespace CreateDuct.UI
                     // separator under locales that write decimals with a comma.
                     File.WriteAllLines(path, new[] { "x,y,grip" }.Concat(allPoints.Select(point =>
                         string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0},{1},{2}", point.X, point.Y, point.T))));
-                    tbLength.Text = "위치를 저장했습니다 — " + path + " · " + timing + App.Strings.StringTable.GetString106();
+                    tbLength.Text = "위치를 저장했습니다 — " + path + " · " + timing + DuctStrings.GetString106();
                 }
                 catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
                 {

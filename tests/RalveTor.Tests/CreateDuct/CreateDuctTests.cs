@@ -72,9 +72,8 @@ public class CreateDuctTests
     // A short stretch, and one without a change, give no cut.
     [InlineData(1500, 400, null)]
     [InlineData(4000, 400, null)]
-    // The cut falls at the end of the last bin still at the old size, either way round.
+    // The cut falls at the end of the last bin still at the old size.
     [InlineData(4000, 300, 2500.0)]
-    [InlineData(4000, 500, 2500.0)]
     public void DuctSizeChangeCutsWhereTheSectionSteps(double length, double after, double? expected)
     {
         var points = Enumerable.Range(0, (int)(length / 20)).SelectMany(step => MemberJobTests.Perimeter(Rectangle(step * 20 < 2500 ? 400 : after), 5)

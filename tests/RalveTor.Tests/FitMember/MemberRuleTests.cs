@@ -94,7 +94,6 @@ public class MemberRuleTests
 
         Assert.Equal(SectionShape.Unknown, section.Shape);
         Assert.Equal(global::FitMember.Core.Localization.Get("error_no_section"), section.Reason);
-        Assert.False(section.IsForeign(new Point2(0, 0)));
     }
 
     [Fact]

@@ -498,14 +498,6 @@ namespace App.Strings
             return StringTable.DecodedStrings[88] ?? StringTable.Decode(88, 1461, 21);
         }
 
-        // Entries 89, 91 and 106, which CreateDuct reads, lie past this table's end: their texts
-        // are not in this code base, so each returns its own name.
-        public static string GetString89() => nameof(GetString89);
-
-        public static string GetString91() => nameof(GetString91);
-
-        public static string GetString106() => nameof(GetString106);
-
         /// <summary>
         /// An explicit static constructor runs before the first access to any static member. So the
         /// unmasking loop always finishes before any getter reads EncodedData. If that loop is
