@@ -70,7 +70,7 @@ internal static class DuctSizeChange
                     // of the jump; a 24 jump gives 6.
                     var settled = Math.Min(Settled, Math.Abs(newWidth - oldWidth) / 4);
                     var previous = Enumerable
-                        .Range(0, mine + count)
+                        .Range(0, mine)
                         .Where(j => walls[j][wall].HasValue &&
                                     Math.Abs(walls[j][wall]!.Value - oldWidth) <= settled)
                         .DefaultIfEmpty(mine - 1)

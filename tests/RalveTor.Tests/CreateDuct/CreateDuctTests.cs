@@ -12,8 +12,8 @@ public class CreateDuctTests
 {
     private const double Feet = 304.8;
 
-    /// <summary>A duct outline 200 high.</summary>
-    private static List<Point2> Rectangle(double width) => SectionOutline.Build(SectionShape.Rectangle, 200, width, null, null);
+    /// <summary>A duct outline 300 high.</summary>
+    private static List<Point2> Rectangle(double width) => SectionOutline.Build(SectionShape.Rectangle, 300, width, null, null);
 
     /// <summary>
     /// The command after the gate, the setup window and each pair of picks: the cloud read, the
@@ -21,7 +21,7 @@ public class CreateDuctTests
     /// sizes and the outline fitted as the result window does, then one duct per transaction.
     /// </summary>
     [Fact]
-    public void DuctScanWhoseWidthStepsIsCutAtTheStepAndPlacedAsTwoDucts()
+    public void DuctScanWhoseWidthStepsIsCutBeforeTheStepAndPlacedAsTwoDucts()
     {
         var document = new Document();
         var level = new Level(document, 0) { Name = "L1" };
@@ -29,14 +29,15 @@ public class CreateDuctTests
         var type = new DuctType(document) { Name = "Rectangular", Shape = ConnectorProfileType.Rectangular };
         for (int size = 100; size <= 1000; size += 50)
             DuctSizeSettings.GetDuctSizeSettings(document)[DuctShape.Rectangular].AddSize(new MEPSize(size / Feet, size / Feet, size / Feet, true, true));
-        // A duct 200 high along X at z = 3000 mm: 400 wide up to 2500 mm, then 300 wide.
-        var cloud = new PointCloudInstance(document, MemberJobTests.Cloud(Rectangle(400), 2490, 20, (point, along) => new XYZ(along, point.X, 3000 + point.Y))
-            .Concat(MemberJobTests.Cloud(Rectangle(300), 2500, 20, (point, along) => new XYZ(2500 + along, point.X, 3000 + point.Y))));
+        // A duct 300 high along X at z = 3000 mm: 600 wide up to 3500 mm, then 400 wide.
+        var cloud = new PointCloudInstance(document, MemberJobTests.Cloud(Rectangle(600), 3490, 20, (point, along) => new XYZ(along, point.X, 3000 + point.Y))
+            .Concat(MemberJobTests.Cloud(Rectangle(400), 2500, 20, (point, along) => new XYZ(3500 + along, point.X, 3000 + point.Y))));
         var view = new View3D(document);
         var ducts = new List<Duct>();
         var cuts = new List<double?>();
-        // The first picks span the step; the next ones, after "Create and next", the rest.
-        foreach (var (from, to) in new[] { (200.0, 4800.0), (2500.0, 4800.0) })
+        // The first picks span the step, which falls inside a bin along the axis; the next ones,
+        // after "Create and next", the rest.
+        foreach (var (from, to) in new[] { (180.0, 5800.0), (3500.0, 5800.0) })
         {
             Point3 first = new(from, 0, 3100), second = new(to, 0, 3100);
             var points = CloudReader.Read(cloud, view, new XYZ(from, 0, 3100) / Feet, new XYZ(to, 0, 3100) / Feet, 1500);
@@ -57,12 +58,13 @@ public class CreateDuctTests
             transaction.Commit();
         }
 
-        Assert.Equal(new double?[] { 2300, null }, cuts);
+        Assert.Null(cuts[1]);
         var placed = ducts.Select(duct => (Line)((LocationCurve)duct.Location).Curve).ToList();
-        Assert.True(placed[0].GetEndPoint(0).DistanceTo(new XYZ(200, 0, 3000) / Feet) < 1 / Feet);
-        Assert.True(placed[0].GetEndPoint(1).DistanceTo(new XYZ(2500, 0, 3000) / Feet) < 1 / Feet);
-        Assert.True(placed[1].GetEndPoint(1).DistanceTo(new XYZ(4800, 0, 3000) / Feet) < 1 / Feet);
-        Assert.Equal(new[] { (400.0, 200.0), (300.0, 200.0) }, ducts.Select(duct => (
+        // The first duct keeps to the old size: it ends at or before the step, never past it.
+        Assert.True(placed[0].GetEndPoint(0).DistanceTo(new XYZ(180, 0, 3000) / Feet) < 1 / Feet);
+        Assert.InRange(placed[0].GetEndPoint(1).X * Feet, 3000, 3500);
+        Assert.True(placed[1].GetEndPoint(1).DistanceTo(new XYZ(5800, 0, 3000) / Feet) < 1 / Feet);
+        Assert.Equal(new[] { (600.0, 300.0), (400.0, 300.0) }, ducts.Select(duct => (
             Math.Round(duct.get_Parameter(BuiltInParameter.RBS_CURVE_WIDTH_PARAM).AsDouble() * Feet, 6),
             Math.Round(duct.get_Parameter(BuiltInParameter.RBS_CURVE_HEIGHT_PARAM).AsDouble() * Feet, 6))));
         Assert.All(ducts, duct => Assert.Equal(type.Id, duct.GetTypeId()));
@@ -72,8 +74,9 @@ public class CreateDuctTests
     // A short stretch, and one without a change, give no cut.
     [InlineData(1500, 400, null)]
     [InlineData(4000, 400, null)]
-    // The cut falls at the end of the last bin still at the old size.
-    [InlineData(4000, 300, 2500.0)]
+    // A clean step at 2500 is cut where the window of bins that shows the new size begins, short
+    // of the step, so the part before it is read from old-size points only.
+    [InlineData(4000, 300, 2200.0)]
     public void DuctSizeChangeCutsWhereTheSectionSteps(double length, double after, double? expected)
     {
         var points = Enumerable.Range(0, (int)(length / 20)).SelectMany(step => MemberJobTests.Perimeter(Rectangle(step * 20 < 2500 ? 400 : after), 5)
