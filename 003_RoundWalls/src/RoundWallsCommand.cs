@@ -63,7 +63,17 @@ public sealed class RoundWallsCommand : IExternalCommand
         }
 
         // The moves are those of the last preview, which matches the inputs the dialog closed on.
-        var result = Move(commandData, document, moves);
+        MoveResult result;
+        try
+        {
+            result = Move(commandData, document, moves);
+        }
+        catch (Autodesk.Revit.Exceptions.OperationCanceledException)
+        {
+            // Cancelled from the progress window: the move group has been rolled back.
+            return Result.Cancelled;
+        }
+
         new TaskDialog(Title)
         {
             MainInstruction = Strings.Get("MovedWalls", result.Moved.Count, result.Failed.Count),
@@ -98,7 +108,14 @@ public sealed class RoundWallsCommand : IExternalCommand
         progress.Show();
         try
         {
-            return WallMover.Run(document, moves, progress.Report);
+            // Report lets the window handle a Cancel click; the run then stops before its next
+            // attempt and the move group rolls back.
+            return WallMover.Run(document, moves, (status, value) =>
+            {
+                progress.Report(status, value);
+                if (progress.IsCancelled)
+                    throw new Autodesk.Revit.Exceptions.OperationCanceledException();
+            });
         }
         finally
         {

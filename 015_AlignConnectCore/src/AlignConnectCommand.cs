@@ -38,7 +38,7 @@ namespace AlignConnect
         /// The work after the licence gate. It is a method of its own so that Execute, which holds
         /// no window type, compiles and reaches the gate even where WPF cannot load.
         /// </summary>
-        private static Result Run(ExternalCommandData commandData)
+        internal static Result Run(ExternalCommandData commandData)
         {
             UIDocument uiDocument = commandData.Application.ActiveUIDocument;
             Document document = uiDocument.Document;
@@ -76,7 +76,7 @@ namespace AlignConnect
                     UIView preview = uiDocument.GetOpenUIViews().FirstOrDefault(view => view.ViewId == session.PreviewViewId);
                     if (preview != null && session.TryGetZoomRectangle(out XYZ corner1, out XYZ corner2)) preview.ZoomAndCenterRectangle(corner1, corner2);
 
-                    bool accepted = new AlignConnectWindow(commandData.Application.MainWindowHandle, session, index, error).ShowDialog() == true;
+                    bool accepted = Choose(commandData, session, index, error);
                     // The user's view comes back before Accept deletes the preview view.
                     uiDocument.ActiveView = original;
                     return accepted && session.Accept() ? Result.Succeeded : Result.Cancelled;
@@ -88,8 +88,19 @@ namespace AlignConnect
             }
             finally
             {
-                foreach (ElementHighlight highlight in highlights) highlight?.Restore(document);
+                // Last applied first: a second highlight of the same element saved the first one's
+                // overrides as its original.
+                for (int i = highlights.Count - 1; i >= 0; i--) highlights[i]?.Restore(document);
             }
+        }
+
+        /// <summary>
+        /// Shows the elbow window and tells whether the user accepted. Kept out of Run, so that Run
+        /// loads no window type.
+        /// </summary>
+        private static bool Choose(ExternalCommandData commandData, PreviewSession session, int index, string error)
+        {
+            return new AlignConnectWindow(commandData.Application.MainWindowHandle, session, index, error).ShowDialog() == true;
         }
     }
 }

@@ -34,7 +34,8 @@ namespace Autodesk.Revit.DB
         RBS_CURVE_HEIGHT_PARAM = -1010123,
         RBS_CONDUIT_DIAMETER_PARAM = -1010124,
         RBS_CONDUIT_STANDARD_TYPE_PARAM = -1010125,
-        RBS_CONDUIT_TYPE_STANDARD_PARAM = -1010126
+        // The host has one "Standard" parameter of a conduit type; the code names it both ways.
+        RBS_CONDUIT_TYPE_STANDARD_PARAM = RBS_CONDUIT_STANDARD_TYPE_PARAM
     }
 
     public enum StorageType

@@ -1,6 +1,8 @@
+using AlignConnect;
 using AlignConnect.Core;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Plumbing;
+using Autodesk.Revit.UI;
 
 namespace RalveTor.Tests.AlignConnectCore;
 
@@ -114,6 +116,22 @@ public class AlignConnectTests
         Assert.Equal(failed, result.FittingId == null);
         Assert.Equal(failed ? 0 : 1, model.Fittings.Count);
         AssertLine(model.Second, failed ? P(5, -2, 1) : P(5, 0), P(5, 10, 1));
+    }
+
+    [Fact]
+    public void PickingOnePipeTwiceIsRefusedAndLeavesThePipesOwnColours()
+    {
+        var model = new Model(P(0, 0), P(10, 0), P(5, -2, 1), P(5, 10, 1));
+        var view = new View3D(model.Document);
+        var ui = new UIDocument(model.Document) { ActiveView = view };
+        ui.Selection.QueuePick(new Reference(model.First, null, P(2, 0)));
+        ui.Selection.QueuePick(new Reference(model.First, null, P(8, 0)));
+
+        Assert.Equal(Result.Cancelled, AlignConnectCommand.Run(new ExternalCommandData(new UIApplication(ui))));
+
+        // The pipe had no overrides of its own: none are left, not the highlight's colours.
+        Assert.False(view.GetElementOverrides(model.First.Id).ProjectionLineColor.IsValid);
+        AssertLine(model.First, P(0, 0), P(10, 0));
     }
 
     [Fact]

@@ -46,8 +46,9 @@ public class VoidGuardTests
             var item = Assert.Single(report.Deleted);
             Assert.Equal(("Core wall", "Walls", wallId.ToString()), (item.Name, item.Category, item.ElementId));
 
+            // One undo of two steps, a later edit that deleted nothing and the reported one.
             application.ControlledApplication.RaiseDocumentChanged(new Autodesk.Revit.DB.Events.DocumentChangedEventArgs(
-                document, UndoOperation.TransactionUndone, new[] { "Delete" }, new[] { wallId }, null, null));
+                document, UndoOperation.TransactionUndone, new[] { "Rename", "Delete" }, new[] { wallId }, null, null));
 
             var undo = Assert.IsType<GuardUndo>(messages[1]);
             Assert.Equal(report.ReportId, undo.ReportId);

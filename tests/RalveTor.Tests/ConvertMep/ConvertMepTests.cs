@@ -1,8 +1,10 @@
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.DB.Plumbing;
 using ConvertMep;
 using ConvertMep.Core;
+using CreateConduit.Services;
 using Xunit;
 
 namespace RalveTor.Tests.ConvertMep;
@@ -116,6 +118,20 @@ public class ConvertMepTests
         // The free start of each chosen pipe is not an open end; the ends at unchosen elements are.
         Assert.Equal(new[] { chosen.Id, joined.Id }, plan.OpenEnds.Select(open => open.Curve.Id));
         Assert.Empty(plan.Junctions);
+    }
+
+    [Fact]
+    public void ConduitSizes_FollowTheTypesStandard_AsCreateConduitReadsIt()
+    {
+        var document = new Document();
+        var settings = ConduitSizeSettings.GetConduitSizeSettings(document);
+        settings.AddSize("RMC", new ConduitSize(21 * Mm, 20 * Mm, 26 * Mm, 0, true, true));
+        settings.AddSize("EMT", new ConduitSize(16 * Mm, 15 * Mm, 18 * Mm, 0, true, true));
+        var type = new ConduitType(document);
+        type.AddParameter(new Parameter(BuiltInParameter.RBS_CONDUIT_TYPE_STANDARD_PARAM, StorageType.String, "RMC"));
+
+        Assert.Equal(new[] { 21.0 }, TargetCatalog.Sizes(document, MepKind.Conduit, type.Id).Select(size => Math.Round(size / Mm, 6)));
+        Assert.Equal(ConduitSizeTable.Of(document, type).Select(size => size.NominalDiameter), TargetCatalog.Sizes(document, MepKind.Conduit, type.Id));
     }
 
     [Theory]

@@ -123,4 +123,27 @@ public class RoundWallsTests
             Assert.Equal(3 * i + (failed == i.ToString() ? 0 : 0.5), Y(walls[i]), 9);
         }
     }
+
+    [Fact]
+    public void CancelFromTheProgressReportStopsTheRunAndRollsBackWhatMoved()
+    {
+        var (document, walls) = Model(0, 3, 6);
+        var moves = walls.Select((wall, i) => new LineMove([([wall.Id], new XYZ(0, 0.5, 0))], i.ToString())).ToList();
+        var attempt = 0;
+
+        // The whole batch is refused and halved; the first half moves, then the window's Cancel
+        // is seen at the next report, as the command joins it.
+        Assert.Throws<Autodesk.Revit.Exceptions.OperationCanceledException>(() => WallMover.Run(document, moves, (_, _) =>
+        {
+            if (++attempt == 1)
+                document.QueueFailure(new FailureMessageAccessor("Refused", FailureSeverity.Error, [], null));
+            if (attempt == 3)
+            {
+                Assert.Equal(0.5, Y(walls[0]), 9);
+                throw new Autodesk.Revit.Exceptions.OperationCanceledException();
+            }
+        }));
+
+        Assert.Equal(new[] { 0.0, 3, 6 }, walls.Select(wall => Math.Round(Y(wall), 9)));
+    }
 }
