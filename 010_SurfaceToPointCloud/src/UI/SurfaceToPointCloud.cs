@@ -91,7 +91,7 @@ return "Minimum spacing cannot exceed maximum spacing.";
 }
 // Revit's internal length unit is the foot, so the parsed values are in feet and this constant is
 // the metric limit expressed in feet.
-if (minSpacing < 0.32808398950131235) {
+if (minSpacing < 0.0032808398950131233) {
 return "Minimum spacing must be at least 1 mm.";
 }
 return null;
