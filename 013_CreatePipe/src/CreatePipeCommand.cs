@@ -144,9 +144,9 @@ namespace CreatePipe
             }
             catch (Autodesk.Revit.Exceptions.OperationCanceledException)
             {
-                // Cancelling mid-pick returns Cancelled even if pipes were created, but the
+                // Cancelling mid-pick returns Succeeded if pipes were created, and the
                 // finally block still reports those pipes to the picker.
-                return Result.Cancelled;
+                return createdPipeIds.Count > 0 ? Result.Succeeded : Result.Cancelled;
             }
             catch (Exception ex)
             {
