@@ -151,7 +151,7 @@ public sealed class CreateDuctCommand : IExternalCommand
         transaction.Start();
         // Only Revit and invalid-operation errors are caught here; others propagate to Execute's
         // handler with the transaction disposed uncommitted.
-        try { DuctPlacer.Place(document, request); transaction.Commit(); return true; }
+        try { DuctPlacer.Place(document, request); return transaction.Commit() == TransactionStatus.Committed; }
         catch (Exception exception) when (exception is Autodesk.Revit.Exceptions.ApplicationException or InvalidOperationException)
         { transaction.RollBack(); Warn(DuctStrings.GetString89(), exception.Message); return false; }
     }

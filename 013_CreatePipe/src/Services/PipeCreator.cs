@@ -65,7 +65,9 @@ internal class PipeCreator
                 // Regenerates before commit so failures raised by the new size surface inside this
                 // try and roll the pipe back.
                 _document.Regenerate();
-                transaction.Commit();
+                var commitStatus = transaction.Commit();
+                if (commitStatus != TransactionStatus.Committed)
+                    throw new InvalidOperationException($"Transaction ended with status {commitStatus}.");
 
                 result.PipeIds.Add(pipe.Id);
                 result.Success = true;

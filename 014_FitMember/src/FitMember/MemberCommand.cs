@@ -241,8 +241,7 @@ public abstract class MemberCommand : IExternalCommand
         try
         {
             MemberPlacer.Place(document, request);
-            transaction.Commit();
-            return true;
+            return transaction.Commit() == TransactionStatus.Committed;
         }
         catch (Autodesk.Revit.Exceptions.ApplicationException ex)
         {

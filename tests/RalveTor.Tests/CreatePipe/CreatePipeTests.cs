@@ -89,9 +89,10 @@ public class CreatePipeTests
         PipeTypeHelper.ResetCache();
 
         var pipeIds = new List<ElementId>();
+        PipeFitResult? fitted = null;
         PickSolveCreate(ui, view, cloud, PipeTypeHelper.GetAvailableDiameters(document, type), fit =>
         {
-            var result = new PipeCreator(document, settings).Create(fit);
+            var result = new PipeCreator(document, settings).Create(fitted = fit);
             pipeIds.AddRange(result.PipeIds);
             return result.Success;
         });
@@ -99,6 +100,13 @@ public class CreatePipeTests
         var pipe = (Pipe)document.GetElement(Assert.Single(pipeIds));
         Assert.Equal(100 * Mm, pipe.get_Parameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM).AsDouble(), 9);
         Assert.Equal(type.Id, pipe.GetTypeId());
+
+        // An error at commit rolls the second pipe back: it is a failure with no pipe id.
+        document.QueueFailure(new FailureMessageAccessor("Refused", FailureSeverity.Error, null, null));
+        var refused = new PipeCreator(document, settings).Create(fitted!);
+        Assert.False(refused.Success);
+        Assert.Empty(refused.PipeIds);
+        Assert.Single(document.Elements.OfType<Pipe>());
     }
 
     [Fact]

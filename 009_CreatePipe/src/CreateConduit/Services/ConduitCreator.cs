@@ -59,7 +59,11 @@ internal sealed class ConduitCreator
             // Regenerates before commit so the new diameter is applied to the element inside this
             // transaction.
             _document.Regenerate();
-            transaction.Commit();
+            var commitStatus = transaction.Commit();
+            if (commitStatus != TransactionStatus.Committed)
+            {
+                throw new InvalidOperationException($"Transaction ended with status {commitStatus}.");
+            }
             return conduit.Id;
         }
         catch (Exception ex)
