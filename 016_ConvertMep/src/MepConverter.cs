@@ -428,7 +428,8 @@ static class MepConverter
     /// Each candidate is set and the connector positions are measured to see if the bend really
     /// moved as expected. A radius parameter must move the tangent by ΔR·tan(θ/2). For other
     /// parameters the tangent is probed with a 25% increase (or with 1 when the value is zero),
-    /// taken as linear, and solved for; for example, rate 2 with R 1 ft at 90° gives 0.5. Every
+    /// taken as linear, and solved for; for example, rate 2 with R 1 ft at 90° and no tangent
+    /// offset gives 0.5. Every
     /// value that fails is restored.
     /// </summary>
     static bool TryParameters(Document document, FamilyInstance fitting,
@@ -465,12 +466,12 @@ static class MepConverter
                         double rate = probed == null ? 0 : (probed.Value - before.Value) / (probe - current);
                         if (Math.Abs(rate) > 1.0e-9 && tanHalf > 1.0e-6)
                         {
-                            double candidate = oldRadius * tanHalf / rate;
+                            double candidate = current + (oldRadius * tanHalf - before.Value) / rate;
                             if (candidate > 0 && parameter.Set(candidate))
                             {
                                 double? after = Measure(document, fitting);
                                 if (after != null
-                                    && Math.Abs(after.Value - (before.Value + (candidate - current) * rate)) <= RadiusTolerance)
+                                    && Math.Abs(after.Value - oldRadius * tanHalf) <= RadiusTolerance)
                                     return true;
                             }
                         }
