@@ -61,9 +61,9 @@ internal static class WallMover
         string document_key = document.PathName + "\n" + document.Title;
         blockedWalls.TryGetValue(document_key, out HashSet<ElementId> before);
         before ??= new HashSet<ElementId>();
-        List<LineMove> joinable = moves.Where(move => move.Walls.Any(before.Contains)).ToList();
-        MoveSet(document, moves.Except(joinable).ToList(), result, ref attempts);
-        foreach (LineMove alone in joinable)
+        List<LineMove> previouslyBlocked = moves.Where(move => move.Walls.Any(before.Contains)).ToList();
+        MoveSet(document, moves.Except(previouslyBlocked).ToList(), result, ref attempts);
+        foreach (LineMove alone in previouslyBlocked)
             MoveSet(document, new List<LineMove> { alone }, result, ref attempts);
         blockedWalls[document_key] = new HashSet<ElementId>(result.Failed.SelectMany(move => move.Walls));
         if (result.Moved.Count > 0)

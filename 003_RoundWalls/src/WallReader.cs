@@ -34,12 +34,12 @@ internal static class WallReader
         var outward = wall.Orientation;
         // The exterior face is looked for along the wall's orientation and the interior face
         // against it, so each search keeps the face lying farthest out on its own side.
-        var swept = OuterFace(wall, ShellLayerType.Exterior, outward);
-        var covered = OuterFace(wall, ShellLayerType.Interior, outward.Negate());
+        var exteriorFace = OuterFace(wall, ShellLayerType.Exterior, outward);
+        var interiorFace = OuterFace(wall, ShellLayerType.Interior, outward.Negate());
         var box = wall.get_BoundingBox(null);
         // Without both faces and a bounding box the gap and the vertical extent cannot be
         // measured, so the wall is flagged rather than read.
-        if (swept is null || covered is null || box is null)
+        if (exteriorFace is null || interiorFace is null || box is null)
             return new WallRecord(wall.Id, name, Text.NoFace);
 
         // A pinned or grouped wall is recorded as locked.
@@ -52,8 +52,8 @@ internal static class WallReader
             Locked = locked,
             Start = curve.GetEndPoint(0),
             End = curve.GetEndPoint(1),
-            FaceA = swept,
-            FaceB = covered,
+            FaceA = exteriorFace,
+            FaceB = interiorFace,
             Bottom = box.Min.Z,
             Top = box.Max.Z,
             Exterior = wall.WallType is { Function: WallFunction.Exterior },

@@ -140,11 +140,11 @@ public static class WallSpacing
                     // a gap is linked only to walls that face this one directly.
                     if (Visible(middleLo, middleHi, covered) > MinOverlap)
                     {
-                        int high = needMin ? i : other, low = needMin ? other : i;
-                        // The key is ordered high-then-low, so the same pair found from both walls
+                        int low = needMin ? i : other, high = needMin ? other : i;
+                        // The key is ordered low-then-high, so the same pair found from both walls
                         // is added just once.
-                        if (linked.Add((long)high * count + low))
-                            group.Gaps.Add(new WallGap(of[high], of[low], group.Walls[high], group.Walls[low], gap, false));
+                        if (linked.Add((long)low * count + high))
+                            group.Gaps.Add(new WallGap(of[low], of[high], group.Walls[low], group.Walls[high], gap, false));
                     }
                     covered.Add((middleLo, middleHi));
                 }
