@@ -118,15 +118,15 @@ namespace CreatePattern.Core
                 double vectorX = bestA * width;
                 double vectorY = bestB * height;
                 double repeat = Math.Sqrt(vectorX * vectorX + vectorY * vectorY);
-                double nx = vectorX / repeat;
-                double ny = vectorY / repeat;
+                double ux = vectorX / repeat;
+                double uy = vectorY / repeat;
 
                 // Length of the line projected onto the tile vector.
-                double distance = Math.Abs((line.EndX - line.StartX) * nx + (line.EndY - line.StartY) * ny);
+                double distance = Math.Abs((line.EndX - line.StartX) * ux + (line.EndY - line.StartY) * uy);
                 // Sine of the angle between the line and the tile vector, times half the length.
                 // This is how far each end moves when the line is rotated about its midpoint onto
                 // the vector.
-                double deviation = Math.Abs(dx * ny - dy * nx) * length / 2;
+                double deviation = Math.Abs(dx * uy - dy * ux) * length / 2;
 
                 // Tiny rounding differences are not counted as snapping.
                 if (deviation > 1e-12)
@@ -138,8 +138,8 @@ namespace CreatePattern.Core
                 double centerY = (line.StartY + line.EndY) / 2;
                 // The projected dash is centred on the original midpoint, so both ends move by the
                 // same amount.
-                double originX = centerX - nx * distance / 2;
-                double originY = centerY - ny * distance / 2;
+                double originX = centerX - ux * distance / 2;
+                double originY = centerY - uy * distance / 2;
 
                 // Shift between neighbouring rows, from a lattice vector that completes the tile vector.
                 Bezout(bestA, bestB, out int x, out int y);
@@ -150,14 +150,14 @@ namespace CreatePattern.Core
                 double offset = width * height / repeat;
                 // Shift is folded into [0, repeat), because shifts that differ by a whole period
                 // give the same rows.
-                double shift = Modulo(latticeX * nx + latticeY * ny, repeat);
+                double shift = Modulo(latticeX * ux + latticeY * uy, repeat);
 
                 // A line that spans its own period is continuous.
                 bool continuous = distance >= repeat - tolerance;
                 // The dash and the gap always add up to exactly one repeat length.
                 var segments = continuous ? new double[0] : new[] { distance, repeat - distance };
 
-                Family family = new Family(bestA, bestB, originX, originY, distance, continuous, offset, nx, ny);
+                Family family = new Family(bestA, bestB, originX, originY, distance, continuous, offset, ux, uy);
                 // Lines that produce the same set of pattern lines would only draw on top of each
                 // other, so only the first one is kept.
                 if (families.Any(other => other.SameAs(family, width, height, tolerance)))
@@ -170,7 +170,7 @@ namespace CreatePattern.Core
 
                 // The angle is that of the tile vector, not of the drawn line, so the pattern
                 // closes exactly on the tile.
-                result.Grids.Add(new PatternGrid(Math.Atan2(ny, nx), originX, originY, offset, shift, segments));
+                result.Grids.Add(new PatternGrid(Math.Atan2(uy, ux), originX, originY, offset, shift, segments));
             }
 
             return result;
@@ -184,7 +184,7 @@ namespace CreatePattern.Core
         {
             bestA = 0;
             bestB = 0;
-            double areaPerRepeat = double.MaxValue;
+            double bestRepeat = double.MaxValue;
             double bestDeviation = double.MaxValue;
 
             for (int b = 0; b <= maxRepeat; b++)
@@ -205,20 +205,20 @@ namespace CreatePattern.Core
                 if (deviation > tolerance) continue;
                 // A longer repeat is never chosen. An equal repeat, within 1e-12, is considered
                 // only to find a smaller deviation.
-                if (repeat >= areaPerRepeat - 1e-12 && Math.Abs(repeat - areaPerRepeat) > 1e-12) continue;
-                if (repeat < areaPerRepeat - 1e-12 || deviation < bestDeviation)
+                if (repeat >= bestRepeat - 1e-12 && Math.Abs(repeat - bestRepeat) > 1e-12) continue;
+                if (repeat < bestRepeat - 1e-12 || deviation < bestDeviation)
                 {
                     bestA = a;
                     bestB = b;
-                    areaPerRepeat = repeat;
+                    bestRepeat = repeat;
                     bestDeviation = deviation;
                 }
             }
 
-            if (areaPerRepeat == double.MaxValue) return LineProblem.AngleNotRepeating;
+            if (bestRepeat == double.MaxValue) return LineProblem.AngleNotRepeating;
             // The row spacing width·height/repeat must be at least minOffset. Otherwise the line
             // is rejected as too dense.
-            if (width * height / areaPerRepeat < minOffset) return LineProblem.TooDense;
+            if (width * height / bestRepeat < minOffset) return LineProblem.TooDense;
             return null;
         }
 
@@ -229,40 +229,40 @@ namespace CreatePattern.Core
         {
             // Runs the Euclidean algorithm on (a, b) and tracks both Bezout coefficients. It
             // expects gcd(a, b) = 1, which Direction guarantees.
-            int previousY = a;
-            int currentY = b;
-            int previousX = 1;
-            int currentX = 0;
-            int previousQ = 0;
-            int currentQ = 1;
+            int previousRemainder = a;
+            int currentRemainder = b;
+            int previousCoefA = 1;
+            int currentCoefA = 0;
+            int previousCoefB = 0;
+            int currentCoefB = 1;
 
-            while (currentY != 0)
+            while (currentRemainder != 0)
             {
-                int quotient = previousY / currentY;
+                int quotient = previousRemainder / currentRemainder;
 
-                int nextY = previousY - quotient * currentY;
-                previousY = currentY;
-                currentY = nextY;
+                int nextRemainder = previousRemainder - quotient * currentRemainder;
+                previousRemainder = currentRemainder;
+                currentRemainder = nextRemainder;
 
-                int nextX = previousX - quotient * currentX;
-                previousX = currentX;
-                currentX = nextX;
+                int nextCoefA = previousCoefA - quotient * currentCoefA;
+                previousCoefA = currentCoefA;
+                currentCoefA = nextCoefA;
 
-                int nextQ = previousQ - quotient * currentQ;
-                previousQ = currentQ;
-                currentQ = nextQ;
+                int nextCoefB = previousCoefB - quotient * currentCoefB;
+                previousCoefB = currentCoefB;
+                currentCoefB = nextCoefB;
             }
 
             // A negative a, as Direction allows, can leave the final remainder at −1. Flipping
             // both coefficients restores a·y − b·x = +1.
-            if (previousY < 0)
+            if (previousRemainder < 0)
             {
-                previousX = -previousX;
-                previousQ = -previousQ;
+                previousCoefA = -previousCoefA;
+                previousCoefB = -previousCoefB;
             }
 
-            y = previousX;
-            x = -previousQ;
+            y = previousCoefA;
+            x = -previousCoefB;
         }
 
         private static int Gcd(int x, int y)
@@ -325,8 +325,8 @@ namespace CreatePattern.Core
                 {
                     // Distance between the two origins across the line. Solid lines of the same
                     // direction coincide when this is a whole number of row spacings.
-                    double along = ux * deltaY - uy * deltaX;
-                    return Math.Abs(along - Math.Round(along / offset) * offset) <= tolerance;
+                    double across = ux * deltaY - uy * deltaX;
+                    return Math.Abs(across - Math.Round(across / offset) * offset) <= tolerance;
                 }
 
                 // Dashed lines must also have equal dash lengths and origins a whole number of

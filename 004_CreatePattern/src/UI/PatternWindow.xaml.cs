@@ -111,12 +111,12 @@ namespace CreatePattern.UI
                           " skipped as duplicate" + Plural(result.Duplicates));
 
             // Rejected lines are grouped by reason so each reason gets one summary line.
-            var tooSteep = result.Rejected.Count(item => item.Value == LineProblem.AngleNotRepeating);
+            var angleNotRepeating = result.Rejected.Count(item => item.Value == LineProblem.AngleNotRepeating);
             var tooDense = result.Rejected.Count(item => item.Value == LineProblem.TooDense);
             var tooShort = result.Rejected.Count(item => item.Value == LineProblem.TooShort);
 
-            if (tooSteep > 0)
-                parts.Add(tooSteep + " line" + Plural(tooSteep) + " skipped, angle does\r\nnot repeat");
+            if (angleNotRepeating > 0)
+                parts.Add(angleNotRepeating + " line" + Plural(angleNotRepeating) + " skipped, angle does\r\nnot repeat");
             if (tooDense > 0)
                 parts.Add(tooDense + " line" + Plural(tooDense) + " skipped, too\r\ndense for a tile");
             if (tooShort > 0)
