@@ -71,8 +71,8 @@ internal static class JoinService
         FindResult result = new();
         if (categoriesB.Count == 0) return result;
 
-        // One pair can be found twice -- from either end -- so drawn lines are remembered.
-        HashSet<string> drawn = [];
+        // One pair can be found twice -- from either end -- so pairs already taken are remembered.
+        HashSet<string> taken = [];
         // B candidates come from the view when one is given, otherwise from the whole model;
         // curtain walls are dropped here as well as on the A side.
         List<ElementId> bIds = (view is not null
@@ -97,16 +97,16 @@ internal static class JoinService
                 if (b.Id == a.Id) continue;
                 // The key is order-free, so once a pair is found from A's end it is ignored when B
                 // later comes up as an A.
-                if (drawn.Contains(Key(a.Id, b.Id))) continue;
+                if (taken.Contains(Key(a.Id, b.Id))) continue;
 
                 // Cut order is only asked for joined pairs; unjoined pairs keep null, which the
                 // order filter never sees.
                 bool? cuts = !joined ? null : CutsOf(document, a, b);
                 if (joined && !JoinPlan.Matches(order, cuts)) continue;
 
-                // A pair is marked drawn only after it passes the order filter, so a pair rejected
+                // A pair is marked taken only after it passes the order filter, so a pair rejected
                 // from one end can still be accepted from the other.
-                drawn.Add(Key(a.Id, b.Id));
+                taken.Add(Key(a.Id, b.Id));
                 // A group is created lazily, so an A element with no partners leaves no empty
                 // group in the result.
                 if (group is null)
