@@ -85,7 +85,7 @@ public sealed class AreaFilledRegionCommand : IExternalCommand
                 shapes.Add(shape);
             }
 
-            var summary = RegionTotals.Summarize(shapes, 0.0032808398950131233);
+            var summary = RegionTotals.Summarize(shapes, RegionTotals.DefaultTolerance);
             var metric = document.DisplayUnitSystem == DisplayUnit.METRIC;
             // Level totals are ordered by level elevation, then by level name in the current
             // culture when elevations tie.

@@ -266,10 +266,10 @@ public partial class AreaWindow : Window
         var borders = new List<UIElement>();
         // The first cell spans every column left over. With 4 columns, 4 cells give a span of 1,
         // and 3 cells give a span of 2 with the other cells in columns 2 and 3.
-        var wideIndex = table.ColumnDefinitions.Count - cells.Length + 1;
+        var labelSpan = table.ColumnDefinitions.Count - cells.Length + 1;
         for (var i = 0; i < cells.Length; i++)
         {
-            var column = i == 0 ? 0 : i + wideIndex - 1;
+            var column = i == 0 ? 0 : i + labelSpan - 1;
             // Every cell to the right of the label column is right-aligned, which lines the
             // numbers up.
             if (cells[i] is TextBlock text && column > 0)
@@ -286,7 +286,7 @@ public partial class AreaWindow : Window
             };
             Grid.SetRow(border, row);
             Grid.SetColumn(border, column);
-            Grid.SetColumnSpan(border, i == 0 ? wideIndex : 1);
+            Grid.SetColumnSpan(border, i == 0 ? labelSpan : 1);
             table.Children.Add(border);
             borders.Add(border);
         }
