@@ -137,13 +137,13 @@ namespace TrimToFace
             double section = Math.Sqrt((yMax - yMin) * (yMax - yMin) + (zMax - zMin) * (zMax - zMin));
 
             var overlap = Overlap(beamSolids, otherSolids);
-            double beamVolume = overlap.Item1;
+            double overlapVolume = overlap.Item1;
             XYZ overlapCenter = overlap.Item2;
             int side;
             if (overlapCenter != null)
             {
                 // An overlap centre with nearly no volume means there is no real clash to trim.
-                if (beamVolume < TinyVolume)
+                if (overlapVolume < TinyVolume)
                 {
                     Warn(R.H(), R.h()); return;
                 }
@@ -287,9 +287,9 @@ namespace TrimToFace
                     List<Solid> after = Solids(beam);
                     // Volume removed by the cut. Zero or negative means the opening did nothing,
                     // and the option is rejected.
-                    double left = before - after.Sum(solid => solid.Volume);
-                    return left < TinyVolume ? null
-                        : ((double, double)?)(other.Sum(solid => CommonVolume(after, solid)), left);
+                    double removed = before - after.Sum(solid => solid.Volume);
+                    return removed < TinyVolume ? null
+                        : ((double, double)?)(other.Sum(solid => CommonVolume(after, solid)), removed);
                 }
                 finally { trial.RollBack(); }
             }
@@ -301,15 +301,15 @@ namespace TrimToFace
         {
             // Cell size is a thirty-second of the section diagonal, never below MinimumCell; e.g.
             // a 0.8 ft diagonal gives 0.025 ft.
-            double drill = Math.Max(section / 32, MinimumCell);
-            double[] bedY = SectionGrid.Edges(vertices.Select(point => (point - center).DotProduct(ny)),
-                MergeDistance, drill, MaxCells);
-            double[] bedZ = SectionGrid.Edges(vertices.Select(point => (point - center).DotProduct(nz)),
-                MergeDistance, drill, MaxCells);
-            if (bedY.Length < 2 || bedZ.Length < 2)
+            double cellSize = Math.Max(section / 32, MinimumCell);
+            double[] yEdges = SectionGrid.Edges(vertices.Select(point => (point - center).DotProduct(ny)),
+                MergeDistance, cellSize, MaxCells);
+            double[] zEdges = SectionGrid.Edges(vertices.Select(point => (point - center).DotProduct(nz)),
+                MergeDistance, cellSize, MaxCells);
+            if (yEdges.Length < 2 || zEdges.Length < 2)
                 return null;
 
-            SectionGrid grid = new SectionGrid(bedY, bedZ);
+            SectionGrid grid = new SectionGrid(yEdges, zEdges);
             // Probes extend past the beam by twice the section diagonal so faces lying beyond the
             // beam end are still found.
             double reach = halfLength + 2 * section;
@@ -318,8 +318,8 @@ namespace TrimToFace
             for (int column = 0; column < grid.Columns; column++)
                 for (int row = 0; row < grid.Rows; row++)
                 {
-                    XYZ row0 = center + ny * grid.YCenter(column) + nz * grid.ZCenter(row);
-                    Line line = Line.CreateBound(row0 - trim * reach, row0 + trim * reach);
+                    XYZ cellCenter = center + ny * grid.YCenter(column) + nz * grid.ZCenter(row);
+                    Line line = Line.CreateBound(cellCenter - trim * reach, cellCenter + trim * reach);
 
                     double? top = null;
                     foreach (var interval in beam.SelectMany(solid => Inside(solid, line, options, center, trim)))
@@ -338,16 +338,16 @@ namespace TrimToFace
                     foreach ((double deltaY, double deltaZ) in new[] { (0d, 0d), (-halfY, -halfZ), (halfY, -halfZ),
                         (-halfY, halfZ), (halfY, halfZ) })
                     {
-                        XYZ corner = row0 + ny * deltaY + nz * deltaZ;
+                        XYZ corner = cellCenter + ny * deltaY + nz * deltaZ;
                         Line probe = Line.CreateBound(corner - trim * reach, corner + trim * reach);
                         foreach (var interval in other.SelectMany(solid => Inside(solid, probe, options, center, trim)))
                         {
-                            double rise = interval.Item1;
+                            double entry = interval.Item1;
                             // Only segments reaching past the beam centre towards the trim side
                             // count.
                             if (interval.Item2 > 0)
                                 floor = Math.Min(floor ?? double.MaxValue,
-                                    rise - slopeY * deltaY - slopeZ * deltaZ);
+                                    entry - slopeY * deltaY - slopeZ * deltaZ);
                         }
                     }
 

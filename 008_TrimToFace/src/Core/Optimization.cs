@@ -71,9 +71,9 @@ namespace TrimToFace.Core
 
             // Both single-direction results are refined with rows and columns free; each start can
             // settle in a different local minimum, so the cheaper of the two is kept.
-            State optimal = problem.Improve(rowFirst, true, true);
+            State viaRows = problem.Improve(rowFirst, true, true);
             State viaColumns = problem.Improve(columnFirst, true, true);
-            State refined = problem.Cost(optimal) <= problem.Cost(viaColumns) ? optimal : viaColumns;
+            State refined = problem.Cost(viaRows) <= problem.Cost(viaColumns) ? viaRows : viaColumns;
 
             double simpleCost = problem.Cost(simple);
             // The two-direction profile must beat the simple one by more than two percent plus a
