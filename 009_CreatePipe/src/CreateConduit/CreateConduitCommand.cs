@@ -78,17 +78,17 @@ public sealed class CreateConduitCommand : IExternalCommand
         }
 
         List<PipeSizeOption> conduitSizes = ConduitSizeTable.Of(document, conduitType);
-        // Start search radius: the largest catalogue size clamped to 100–500 mm, or 500 mm when
+        // Start search diameter: the largest catalogue size clamped to 100–500 mm, or 500 mm when
         // the catalogue has no positive sizes. Example: a largest size of 50 mm gives 100 mm.
-        double initialRadius = LengthUnitConverter.MmToFeet(500.0);
-        List<double> radii = conduitSizes
+        double searchDiameter = LengthUnitConverter.MmToFeet(500.0);
+        List<double> diameters = conduitSizes
             .Select(size => size.OuterDiameter > 0 ? size.OuterDiameter : size.NominalDiameter)
             .Where(value => value > 0)
             .ToList();
-        if (radii.Count > 0)
-            initialRadius = Math.Min(
+        if (diameters.Count > 0)
+            searchDiameter = Math.Min(
                 LengthUnitConverter.MmToFeet(500.0),
-                Math.Max(LengthUnitConverter.MmToFeet(100.0), radii.Max()));
+                Math.Max(LengthUnitConverter.MmToFeet(100.0), diameters.Max()));
 
         SurfacePointPicker picker = new(uiDocument, view3D, Title,
             "Pick the first conduit point on the point cloud, or press ESC to exit.",
@@ -103,7 +103,7 @@ public sealed class CreateConduitCommand : IExternalCommand
 
             while (true)
             {
-                List<PickedSurfacePoint> pickedPoints = picker.Pick(pointCloudIds, initialRadius, out PointCloudInstance pointCloudInstance);
+                List<PickedSurfacePoint> pickedPoints = picker.Pick(pointCloudIds, searchDiameter, out PointCloudInstance pointCloudInstance);
                 // Fewer than two points means the user cancelled, and any conduits already created
                 // still count as success.
                 if (pickedPoints.Count < 2)

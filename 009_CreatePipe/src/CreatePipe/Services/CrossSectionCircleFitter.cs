@@ -205,7 +205,7 @@ namespace CreatePipe.Services
             double maximumPickError = Math.Max(radialTolerance * 5.0, maximumRadius * 0.30);
             double maximumCenterOffset = maximumRadius * 1.55 + radialTolerance * 5.0;
             double maximumCenterOffsetSq = maximumCenterOffset * maximumCenterOffset;
-            double axialRangeInv = Math.Max(1e-9, axialEnd - axialStart);
+            double axialSpan = Math.Max(1e-9, axialEnd - axialStart);
 
             for (int i = 0; i < count; i++)
             {
@@ -215,7 +215,7 @@ namespace CreatePipe.Services
                 // Points are binned once here so the search scorer can look up each point's axial
                 // bin instead of recomputing it on every iteration; the clamp keeps points lying
                 // exactly on axialEnd in the last bin.
-                int axialBin = (int)Math.Floor((point.T - axialStart) / axialRangeInv * axialBins);
+                int axialBin = (int)Math.Floor((point.T - axialStart) / axialSpan * axialBins);
                 if (axialBin < 0) axialBin = 0;
                 if (axialBin >= axialBins) axialBin = axialBins - 1;
                 axialBinOfPoint[i] = axialBin;
@@ -281,10 +281,10 @@ namespace CreatePipe.Services
                     cy = py[i3];
                 }
 
-                double cX;
-                double cY;
+                double centerX;
+                double centerY;
                 double radius;
-                if (!TryCircleFromThreePoints(ax, ay, bx, by, cx, cy, out cX, out cY, out radius))
+                if (!TryCircleFromThreePoints(ax, ay, bx, by, cx, cy, out centerX, out centerY, out radius))
                 {
                     continue;
                 }
@@ -297,14 +297,14 @@ namespace CreatePipe.Services
                 // The centre is measured from the pick midpoint, which is the origin of this
                 // plane, so this rejects circles whose centre lies implausibly far from the picked
                 // wall.
-                if (cX * cX + cY * cY > maximumCenterOffsetSq)
+                if (centerX * centerX + centerY * centerY > maximumCenterOffsetSq)
                 {
                     continue;
                 }
 
                 // Cheap rejection before full scoring: a circle that passes far from either pick
                 // cannot be the wall the user measured.
-                double pickError = ComputeMaximumPickError(pickProjection, cX, cY, radius);
+                double pickError = ComputeMaximumPickError(pickProjection, centerX, centerY, radius);
                 if (pickError > maximumPickError)
                 {
                     continue;
@@ -314,8 +314,8 @@ namespace CreatePipe.Services
                 // bestSearch is a scratch candidate reused across iterations so that EvaluateFast
                 // allocates nothing; anything worth keeping must be copied out with
                 // CloneWithoutInliers before the next overwrite.
-                bestSearch.CenterX = cX;
-                bestSearch.CenterY = cY;
+                bestSearch.CenterX = centerX;
+                bestSearch.CenterY = centerY;
                 bestSearch.Radius = radius;
                 EvaluateFast(
                     bestSearch, px, py, axialBinOfPoint, count, pickProjection, preferredRadii,

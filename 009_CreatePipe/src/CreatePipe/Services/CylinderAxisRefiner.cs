@@ -445,9 +445,9 @@ internal class CylinderAxisRefiner
         double finalRadius = finalRadii.Count > 0
             ? GeometryUtil.Median(finalRadii)
             : radius;
-        double direction = Math.Acos(Math.Max(-1.0, Math.Min(1.0, axis.DotProduct(originalDirection)))) * 180.0 / Math.PI;
+        double directionChangeDegrees = Math.Acos(Math.Max(-1.0, Math.Min(1.0, axis.DotProduct(originalDirection)))) * 180.0 / Math.PI;
 
-        CylinderAxisRefinement refinement = new CylinderAxisRefinement
+        return new CylinderAxisRefinement
         {
             Success = true,
             FailureReason = failed.FailureReason,
@@ -458,11 +458,9 @@ internal class CylinderAxisRefiner
             InlierCount = inliers,
             RootMeanSquareResidual = rms,
             PickMaximumError = maximumPickError,
-            DirectionChangeDegrees = direction,
+            DirectionChangeDegrees = directionChangeDegrees,
             Score = inliers - ((rms / radialBand) * 25.0) - ((maximumPickError / radialBand) * 60.0)
         };
-
-        return refinement;
     }
 
     // Fits a circle centre for a fixed radius with a weighted 2x2 normal

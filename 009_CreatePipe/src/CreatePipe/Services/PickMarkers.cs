@@ -116,10 +116,10 @@ internal sealed class PickMarkers(UIDocument uiDocument, View3D view) : IDirectC
             // Each point gets one triangular face per octant (eight in all), each with three
             // vertices of its own, so every face is flat shaded: 2 points give 16 faces and 48
             // vertices.
-            var diamonds = centers.Count * 8;
-            var lines = diamonds * 3;
-            var vertices = new VertexBuffer(lines * VertexPositionColored.GetSizeInFloats());
-            vertices.Map(lines * VertexPositionColored.GetSizeInFloats());
+            var faceCount = centers.Count * 8;
+            var vertexCount = faceCount * 3;
+            var vertices = new VertexBuffer(vertexCount * VertexPositionColored.GetSizeInFloats());
+            vertices.Map(vertexCount * VertexPositionColored.GetSizeInFloats());
             using (var stream = vertices.GetVertexStreamPositionColored())
                 foreach (var center in centers)
                     foreach (var sx in new[] { -1, 1 })
@@ -136,22 +136,22 @@ internal sealed class PickMarkers(UIDocument uiDocument, View3D view) : IDirectC
                                 stream.AddVertex(new(center + new XYZ(0, 0, sz * radius), color));
                             }
             vertices.Unmap();
-            var triangles = diamonds * 2;
+            var triangles = faceCount * 2;
             var indices = new IndexBuffer(triangles * IndexTriangle.GetSizeInShortInts());
             indices.Map(triangles * IndexTriangle.GetSizeInShortInts());
             using (var stream = indices.GetIndexStreamTriangle())
-                for (var diamond = 0; diamond < diamonds; diamond++)
+                for (var face = 0; face < faceCount; face++)
                 {
                     // Face n uses vertices 3n to 3n+2, matching the order in which the vertex loop
                     // wrote them.
-                    var first = diamond * 3;
+                    var first = face * 3;
                     // Add both windings of every face for visibility from any angle.
                     stream.AddTriangle(new(first, first + 1, first + 2));
                     stream.AddTriangle(new(first, first + 2, first + 1));
                 }
             indices.Unmap();
             // The index count is three per triangle, including the back-facing copies.
-            return new(vertices, lines, indices, triangles * 3, triangles, PrimitiveType.TriangleList);
+            return new(vertices, vertexCount, indices, triangles * 3, triangles, PrimitiveType.TriangleList);
         }
 
         public static Mesh Line(XYZ start, XYZ end)

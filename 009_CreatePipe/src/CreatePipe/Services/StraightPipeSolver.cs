@@ -112,10 +112,10 @@ namespace CreatePipe.Services
             var wideSearchDiameter = LengthUnitConverter.MmToFeet(wideTubeSearchDiameterMm);
 
             var pickDirection = pickDelta.Normalize();
-            var sectionSampleCount = 17291;
-            // The allowed offset of the fitted centre from the picks is at least 55% of the slice
+            var sectionFitSeed = 17291;
+            // The axial range of the picks is widened on each side by at least 55% of the slice
             // spacing.
-            var centerToleranceZAndX = Math.Max(sectionDiameterAllowance, pickThickness * 0.55);
+            var axialMargin = Math.Max(sectionDiameterAllowance, pickThickness * 0.55);
 
             var points = CollectPoints(
                 pointCloud, pickStart, pickEnd, pickDirection,
@@ -143,8 +143,8 @@ namespace CreatePipe.Services
                 minimumRadius,
                 maximumRadius,
                 gapTolerance,
-                centerToleranceZAndX,
-                sectionSampleCount);
+                axialMargin,
+                sectionFitSeed);
 
             var axisDirection = pickDirection;
             XYZ axisOrigin;
@@ -209,7 +209,7 @@ namespace CreatePipe.Services
                         minimumRadius,
                         maximumRadius,
                         gapTolerance,
-                        centerToleranceZAndX,
+                        axialMargin,
                         5387);
                     if (refinedSectionFit.Success)
                     {
@@ -267,7 +267,7 @@ namespace CreatePipe.Services
                         minimumRadius,
                         maximumRadius,
                         gapTolerance,
-                        centerToleranceZAndX,
+                        axialMargin,
                         81701);
                     // The principal-direction fit may score up to 8% worse and still win, because
                     // it comes from the data rather than the pick direction.
@@ -476,7 +476,7 @@ namespace CreatePipe.Services
             seedRadius = radiusCandidates != null && radiusCandidates.Count > 0
                 ? GeometryUtil.Median(radiusCandidates)
                 : LengthUnitConverter.MmToFeet(50.0);
-            var chord = (first.Point + second.Point) * 0.5;
+            var midpoint = (first.Point + second.Point) * 0.5;
             XYZ inward = null;
             if (first.RayDirectionIntoModel != null && second.RayDirectionIntoModel != null)
                 inward = first.RayDirectionIntoModel + second.RayDirectionIntoModel;
@@ -484,12 +484,12 @@ namespace CreatePipe.Services
                 inward = first.RayDirectionIntoModel;
             else if (second.RayDirectionIntoModel != null)
                 inward = second.RayDirectionIntoModel;
-            if (inward == null || inward.GetLength() < 1e-9) return chord;
+            if (inward == null || inward.GetLength() < 1e-9) return midpoint;
 
             var normalized = inward.Normalize();
             var perpendicular = normalized - direction.Normalize() * normalized.DotProduct(direction.Normalize());
-            if (perpendicular.GetLength() < 1e-9) return chord;
-            return chord + perpendicular.Normalize() * seedRadius;
+            if (perpendicular.GetLength() < 1e-9) return midpoint;
+            return midpoint + perpendicular.Normalize() * seedRadius;
         }
 
         private static double NearestCatalogDiameter(IList<PipeSizeOption> sizes, double measuredDiameter)
