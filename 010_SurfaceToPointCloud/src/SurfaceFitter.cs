@@ -440,8 +440,8 @@ internal static class SurfaceFitter
         {
             // Unbound curves have no length to split, so they are skipped.
             if (!curve.IsBound) continue;
-            var heights = EdgeRefinement.Split(curve.Length, t => height(curve.Evaluate(t, true).X, curve.Evaluate(t, true).Y), options.MinSpacing, options.MaxSpacing, options.Tolerance);
-            foreach (var distance in heights)
+            var distances = EdgeRefinement.Split(curve.Length, t => height(curve.Evaluate(t, true).X, curve.Evaluate(t, true).Y), options.MinSpacing, options.MaxSpacing, options.Tolerance);
+            foreach (var distance in distances)
             {
                 var p = curve.Evaluate(distance, true);
                 if (existing.Any(e => (e.X - p.X) * (e.X - p.X) + (e.Y - p.Y) * (e.Y - p.Y) < away * away)) continue;
@@ -496,7 +496,7 @@ internal static class SurfaceFitter
         var edited = surface.GetInteriorPoints().Count > 0;
         if (!edited || options.AddPointsToExisting)
         {
-            var box = ((Element)surface).get_BoundingBox(null);
+            var box = surface.get_BoundingBox(null);
             var inset = options.EdgeInset;
             var grid = AdaptiveGrid.Build(box.Min.X, box.Min.Y, box.Max.X, box.Max.Y,
                                           (x, y) => surface.ContainsPoint(new XYZ(x, y, 0)) && surface.ContainsPoint(new XYZ(x - inset, y, 0)) && surface.ContainsPoint(new XYZ(x + inset, y, 0)) && surface.ContainsPoint(new XYZ(x, y - inset, 0)) && surface.ContainsPoint(new XYZ(x, y + inset, 0)),
@@ -573,7 +573,7 @@ internal static class SurfaceFitter
     private static List<XYZ> ToposurfaceEdgePoints(TopographySurface surface, Func<double, double, double> height, FitOptions options, IList<XYZ> existing)
     {
         var triangles = new List<double[]>();
-        var geometry = ((Element)surface).get_Geometry(new Options());
+        var geometry = surface.get_Geometry(new Options());
         if (geometry != null)
         {
             foreach (var mesh in geometry.OfType<Mesh>())

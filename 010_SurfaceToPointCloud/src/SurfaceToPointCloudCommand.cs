@@ -158,8 +158,7 @@ public sealed class SurfaceToPointCloudCommand : IExternalCommand
 
                     // Commit can still fail when the preprocessor finds errors and rolls back, so
                     // the status is checked as well.
-                    var status = transaction.Commit();
-                    if (status != TransactionStatus.Committed)
+                    if (transaction.Commit() != TransactionStatus.Committed)
                         result.Failure = ShapeRefused(result, failures.Errors);
                 }
 
@@ -171,17 +170,17 @@ public sealed class SurfaceToPointCloudCommand : IExternalCommand
                     group.RollBack();
             }
 
-            foreach (var slab in terrains)
+            foreach (var terrain in terrains)
             {
                 // IndexOf is linear, so this loop is quadratic in the terrain count; it gives the
                 // same index as a counter only while the list holds no duplicates.
-                reporter.Element(slabs.Count + terrains.IndexOf(slab), Name(slab));
+                reporter.Element(slabs.Count + terrains.IndexOf(terrain), Name(terrain));
 
-                var result = new FitResult(slab);
+                var result = new FitResult(terrain);
                 results.Add(result);
 
                 var stats = new ReadStats();
-                var ground = SurfaceFitter.ReadGround(clouds, slab, options, stats, reporter);
+                var ground = SurfaceFitter.ReadGround(clouds, terrain, options, stats, reporter);
                 if (ground.Count == 0)
                 {
                     result.Failure = SurfaceFitter.NoPointsReason(stats);
@@ -190,7 +189,7 @@ public sealed class SurfaceToPointCloudCommand : IExternalCommand
 
                 try
                 {
-                    SurfaceFitter.FitToposurface(document, slab, ground, options, result,
+                    SurfaceFitter.FitToposurface(document, terrain, ground, options, result,
                         new QuietFailures(), reporter);
                 }
                 catch (Autodesk.Revit.Exceptions.ApplicationException exception)

@@ -158,19 +158,19 @@ AddCorners(cells, corners);
 }
 // A cell is queued only if it exceeds tolerance and halving it keeps its smaller side at or above
 // min spacing.
-var heap = cells.Select(cell => new KeyValuePair<double, Cell>(Error(cell, Height), cell))
+var pending = cells.Select(cell => new KeyValuePair<double, Cell>(Error(cell, Height), cell))
 .Where(item => item.Key > tolerance && item.Value.Size / 2 >= minSpacing - 1e-9).ToList();
 // The list is scanned linearly for the largest error, so the worst cells are refined first and the
 // point limit, if hit, cuts off the least important ones.
-while (heap.Count > 0) {
+while (pending.Count > 0) {
 int worst = 0;
-for (int i = 1; i < heap.Count; i++) {
-if (heap[i].Key > heap[worst].Key) {
+for (int i = 1; i < pending.Count; i++) {
+if (pending[i].Key > pending[worst].Key) {
 worst = i;
 }
 }
-var cell = heap[worst].Value;
-heap.RemoveAt(worst);
+var cell = pending[worst].Value;
+pending.RemoveAt(worst);
 var children = cell.Split().Where(child => child.Samples().Any(p => inside(p.Key, p.Value))).ToList();
 var fresh = new Dictionary<Key, KeyValuePair<double, double>>();
 AddCorners(children, fresh);
@@ -186,7 +186,7 @@ corners[item.Key] = item.Value;
 foreach (var child in children) {
 double childError = Error(child, Height);
 if (childError > tolerance && child.Size / 2 >= minSpacing - 1e-9) {
-heap.Add(new KeyValuePair<double, Cell>(childError, child));
+pending.Add(new KeyValuePair<double, Cell>(childError, child));
 }
 }
 }
