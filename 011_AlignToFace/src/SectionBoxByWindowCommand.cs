@@ -66,10 +66,10 @@ namespace AlignToFace
 
             // The window is measured along the view's own horizontal axes, so
             // a rotated plan gives a box square to the view.
-            XYZ right = new XYZ(plan.RightDirection.X, plan.RightDirection.Y, 0.0);
+            XYZ viewRight = new XYZ(plan.RightDirection.X, plan.RightDirection.Y, 0.0);
             // A view whose right direction has no horizontal part falls back to world X.
-            if (right.IsZeroLength()) right = XYZ.BasisX;
-            XYZ alongX = right.Normalize();
+            if (viewRight.IsZeroLength()) viewRight = XYZ.BasisX;
+            XYZ alongX = viewRight.Normalize();
             // Z × X gives the horizontal Y axis of a right-handed frame, so both axes stay level.
             XYZ alongY = XYZ.BasisZ.CrossProduct(alongX);
 
@@ -84,10 +84,10 @@ namespace AlignToFace
             }
 
             // A directional drag can run in any direction, so the ends are sorted.
-            double left = Math.Min(minX, maxX); double right2 = Math.Max(minX, maxX);
+            double left = Math.Min(minX, maxX); double right = Math.Max(minX, maxX);
             double front = Math.Min(minY, maxY); double back = Math.Max(minY, maxY);
 
-            WindowExtents heights = PlanHeights.Measure(plan, left, right2, front, back, alongX, alongY);
+            WindowExtents heights = PlanHeights.Measure(plan, left, right, front, back, alongX, alongY);
             if (heights.IsEmpty)
             {
                 Messages.Show(Strings.SectionBoxByWindowTitle(), Strings.EmptyWindowTitle(), Strings.EmptyWindow());
@@ -101,7 +101,7 @@ namespace AlignToFace
             {
                 Transform = align,
                 Min = new XYZ(left, front, heights.MinZ - Offset),
-                Max = new XYZ(right2, back, heights.MaxZ + Offset)
+                Max = new XYZ(right, back, heights.MaxZ + Offset)
             };
 
             View3D view3D;
