@@ -35,8 +35,8 @@ public sealed class CreateDuctCommand : IExternalCommand
         if (ui?.Document == null || ui.Document.IsFamilyDocument) { Warn(StringTable.GetString73(), null); return Result.Failed; }
         var document = ui.Document;
         if (ui.ActiveView is not View3D view) { Warn(StringTable.GetString74(), StringTable.GetString75()); return Result.Failed; }
-        var selected = new FilteredElementCollector(document, view.Id).OfClass(typeof(PointCloudInstance)).ToElementIds().ToList();
-        if (selected.Count == 0) { Warn(StringTable.GetString76(),
+        var clouds = new FilteredElementCollector(document, view.Id).OfClass(typeof(PointCloudInstance)).ToElementIds().ToList();
+        if (clouds.Count == 0) { Warn(StringTable.GetString76(),
             StringTable.GetString77()); return Result.Failed; }
         var sizes = DuctCatalog.Types(document);
         if (sizes.Count == 0) { Warn(StringTable.GetString78(),
@@ -61,7 +61,7 @@ public sealed class CreateDuctCommand : IExternalCommand
             while (true)
             {
                 // Fewer than two picks means the user ended picking, which ends the loop.
-                var picks = picker.Pick(selected, SnapDiameter / Feet, out var cloud);
+                var picks = picker.Pick(clouds, SnapDiameter / Feet, out var cloud);
                 if (picks.Count < 2) break;
                 var reading = Stopwatch.StartNew();
                 var points = CloudReader.Read(cloud, view, picks[0].Point, picks[1].Point, WindowRadius);

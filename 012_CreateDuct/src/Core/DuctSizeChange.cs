@@ -41,20 +41,20 @@ internal static class DuctSizeChange
                 ? new double?[4]
                 : Walls(bin))
             .ToArray();
-        for (int mine = MinimumWallPoints, count = 6; mine + count <= parts; mine++)
+        for (int windowStart = MinimumWallPoints, count = 6; windowStart + count <= parts; windowStart++)
         {
             for (var wall = 0; wall < 4; wall++)
             {
-                var values = Enumerable.Range(mine, count).Where(j => walls[j][wall].HasValue)
+                var values = Enumerable.Range(windowStart, count).Where(j => walls[j][wall].HasValue)
                     .Select(j => walls[j][wall]!.Value).ToList();
-                if (!walls[mine][wall].HasValue || values.Count < MinimumSeen)
+                if (!walls[windowStart][wall].HasValue || values.Count < MinimumSeen)
                 {
                     continue;
                 }
 
                 // The old window ends 6 bins before the current one, leaving a gap so a gradual
                 // transition doesn't blur the comparison, and it never reaches below bin 10.
-                var old = Enumerable.Range(MinimumWallPoints, Math.Max(0, mine - count - MinimumWallPoints))
+                var old = Enumerable.Range(MinimumWallPoints, Math.Max(0, windowStart - count - MinimumWallPoints))
                     .Reverse().Where(j => walls[j][wall].HasValue).Take(count)
                     .Select(j => walls[j][wall]!.Value).ToList();
                 if (old.Count < MinimumSeen)
@@ -70,13 +70,13 @@ internal static class DuctSizeChange
                     // of the jump; a 24 jump gives 6.
                     var settled = Math.Min(Settled, Math.Abs(newWidth - oldWidth) / 4);
                     var previous = Enumerable
-                        .Range(0, mine)
+                        .Range(0, windowStart)
                         .Where(j => walls[j][wall].HasValue &&
                                     Math.Abs(walls[j][wall]!.Value - oldWidth) <= settled)
-                        .DefaultIfEmpty(mine - 1)
+                        .DefaultIfEmpty(windowStart - 1)
                         .Max();
                     // Reports the end of the last bin still matching the old size; if none
-                    // matches, previous is mine - 1, giving mine * Bin.
+                    // matches, previous is windowStart - 1, giving windowStart * Bin.
                     return (previous + 1) * Bin;
                 }
             }
