@@ -74,7 +74,7 @@ public abstract class MemberCommand : IExternalCommand
             {
                 // Fewer than two picked points means the user stopped picking; the loop then ends,
                 // reporting success only if at least one member was placed.
-                var picked = picker.Pick(attachedClouds, 1.6404199475065617, out var cloud);
+                var picked = picker.Pick(attachedClouds, SnapDiameter / Feet, out var cloud);
                 if (picked.Count < 2) return created > 0 ? Result.Succeeded : Result.Cancelled;
 
                 var read = Read(document, cloud, view, picked[0].Point, picked[1].Point, vertical,

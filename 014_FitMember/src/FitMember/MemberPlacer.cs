@@ -159,9 +159,9 @@ internal static class MemberPlacer {
             // Curtain walls have no usable shell side faces, so they are never snap targets.
             if (host is Wall wall && wall.WallType?.Kind == WallKind.Curtain)
                 return new List<Reference>();
-            return host is Wall stacked
-                ? HostObjectUtils.GetSideFaces(stacked, ShellLayerType.Exterior)
-                    .Concat(HostObjectUtils.GetSideFaces(stacked, ShellLayerType.Interior)).ToList()
+            return host is Wall hostWall
+                ? HostObjectUtils.GetSideFaces(hostWall, ShellLayerType.Exterior)
+                    .Concat(HostObjectUtils.GetSideFaces(hostWall, ShellLayerType.Interior)).ToList()
                 : HostObjectUtils.GetBottomFaces(host);
         } catch (Autodesk.Revit.Exceptions.ApplicationException) { return new List<Reference>(); }
     }

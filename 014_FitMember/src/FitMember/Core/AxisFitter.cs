@@ -93,7 +93,7 @@ internal static class AxisFitter
         // The tilt is a small shear of the chord direction, renormalised; a zero tilt keeps the
         // chord.
         Point3 axisDirection = (direction + u * tiltU + v * tiltV).Normalized();
-        Basis(axisDirection, out Point3 h, out Point3 i);
+        Basis(axisDirection, out Point3 axisU, out Point3 axisV);
 
         // The axis runs through the line the designer picked, and ends where the member does.
         double chordStart = (first - middle).Dot(axisDirection);
@@ -107,26 +107,26 @@ internal static class AxisFitter
         {
             Point3 delta = point - origin;
             double along = delta.Dot(axisDirection);
-            double h2 = delta.Dot(h);
-            double v2 = delta.Dot(i);
+            double sectionX = delta.Dot(axisU);
+            double sectionY = delta.Dot(axisV);
             // Keeps only points between the two ends and inside the square window across the axis.
-            if (along >= 0 && along <= length && Math.Abs(h2) <= windowRadius
-                && Math.Abs(v2) <= windowRadius)
+            if (along >= 0 && along <= length && Math.Abs(sectionX) <= windowRadius
+                && Math.Abs(sectionY) <= windowRadius)
             {
-                kept.Add(new SectionPoint(h2, v2, along));
+                kept.Add(new SectionPoint(sectionX, sectionY, along));
             }
         }
         // The picks in the section frame, used to choose which component of the cloud is the
         // member.
-        var chord1 = new Point2((first - origin).Dot(h), (first - origin).Dot(i));
-        var chord2 = new Point2((second - origin).Dot(h), (second - origin).Dot(i));
+        var chord1 = new Point2((first - origin).Dot(axisU), (first - origin).Dot(axisV));
+        var chord2 = new Point2((second - origin).Dot(axisU), (second - origin).Dot(axisV));
         List<SectionPoint> member = KeepMember(kept, length, chord1, chord2, persistLength, bridgeFlanges, windowRadius);
         if (member.Count == 0)
         {
             return null;
         }
         return new MemberAxis(
-            origin, axisDirection, h, i, length, member,
+            origin, axisDirection, axisU, axisV, length, member,
             AxisSnapper.Snap(axisDirection, length, planDirections));
     }
 
@@ -258,14 +258,14 @@ internal static class AxisFitter
     {
         // 6 to 40 bands, one per MinimumLength, so every band fits one bit of a ulong.
         int bands = Math.Max(6, Math.Min(40, (int)(length / MinimumLength)));
-        var lengths = new Dictionary<(int, int), ulong>();
+        var bandMasks = new Dictionary<(int, int), ulong>();
         foreach (SectionPoint point in points)
         {
             var cell = Cell(point.X, point.Y);
             // The clamp puts a point lying exactly at the far end into the last band.
             int band = Math.Min(bands - 1, (int)(point.T / length * bands));
             // Records which bands along the member each cross-section cell has points in.
-            lengths[cell] = lengths.GetValueOrDefault(cell) | (1UL << band);
+            bandMasks[cell] = bandMasks.GetValueOrDefault(cell) | (1UL << band);
         }
         // A cell counts when its points occupy enough bands along the member: a share of
         // them, or the persist length, whichever is fewer.
@@ -274,7 +274,7 @@ internal static class AxisFitter
         // Cells met only in a few bands are clutter crossing the window, not the member running
         // through it.
         var components = Components(new HashSet<(int, int)>(
-            lengths.Where(item => BitCount(item.Value) >= needed).Select(item => item.Key)));
+            bandMasks.Where(item => BitCount(item.Value) >= needed).Select(item => item.Key)));
         // The component nearest either chord end is the member.
         var member = components
             .OrderBy(cells => cells.Min(cell =>
@@ -350,11 +350,10 @@ internal static class AxisFitter
         int Across((int, int) cell) => vertical ? cell.Item1 : cell.Item2;
         int memberLow = member.Min(Along), memberHigh = member.Max(Along);
         int otherLow = other.Min(Along), otherHigh = other.Max(Along);
-        // These are the other piece's extent across, despite the names.
-        int memberAcross = other.Min(Across), memberAcrossHigh = other.Max(Across);
+        int otherAcrossLow = other.Min(Across), otherAcrossHigh = other.Max(Across);
         int length = memberHigh - memberLow + 1;
         int width = otherHigh - otherLow + 1;
-        int thickness = memberAcrossHigh - memberAcross + 1;
+        int thickness = otherAcrossHigh - otherAcrossLow + 1;
         int body = BodyWidth(member, Along, Across, windowRadius);
 
         bool below = otherHigh < memberLow;
@@ -381,7 +380,7 @@ internal static class AxisFitter
         // The end must be narrow against the piece and lie within its span, like a web meeting a
         // flange.
         return edgeHigh - edgeLow + 1 <= WebRatio * thickness
-            && edgeLow >= memberAcross && edgeHigh <= memberAcrossHigh;
+            && edgeLow >= otherAcrossLow && edgeHigh <= otherAcrossHigh;
     }
 
     /// <summary>Width of the solid band within the member cells, ignoring cells lying on the

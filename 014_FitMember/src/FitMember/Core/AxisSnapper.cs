@@ -81,8 +81,8 @@ internal static class AxisSnapper
         side = chosen;
 
         // Keeps the plan span of the original so only the plan angle and a snapped slope change.
-        var direction2 = (side * mainSpan + new Point3(0, 0, z)).Normalized();
-        return new AxisSnap(direction2, false, zSnapped, mainAlign, extraAlign);
+        var snapped = (side * mainSpan + new Point3(0, 0, z)).Normalized();
+        return new AxisSnap(snapped, false, zSnapped, mainAlign, extraAlign);
     }
 
     /// <summary>The vertical direction on the member's side, flagged when that turned it.</summary>

@@ -277,9 +277,9 @@ namespace FitMember.Core
             // the lowest and highest by position are asked where they end.
             if (standing.Count == 0) return null;
             double strongest = standing.Max(item => item.Covered);
-            var second = standing.Where(item => item.Covered >= strongest * DuctStrongShare).ToList();
-            var lowEnd = second.OrderBy(item => item.Position).First();
-            var highEnd = second.OrderByDescending(item => item.Position).First();
+            var strong = standing.Where(item => item.Covered >= strongest * DuctStrongShare).ToList();
+            var lowEnd = strong.OrderBy(item => item.Position).First();
+            var highEnd = strong.OrderByDescending(item => item.Position).First();
             return above ? Math.Max(lowEnd.To, highEnd.To) : Math.Min(lowEnd.From, highEnd.From);
         }
 
@@ -309,9 +309,9 @@ namespace FitMember.Core
             var ys = flat.Select(point => point.Y).OrderBy(value => value).ToList();
             // Half a percent of the points at each end of each axis is ignored as strays. Example:
             // 4000 points skip the 20 lowest and 20 highest coordinates.
-            int fill = flat.Count / 200;
-            double lowX = xs[fill], highX = xs[xs.Count - 1 - fill];
-            double lowY = ys[fill], highY = ys[ys.Count - 1 - fill];
+            int strays = flat.Count / 200;
+            double lowX = xs[strays], highX = xs[xs.Count - 1 - strays];
+            double lowY = ys[strays], highY = ys[ys.Count - 1 - strays];
             double spanX = highX - lowX, spanY = highY - lowY;
             double longer = Math.Max(spanX, spanY), shorter = Math.Min(spanX, spanY);
             // The longer span must be at least 1.2 times the shorter, or the shape is left for the
@@ -331,12 +331,12 @@ namespace FitMember.Core
             if (low != null && high != null
                 && Math.Abs(low.Value.Item2 - high.Value.Item2) <= 0.15 * Math.Max(low.Value.Item2, high.Value.Item2))
             {
-                double tip = (low.Value.Item2 + high.Value.Item2) / 2;
+                double meanRadius = (low.Value.Item2 + high.Value.Item2) / 2;
                 double measured = wide
                     ? Math.Abs(low.Value.Item1.X - high.Value.Item1.X)
                     : Math.Abs(low.Value.Item1.Y - high.Value.Item1.Y);
                 center = (low.Value.Item1 + high.Value.Item1) * 0.5;
-                shorter = tip * 2;
+                shorter = meanRadius * 2;
                 longer = measured + shorter;
                 straight = measured / 2;
                 spanX = wide ? longer : shorter;
@@ -846,9 +846,9 @@ namespace FitMember.Core
             var fit = LeastSquaresCircle(outside);
             for (int pass = 0; pass < 3 && fit.HasValue; pass++)
             {
-                var (pit, radius) = fit.Value;
+                var (fitCenter, radius) = fit.Value;
                 var inliers = outside.Where(point =>
-                    Math.Abs(Distance(point, pit) - radius) <= Math.Max(5, radius * ProfileTolerance)).ToList();
+                    Math.Abs(Distance(point, fitCenter) - radius) <= Math.Max(5, radius * ProfileTolerance)).ToList();
                 fit = inliers.Count < MinimumPoints ? null : LeastSquaresCircle(inliers);
             }
             return fit;
@@ -1207,11 +1207,11 @@ namespace FitMember.Core
             var others = segments.Where(item => item.Horizontal != segment.Horizontal
                 && item.Covered >= DuctMinimumGap).ToList();
             if (others.Count == 0) return false;
-            bool high = others.All(item => item.To <= segment.Position + MinimumSegment)
+            bool oneSided = others.All(item => item.To <= segment.Position + MinimumSegment)
                 || others.All(item => item.From >= segment.Position - MinimumSegment);
             bool wide = others.Min(item => item.Position) >= segment.From + ForeignGap
                 && others.Max(item => item.Position) <= segment.To - ForeignGap;
-            return high && wide && segment.Covered >= (others.Max(item => item.To) - others.Min(item => item.From)) * 2.5;
+            return oneSided && wide && segment.Covered >= (others.Max(item => item.To) - others.Min(item => item.From)) * 2.5;
         }
 
         private static bool OnFace(Segment segment, Point2 point)
@@ -1331,9 +1331,9 @@ namespace FitMember.Core
                 rotation = top ? 0 : left ? 1 : bottom ? 2 : 3;
                 // A T whose length is more than 2.5 times its depth, measured along the flange, is
                 // kept but marked Low.
-                bool long_ = rotation % 2 == 0 ? width / height > MaximumTeeRatio : height / width > MaximumTeeRatio;
-                confidence = long_ ? FitConfidence.Low : FitConfidence.High;
-                reason = long_ ? Localization.Get("error_elongated") : null;
+                bool elongated = rotation % 2 == 0 ? width / height > MaximumTeeRatio : height / width > MaximumTeeRatio;
+                confidence = elongated ? FitConfidence.Low : FitConfidence.High;
+                reason = elongated ? Localization.Get("error_elongated") : null;
             }
             else if (edges == 3)
             {
@@ -1536,7 +1536,7 @@ namespace FitMember.Core
         // direction, when one side clearly outweighs the other.
         private static Point2? WebSide(IReadOnlyList<Point2> points, Point2 face, Point2 across)
         {
-            int sides = 0, others = 0;
+            int positive = 0, negative = 0;
             foreach (var point in points)
             {
                 double depth = (point.X - face.X) * across.X + (point.Y - face.Y) * across.Y;
@@ -1545,12 +1545,12 @@ namespace FitMember.Core
                 // 1.5 times and by at least 20 points. When the positive side wins, -across is
                 // returned. When the other side wins, across is returned.
                 if (offset < WebSideFrom || offset > WebSideTo) continue;
-                if (depth > 0) sides++;
-                else others++;
+                if (depth > 0) positive++;
+                else negative++;
             }
-            if (sides >= WebSideRatio * others && sides - others >= WebSideMargin)
+            if (positive >= WebSideRatio * negative && positive - negative >= WebSideMargin)
                 return new Point2(-across.X, -across.Y);
-            if (others >= WebSideRatio * sides && others - sides >= WebSideMargin)
+            if (negative >= WebSideRatio * positive && negative - positive >= WebSideMargin)
                 return across;
             return null;
         }

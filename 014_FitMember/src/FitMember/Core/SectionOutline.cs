@@ -58,9 +58,9 @@ internal static class SectionOutline
         // The ends take the smaller half-dimension as radius, so a 100 by 40 stadium (w 50, h 20)
         // has radius 20 and arc centres 30 either side of the origin.
         double radius = Math.Min(w, h);
-        bool long_x = w >= h;
+        bool wide = w >= h;
         // span is zero when w equals h, and both arcs then share the centre to make a circle.
-        double span = (long_x ? w : h) - radius;
+        double span = (wide ? w : h) - radius;
         var points = new List<Point2>();
         const int arc = 32;
         foreach (int sign in new[] { 1, -1 })
@@ -68,10 +68,10 @@ internal static class SectionOutline
             // Each arc turns through half a turn from its start; with long x, the +x end runs from
             // -90 to +90 degrees and the -x end from +90 to 270, so the points run round in one
             // direction.
-            double start = long_x
+            double start = wide
                 ? (sign > 0 ? -Math.PI / 2 : Math.PI / 2)
                 : (sign > 0 ? 0 : Math.PI);
-            Point2 center = long_x ? new Point2(sign * span, 0) : new Point2(0, sign * span);
+            Point2 center = wide ? new Point2(sign * span, 0) : new Point2(0, sign * span);
             // Each end adds arc + 1 points, so the 66 points include both ends of each arc; the
             // straight sides come from the closing segments between arcs.
             for (int i = 0; i <= arc; i++)

@@ -45,7 +45,7 @@ internal static class TypeMatcher
         var sameShape = new List<TypeMatch>();
         // Holds types of an unknown shape, types listed as an alternative of the fit, and every
         // type when the fit's own shape is unknown.
-        var otherLand = new List<TypeMatch>();
+        var alternativeShape = new List<TypeMatch>();
         var otherShape = new List<TypeMatch>();
 
         foreach (var type in types)
@@ -56,25 +56,25 @@ internal static class TypeMatcher
                 sameShape.Add(Compare(section, type, true));
             else if (type.Shape == SectionShape.Unknown || section.Shape == SectionShape.Unknown ||
                      section.Alternatives.Contains(type.Shape))
-                otherLand.Add(Compare(section, type, false));
+                alternativeShape.Add(Compare(section, type, false));
             else
                 otherShape.Add(Compare(section, type, false));
         }
-        var ranked = Order(sameShape).Concat(Order(otherLand)).Concat(Order(otherShape)).ToList();
+        var ranked = Order(sameShape).Concat(Order(alternativeShape)).Concat(Order(otherShape)).ToList();
 
         // When no type of the fit's own shape is close, the best close type of an unknown
         // or alternative shape goes first.
-        bool nearOwnLand = sameShape.Any(match => IsClose(section, match));
-        if (!nearOwnLand)
+        bool sameShapeClose = sameShape.Any(match => IsClose(section, match));
+        if (!sameShapeClose)
         {
             // Order yields in ranked order, so the first close match is the best by size, with
             // plate thickness settling near ties.
-            var match1 = Order(otherLand).FirstOrDefault(match => IsClose(section, match));
-            if (match1 != null)
+            var bestClose = Order(alternativeShape).FirstOrDefault(match => IsClose(section, match));
+            if (bestClose != null)
             {
                 // Remove then insert moves the match to the front without duplicating it.
-                ranked.Remove(match1);
-                ranked.Insert(0, match1);
+                ranked.Remove(bestClose);
+                ranked.Insert(0, bestClose);
             }
         }
         return ranked;
