@@ -89,9 +89,9 @@ namespace AlignConnect.Core
                 XYZ free = null;
                 if (flatSide.GetLength() >= shortCurveTolerance)
                 {
-                    XYZ directionFromFoot = flatSide.Normalize();
-                    if (TryClosestPoints(a0, d1, end1, directionFromFoot, angleTolerance, out XYZ axisPoint, out _)
-                        && (axisPoint - end1).DotProduct(directionFromFoot) >= shortCurveTolerance)
+                    XYZ flatDirection = flatSide.Normalize();
+                    if (TryClosestPoints(a0, d1, end1, flatDirection, angleTolerance, out XYZ axisPoint, out _)
+                        && (axisPoint - end1).DotProduct(flatDirection) >= shortCurveTolerance)
                     {
                         free = axisPoint;
                     }
@@ -133,17 +133,17 @@ namespace AlignConnect.Core
         // measured from. Among the sides whose excess beyond a right angle lies within
         // SideTieTolerance of the smallest, the one matching the picks wins, then the smaller
         // excess. Null when no side qualifies.
-        private static (Frame Frame, bool Far2IsStart)? ChooseSide(
+        private static (Frame Frame, bool Far1IsStart)? ChooseSide(
             List<Frame> frames, XYZ a0, XYZ a1, XYZ d1, XYZ pick1, double tolerance)
         {
-            var scored = new List<(Frame Frame, bool Far2IsStart, double Excess, int Preference)>();
+            var scored = new List<(Frame Frame, bool Far1IsStart, double Excess, int Preference)>();
             foreach (Frame frame in frames)
             {
                 if (frame.FreeCorner == null) continue;
-                foreach (bool topIsStart in new[] { true, false })
+                foreach (bool far1IsStart in new[] { true, false })
                 {
-                    XYZ start = topIsStart ? a0 : a1;
-                    XYZ inward = (topIsStart ? 1.0 : -1.0) * d1;
+                    XYZ start = far1IsStart ? a0 : a1;
+                    XYZ inward = (far1IsStart ? 1.0 : -1.0) * d1;
                     // Skips an end of the first axis when the free corner does not lie at least
                     // the tolerance inside it along the axis.
                     if ((frame.FreeCorner - start).DotProduct(inward) < tolerance) continue;
@@ -154,9 +154,9 @@ namespace AlignConnect.Core
 
                     // Preference ranges 0 to 2: one point for matching the pick on the first pipe
                     // and one for the preferred far end.
-                    int preference = (topIsStart == IsPreferredFarEndStart(a0, a1, d1, frame.FreeCorner, pick1, tolerance) ? 1 : 0)
+                    int preference = (far1IsStart == IsPreferredFarEndStart(a0, a1, d1, frame.FreeCorner, pick1, tolerance) ? 1 : 0)
                         + (frame.IsPreferred ? 1 : 0);
-                    scored.Add((frame, topIsStart, excess, preference));
+                    scored.Add((frame, far1IsStart, excess, preference));
                 }
             }
 
@@ -171,28 +171,28 @@ namespace AlignConnect.Core
                 .OrderByDescending(s => s.Preference)
                 .ThenBy(s => s.Excess)
                 .First();
-            return (best.Frame, best.Far2IsStart);
+            return (best.Frame, best.Far1IsStart);
         }
 
         // One plan for a bend angle; with targetAngle null the bend runs to each frame's free
         // corner. Only the chosen side is tried when there is one. Among the trials within
         // SideTieTolerance of the smallest rotation, the one matching the picks wins.
         private static AlignPlan BuildPlan(double? targetAngle, List<Frame> frames,
-            (Frame Frame, bool Far2IsStart)? side, XYZ a0, XYZ a1, XYZ d1, XYZ pick1, double tolerance)
+            (Frame Frame, bool Far1IsStart)? side, XYZ a0, XYZ a1, XYZ d1, XYZ pick1, double tolerance)
         {
             var trials = new List<Trial>();
             foreach (var frame in frames)
-                foreach (bool top1Start in new[] { true, false })
-                    if (!side.HasValue || (ReferenceEquals(side.Value.Frame, frame) && side.Value.Far2IsStart == top1Start))
+                foreach (bool far1IsStart in new[] { true, false })
+                    if (!side.HasValue || (ReferenceEquals(side.Value.Frame, frame) && side.Value.Far1IsStart == far1IsStart))
                     {
-                        XYZ start = top1Start ? a0 : a1;
-                        double inwardSign = top1Start ? 1.0 : -1.0;
+                        XYZ start = far1IsStart ? a0 : a1;
+                        double inwardSign = far1IsStart ? 1.0 : -1.0;
                         XYZ inward = inwardSign * d1;
 
                         // Bend angle at the free corner, when that corner lies ahead of the start.
-                        double? exhaustAngle = null;
+                        double? freeCornerAngle = null;
                         if (frame.FreeCorner != null && (frame.FreeCorner - start).DotProduct(inward) >= tolerance)
-                            exhaustAngle = GetAngle(inward, (frame.Far2 - frame.FreeCorner).Normalize());
+                            freeCornerAngle = GetAngle(inward, (frame.Far2 - frame.FreeCorner).Normalize());
 
                         // The bend corner on the first axis: set back from the foot by the
                         // height over the tangent of the target angle, or the free corner.
@@ -207,10 +207,10 @@ namespace AlignConnect.Core
                             end = frame.Foot - inwardSign * frame.Height * cotangent * d1;
                             bendAngle = targetAngle.Value;
                         }
-                        else if (frame.FreeCorner != null && exhaustAngle.HasValue)
+                        else if (frame.FreeCorner != null && freeCornerAngle.HasValue)
                         {
                             end = frame.FreeCorner;
-                            bendAngle = exhaustAngle.Value;
+                            bendAngle = freeCornerAngle.Value;
                         }
                         else
                             continue;
@@ -223,9 +223,9 @@ namespace AlignConnect.Core
                         // direction from its far end to the corner; it orders the options.
                         rotation = GetAngle((frame.Near2 - frame.Far2).Normalize(), (end - frame.Far2).Normalize());
 
-                        int preference = (top1Start == IsPreferredFarEndStart(a0, a1, d1, end, pick1, tolerance) ? 1 : 0)
+                        int preference = (far1IsStart == IsPreferredFarEndStart(a0, a1, d1, end, pick1, tolerance) ? 1 : 0)
                             + (frame.IsPreferred ? 1 : 0);
-                        trials.Add(new Trial(frame, top1Start, end, bendAngle, exhaustAngle, rotation, preference));
+                        trials.Add(new Trial(frame, far1IsStart, end, bendAngle, freeCornerAngle, rotation, preference));
                     }
 
             if (trials.Count == 0)

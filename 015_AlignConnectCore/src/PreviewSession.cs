@@ -85,16 +85,16 @@ namespace AlignConnect.Core
             }
 
             var bestType = candidates[0];
-            double bestOffset = double.MaxValue;
+            double bestRotation = double.MaxValue;
             foreach (var type in candidates)
             {
                 var evaluation = Evaluate(type);
                 // The small epsilon keeps the earlier type on a floating-point tie, so list order
                 // decides between equal rotations.
-                if (evaluation.Angle != null && evaluation.Angle.Plan.Rotation2 < bestOffset - 0.000000001)
+                if (evaluation.Angle != null && evaluation.Angle.Plan.Rotation2 < bestRotation - 0.000000001)
                 {
                     bestType = type;
-                    bestOffset = evaluation.Angle.Plan.Rotation2;
+                    bestRotation = evaluation.Angle.Plan.Rotation2;
                 }
             }
 
