@@ -9,11 +9,11 @@ namespace ConvertMep;
 
 static class MepConverter
 {
+    const string Title = "Convert MEP";
     /// <summary>
     /// Revit stores lengths in decimal feet, so 1/304.8 ft is one millimetre; radii and tangent
     /// lengths within this of each other count as equal.
     /// </summary>
-    const string Title = "Convert MEP";
     const double RadiusTolerance = 1.0 / 304.8;
     /// <summary>
     /// Set by FailureHandler and reset by Start for every new transaction, so it holds the first
@@ -67,8 +67,7 @@ static class MepConverter
             {
                 try
                 {
-                    MEPCurve curve = Create(document, source, target);
-                    created[source.Id] = curve;
+                    created[source.Id] = Create(document, source, target);
                 }
                 catch (ApplicationException error)
                 {
@@ -192,10 +191,10 @@ static class MepConverter
         // Workset can be set only in a workshared model; its id is copied as an integer.
         if (document.IsWorkshared)
         {
-            Parameter? source2 = source.Element.get_Parameter(BuiltInParameter.ELEM_PARTITION_PARAM);
+            Parameter? sourceWorkset = source.Element.get_Parameter(BuiltInParameter.ELEM_PARTITION_PARAM);
             Parameter? copy = curve.get_Parameter(BuiltInParameter.ELEM_PARTITION_PARAM);
-            if (source2 != null && copy != null && !copy.IsReadOnly)
-                copy.Set(source2.AsInteger());
+            if (sourceWorkset != null && copy != null && !copy.IsReadOnly)
+                copy.Set(sourceWorkset.AsInteger());
         }
         Parameter? sourcePhase = source.Element.get_Parameter(BuiltInParameter.PHASE_CREATED);
         Parameter? phaseCopy = curve.get_Parameter(BuiltInParameter.PHASE_CREATED);
@@ -346,8 +345,8 @@ static class MepConverter
     {
         var location = (LocationCurve)curve.Location;
         XYZ a = location.Curve.GetEndPoint(0), b = location.Curve.GetEndPoint(1);
-        location.Curve = (Curve)(a.DistanceTo(from) <= b.DistanceTo(from)
-            ? Line.CreateBound(to, b) : Line.CreateBound(a, to));
+        location.Curve = a.DistanceTo(from) <= b.DistanceTo(from)
+            ? Line.CreateBound(to, b) : Line.CreateBound(a, to);
     }
 
     /// <summary>
@@ -361,8 +360,8 @@ static class MepConverter
         // The tangent length of a bend is R·tan(θ/2); for a 90° bend tanHalf is 1, so a 0.5 ft
         // radius change moves each connector 0.5 ft.
         double tanHalf = Math.Tan(junction.BendAngle / 2.0);
-        double? target = CurrentRadius(fitting);
-        if (target != null && Math.Abs(target.Value - oldRadius) <= RadiusTolerance)
+        double? current = CurrentRadius(fitting);
+        if (current != null && Math.Abs(current.Value - oldRadius) <= RadiusTolerance)
         {
             result.RadiusMatched++;
             return null;
@@ -396,11 +395,11 @@ static class MepConverter
                     // against their standard, or against every standard when the type has none.
                     if (((Connector)reference!).Owner is not Conduit conduit) continue;
                     if (document.GetElement(conduit.GetTypeId()) is not ConduitType type) continue;
-                    string? stem = type.get_Parameter(BuiltInParameter.RBS_CONDUIT_STANDARD_TYPE_PARAM)?.AsValueString();
+                    string? standard = type.get_Parameter(BuiltInParameter.RBS_CONDUIT_STANDARD_TYPE_PARAM)?.AsValueString();
                     foreach (KeyValuePair<string, ConduitSizes> group in
                         ConduitSizeSettings.GetConduitSizeSettings(document))
                     {
-                        if (stem != null && !string.Equals(group.Key, stem, StringComparison.OrdinalIgnoreCase))
+                        if (standard != null && !string.Equals(group.Key, standard, StringComparison.OrdinalIgnoreCase))
                             continue;
                         foreach (ConduitSize size in group.Value)
                             if (Math.Abs(size.NominalDiameter - conduit.Diameter) < 1.0e-6)
@@ -548,21 +547,21 @@ static class MepConverter
     /// </summary>
     static IEnumerable<Parameter> Candidates(ParameterSet parameters)
     {
-        var controls = new List<Parameter>();
         var radii = new List<Parameter>();
+        var controls = new List<Parameter>();
         foreach (Parameter parameter in parameters)
         {
             if (parameter.IsReadOnly || parameter.StorageType != StorageType.Double || parameter.Definition == null)
                 continue;
             string name = parameter.Definition.Name;
             if (MepReader.IsBendRadius(parameter))
-                controls.Add(parameter);
+                radii.Add(parameter);
             else if ((name.IndexOf("Angle", StringComparison.OrdinalIgnoreCase) >= 0
                     || name.IndexOf("Half", StringComparison.OrdinalIgnoreCase) >= 0)
                 && parameter.Definition.GetDataType() == SpecTypeId.Number)
-                radii.Add(parameter);
+                controls.Add(parameter);
         }
-        return controls.Concat(radii);
+        return radii.Concat(controls);
     }
 
     static double? Measure(Document document, FamilyInstance fitting)

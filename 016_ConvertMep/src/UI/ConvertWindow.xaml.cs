@@ -60,8 +60,7 @@ public partial class ConvertWindow : Window
         if (cbKind.SelectedItem == null) return;
         loading = true;
         Fill(cbType, types(Kind), lastType(Kind));
-        var systemTypes = systems(Kind);
-        Fill(cbSystem, systemTypes, lastSystem(Kind));
+        Fill(cbSystem, systems(Kind), lastSystem(Kind));
         // Conduits have no system type, so the system row is hidden and Refresh does not require
         // one.
         var visible = Kind == MepKind.Conduit ? Visibility.Collapsed : Visibility.Visible;
