@@ -227,7 +227,7 @@ namespace RenameFamily
             // applies its own ordering by name.
             return DimensionRules.Sort(element.Parameters.Cast<Parameter>().Where(IsDimension)
                 .Select(p => (p, "Instance"))
-                .Concat(((Element)Type).Parameters.Cast<Parameter>().Where(IsDimension)
+                .Concat(Type.Parameters.Cast<Parameter>().Where(IsDimension)
                     .Select(p => (p, "Type")))
                 .OrderBy(entry => entry.Item1.IsReadOnly),
                 entry => entry.Item1.Definition.Name);
