@@ -130,6 +130,22 @@ public class CreatePipeTests
         Assert.Equal(level.Id, conduit.LevelId);
     }
 
+    [Fact]
+    public void ASliceWithOnlyTwoModelCoordinatePointsLeavesTheSamplerTestingBothCoordinates()
+    {
+        // The cloud's points are in model coordinates though its transform moves them 50 ft away.
+        var document = new Document();
+        var points = Cylinder(AxisStart, XYZ.BasisX, 4, 57 * Mm);
+        points.AddRange(new[] { new XYZ(20, 2, 3), new XYZ(20.01, 2, 3) });
+        var cloud = Cloud(document, points);
+        cloud.SetTransform(Transform.CreateTranslation(new XYZ(50, 0, 0)));
+        var sampler = new PointCloudSampler(new View3D(document));
+        List<XYZ> Sample(XYZ center) => sampler.SampleOrientedSlice(cloud, center, XYZ.BasisX, 0.05, 0.5, 4 * Mm, 2000);
+
+        Assert.Equal(2, Sample(new XYZ(20, 2, 3)).Count);
+        Assert.NotEmpty(Sample(AxisStart + new XYZ(1, 0, 0)));
+    }
+
     public static TheoryData<int, string> SolverFailures => new()
     {
         { 0, AppText.ErrSelectInstance },

@@ -311,10 +311,11 @@ namespace CreatePipe.Services
                 return rawAccepted;
             }
 
-            // Transformed becomes the preference even when it found nothing. For example, with 0
-            // transformed and 2 raw, the 2 raw points are returned, but later calls test only
-            // transformed coordinates.
-            _preferredInterpretation = CoordinateInterpretation.CloudLocalNeedsTransform;
+            // Transformed becomes the preference only when it found points. For example, with 0
+            // transformed and 2 raw, the 2 raw points are returned and later calls still test
+            // both coordinates.
+            if (transformedAccepted.Count > 0)
+                _preferredInterpretation = CoordinateInterpretation.CloudLocalNeedsTransform;
             selectedInterpretation = _preferredInterpretation;
             return transformedAccepted.Count > 0 ? transformedAccepted : rawAccepted;
         }
